@@ -1,0 +1,10 @@
+namespace Dalrenix.Contract.Xam.Mobile
+{
+    /// <summary>
+    /// Link type with a flag marking that a value is still needed.
+    /// </summary>
+    public class MobileAssetFormType : AssetFormType
+    {
+        public bool HasValueNeeded { get; set; }
+    }
+}

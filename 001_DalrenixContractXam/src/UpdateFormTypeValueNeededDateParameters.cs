@@ -1,0 +1,14 @@
+using System;
+
+namespace Dalrenix.Contract.Xam
+{
+	/// <summary>
+	/// AssetId is nullable, so a value can be sent without naming an asset.
+	/// </summary>
+	public class UpdateFormTypeValueNeededDateParameters
+	{
+		public Guid? AssetId { get; set; }
+		public Guid FormTypeId { get; set; }
+		public DateTime? ValueNeededDate { get; set; }
+	}
+}
