@@ -194,7 +194,7 @@ namespace Dalrenix.Mobile.Xam
 
 		private async Task OpenTask(Guid taskId)
 		{
-			MobileTask task = (await DatabaseService.Instance.GetTasks(id: taskId))?.FirstOrDefault();
+			MobileTask task = (await DatabaseService.Instance.GetTasks(taskId: taskId))?.FirstOrDefault();
 
 			if (task == null)
 			{

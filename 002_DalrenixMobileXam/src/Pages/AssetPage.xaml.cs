@@ -3,6 +3,7 @@ using Xamarin.Forms;
 using Dalrenix.Contract.Xam.Mobile;
 using Dalrenix.Mobile.Xam.Services;
 using Dalrenix.Contract.Xam;
+using Xamarin.Forms.Xaml;
 
 namespace Dalrenix.Mobile.Xam.Pages
 {

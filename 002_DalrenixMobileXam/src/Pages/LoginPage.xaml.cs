@@ -1,6 +1,7 @@
 using System;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Dalrenix.Mobile.Xam.Services;
@@ -266,9 +267,9 @@ namespace Dalrenix.Mobile.Xam.Pages
 			// The main screen is loaded whether the sync completes or is dismissed, so the user is
 			// never left on this page.
 			await Navigation.PushModalAsync(new SyncPage(
-					onSyncComplete: LoadMainPage,
-					onSyncDismiss: LoadMainPage,
-					isPopupPage: false));
+					completeDelegate: LoadMainPage,
+					dismissDelegate: LoadMainPage,
+					canResetSync: false));
 		}
 
 		private async void LoadMainPage()

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Dalrenix.Contract.Xam;
 using Dalrenix.Contract.Xam.Mobile;
 using Dalrenix.Mobile.Xam.Services;
@@ -185,7 +186,7 @@ namespace Dalrenix.Mobile.Xam.Pages {
             var prompt = new Pages.Navigation.UnsavedAssetChangesWarning(_assetPage);
             // Sync starts only when the user has no unsaved asset changes or agrees to leave them.
             if (await prompt.ShowWarningIfDirty("sync"))
-                await _masterNavPage.Navigation.PushModalAsync(new SyncPage(dismissAction: new SyncPage.SyncDismissDelegate(() => {
+                await _masterNavPage.Navigation.PushModalAsync(new SyncPage(dismissDelegate: new SyncPage.SyncDismissDelegate(() => {
                     // Navigation is changed on the UI thread. The count check skips the pop and
                     // refresh when no modal is open.
                     Xamarin.Forms.Device.BeginInvokeOnMainThread(async () => {
@@ -195,7 +196,7 @@ namespace Dalrenix.Mobile.Xam.Pages {
                             await Refresh();
                         }                         
                     });
-                }), offerEvac: true));
+                }), canResetSync: true));
         }
 
         public AssetPage AssetPage
@@ -269,7 +270,7 @@ namespace Dalrenix.Mobile.Xam.Pages {
 				groupHierarchy = DatabaseService.Instance.GetAncestorGroups(entity.AssetGroupId.Value);
 			}
             else if (entity.IsAsset) {
-				assetHierarchy = DatabaseService.Instance.GetAncestorAssets(entity.AssetId.Value, forInclusive: true);
+				assetHierarchy = DatabaseService.Instance.GetAncestorAssets(entity.AssetId.Value, includeAsset: true);
 				MobileAsset asset = DatabaseService.Instance.GetAsset(entity.AssetId.Value);
 				// An asset with no group leaves groupHierarchy null, so only the asset chain is
 				// compared against the stack.
@@ -313,7 +314,7 @@ namespace Dalrenix.Mobile.Xam.Pages {
 				// clear existing navigation stack and rebuild from root group/asset.
 				await _childAssetNavigator.CloseAllAssetSelecctorPages();
 				if (parentAsset != null) {
-					await _childAssetNavigator.NavigateTo(parentAsset, navigateToParents: false);
+					await _childAssetNavigator.NavigateTo(parentAsset, openAsset: false);
 				}
 				else if (parentGroup != null) {
 					await _childAssetNavigator.NavigateTo(parentGroup);
@@ -525,7 +526,7 @@ namespace Dalrenix.Mobile.Xam.Pages {
 
             DatabaseService.Instance.CloseAllConnections();
 
-			Application.Current.MainPage = new LoginPage(attemptSavedLogin: true);
+			Application.Current.MainPage = new LoginPage(shouldAutoSync: true);
         }
 
         #endregion

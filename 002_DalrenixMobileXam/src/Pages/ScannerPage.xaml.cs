@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Dalrenix.Contract.Xam;
 using Dalrenix.Mobile.Xam.UiComponents.BarcodeScanner;
 using Dalrenix.Mobile.Xam.Utilities;

@@ -1,12 +1,7 @@
 using Dalrenix.Mobile.Xam.UiComponents;
 using Dalrenix.Contract.Xam.Mobile;
-using Dalrenix.Mobile.Xam.Pages.TabPages;
-using Dalrenix.Mobile.Xam.Mobile;
 using Xamarin.Forms;
 using Dalrenix.Contract.Xam;
-using Dalrenix.Utilities.Xam.Configuration;
-using Dalrenix.Utilities.Xam.Utility;
-using Dalrenix.Mobile.Xam.Local;
 
 namespace Dalrenix.Mobile.Xam.Pages
 {

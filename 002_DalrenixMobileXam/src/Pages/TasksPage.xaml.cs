@@ -2,7 +2,6 @@
 
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Xamarin.Forms.Mvvm;
 using Dalrenix.Utilities;
 using Dalrenix.Mobile.Xam.UiComponents;
 using Dalrenix.Contract;

@@ -419,7 +419,7 @@ namespace Dalrenix.Mobile.Xam.Services
                            ORDER BY ag.Name";
 
                     var searchResults = sqlLiteConnection.CustomQuery(agSql, args.ToArray())
-                        .Select(row => MapToAssetGroupResult(row)).ToList();
+                        .Select(row => (DalrenixXamarinEntity)MapToAssetGroupResult(row)).ToList();
 
                     // Cancellation is checked only between the group and asset queries. The asset
                     // and property queries still run to completion once started.

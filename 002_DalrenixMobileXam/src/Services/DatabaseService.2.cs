@@ -327,8 +327,8 @@ namespace Dalrenix.Mobile.Xam.Services
                }
 
                // A null id means a record that was never stored, so the metadata is stamped here
-               // with local time and the current user and device. CompanyId falls back to 0 when
-               // the user has none.
+               // with local time and the current user and device. CompanyId falls back to an empty
+               // id when the user has none.
                if (measurement.MeasurementId == null)
                {
                   // No transient ID mapping, therefore we must be inserting a new record and need to set all the metadata fields.
@@ -337,7 +337,7 @@ namespace Dalrenix.Mobile.Xam.Services
                   measurement.CreateDate = measurement.LastModifiedDate = DateTime.Now;
                   measurement.CreateUser = measurement.LastModifiedUser = UserService.Instance.UserName;
                   measurement.CreateMachine = measurement.LastModifiedMachine = DeviceUtil.GetDeviceNameOrModel();
-                  measurement.CompanyId = (UserService.Instance.CompanyId ?? 0);
+                  measurement.CompanyId = (UserService.Instance.CompanyId ?? Guid.Empty);
 
                   Asset asset = measurement.Asset;
 

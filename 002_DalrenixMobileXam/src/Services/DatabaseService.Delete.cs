@@ -7,7 +7,6 @@ using Xamarin.Forms;
 using Dalrenix.Contract.Xam.Mobile;
 using Dalrenix.Contract.Xam;
 using Dalrenix.Mobile.Xam.Utilities;
-using Dalrenix.Mobile.Xam.Utilities.Services;
 using Dalrenix.Utilities.Xam;
 
 namespace Dalrenix.Mobile.Xam.Services

@@ -1,14 +1,9 @@
 using System;
 using Dalrenix.Mobile.Xam.Models;
-using Dalrenix.Mobile.Xam.Enums;
-using Dalrenix.Mobile.Xam.Interfaces;
 using Dalrenix.Mobile.Xam.Utilities;
 using Dalrenix.Contract.Xam;
-using Dalrenix.Contract.Xam.Sync;
 using SQLite;
 using Dalrenix.Contract.Xam.Mobile;
-using Dalrenix.Contract.Xam.App;
-using Dalrenix.Mobile.Xam.Models.Sync;
 
 namespace Dalrenix.Mobile.Xam.Services
 {

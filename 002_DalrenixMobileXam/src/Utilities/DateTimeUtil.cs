@@ -89,7 +89,7 @@ namespace Dalrenix.Mobile.Xam.Utilities
 
         #region ISO Conversion
 
-        public static DateTime? TruncateToSeconds(DateTime? dateTime)
+        public static DateTime? TruncateToSeconds(this DateTime? dateTime)
         {
             if (dateTime == null)
                 return null;
@@ -98,7 +98,7 @@ namespace Dalrenix.Mobile.Xam.Utilities
             return dateTime.GetValueOrDefault().AddTicks(-(dateTime.Value.Ticks % TimeSpan.TicksPerSecond));
         }
 
-        public static string ToUniversalIsoString(DateTime? dateTime)
+        public static string ToUniversalIsoString(this DateTime? dateTime)
         {
             return Dalrenix.Contract.Xam.Utilities.DateTimeToUniversalISOString(dateTime);
         }

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Dalrenix.Contract.Xam;
 using Dalrenix.Contract.Xam.Mobile;
-using Dalrenix.Utilities.Xam.Utility;
-using Dalrenix.Contract.Xam.Inspection;
-using Dalrenix.Utilities.Xam.Configuration;
 
 namespace Dalrenix.Mobile.Xam.Pages.Navigation
 {

@@ -3,6 +3,7 @@ using Dalrenix.Contract.Xam.Mobile;
 using Dalrenix.Mobile.Xam.Services;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace Dalrenix.Mobile.Xam.Pages.Navigation
 {

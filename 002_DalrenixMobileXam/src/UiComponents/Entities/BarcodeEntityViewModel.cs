@@ -40,7 +40,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
                 Title = "Format",
                 FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Picker)),
             };
-            _formatPicker.SetDynamicResource(BackgroundColorProperty, "InputBackgroundColor");
+            _formatPicker.SetDynamicResource(VisualElement.BackgroundColorProperty, "InputBackgroundColor");
 
             // Picker items are added in enum order, so an item's index is cast straight back to
             // BarcodeFormat; this only holds while the enum values run 0, 1, 2, … without gaps.

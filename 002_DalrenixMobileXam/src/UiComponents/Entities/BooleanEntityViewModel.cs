@@ -38,7 +38,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
                 VerticalOptions = LayoutOptions.Center,
                 FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Picker)),
             };
-            _picker.SetDynamicResource(BackgroundColorProperty, "InputBackgroundColor");
+            _picker.SetDynamicResource(VisualElement.BackgroundColorProperty, "InputBackgroundColor");
 
             foreach (string pickerItem in PickerItems)
             {

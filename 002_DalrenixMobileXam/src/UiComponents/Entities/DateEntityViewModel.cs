@@ -32,7 +32,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
                 FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(DatePicker)),
             };
 
-            _datePicker.SetDynamicResource(BackgroundColorProperty, "InputBackgroundColor");
+            _datePicker.SetDynamicResource(VisualElement.BackgroundColorProperty, "InputBackgroundColor");
             _valueLabel.SetDynamicResource(
                 Label.TextColorProperty, "ErrorColor");
 

@@ -32,7 +32,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
                 VerticalOptions = LayoutOptions.CenterAndExpand,
                 FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(DatePicker)),
             };
-            _datePicker.SetDynamicResource(BackgroundColorProperty, "InputBackgroundColor");
+            _datePicker.SetDynamicResource(VisualElement.BackgroundColorProperty, "InputBackgroundColor");
             // Proportional bounds: the date picker takes the left 55% and the time picker the
             // right 45% of the row.
             AbsoluteLayout.SetLayoutBounds(_datePicker, new Rectangle(0, 0, 0.55, 1));
@@ -45,7 +45,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
                 VerticalOptions = LayoutOptions.CenterAndExpand,
                 FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(TimePicker)),
             };
-            _timePicker.SetDynamicResource(BackgroundColorProperty, "InputBackgroundColor");
+            _timePicker.SetDynamicResource(VisualElement.BackgroundColorProperty, "InputBackgroundColor");
             AbsoluteLayout.SetLayoutBounds(_timePicker, new Rectangle(1, 0, 0.45, 1));
             AbsoluteLayout.SetLayoutFlags(_timePicker, AbsoluteLayoutFlags.All);
 

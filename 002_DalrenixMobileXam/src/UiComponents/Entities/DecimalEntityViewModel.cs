@@ -32,7 +32,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
                 FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Entry)),
             };
 
-            _entry.SetDynamicResource(BackgroundColorProperty, "InputBackgroundColor");
+            _entry.SetDynamicResource(VisualElement.BackgroundColorProperty, "InputBackgroundColor");
 
             _entry.PropertyChanged += Entry_PropertyChanged;
 

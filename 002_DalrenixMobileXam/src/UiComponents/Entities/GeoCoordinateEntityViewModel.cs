@@ -128,7 +128,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
         FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Entry))
       };
 
-      result.SetDynamicResource(BackgroundColorProperty, "InputBackgroundColor");
+      result.SetDynamicResource(VisualElement.BackgroundColorProperty, "InputBackgroundColor");
 
       return result;
     }

@@ -27,7 +27,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
         FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Picker))
       };
 
-      _picker.SetDynamicResource(BackgroundColorProperty, "InputBackgroundColor");
+      _picker.SetDynamicResource(VisualElement.BackgroundColorProperty, "InputBackgroundColor");
 
       foreach (string value in validValues)
       {

@@ -1,10 +1,11 @@
 using Dalrenix.Mobile.Xam.UiComponents.Entities;
 using Dalrenix.Mobile.Xam.Validators;
 using System.Threading.Tasks;
-using Contract = Dalrenix.Contract.Xam;
 
 namespace Dalrenix.Mobile.Xam.UiComponents.Measurements
 {
+    using Contract = Dalrenix.Contract.Xam;
+
     /// <summary>
     /// Picks the input row for a measurement type; every row it builds shares one adapter and one
     /// validator made from that type.

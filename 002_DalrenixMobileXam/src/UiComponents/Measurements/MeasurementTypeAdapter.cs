@@ -1,10 +1,11 @@
 using System;
 using Dalrenix.Mobile.Xam.UiComponents.Entities;
 using Dalrenix.Mobile.Xam.Utilities;
-using Contract = Dalrenix.Contract.Xam;
 
 namespace Dalrenix.Mobile.Xam.UiComponents.Measurements
 {
+    using Contract = Dalrenix.Contract.Xam;
+
     /// <summary>
     /// Presents a measurement type as a row entity: the prompt is the type name and the detail
     /// shows the previous reading.

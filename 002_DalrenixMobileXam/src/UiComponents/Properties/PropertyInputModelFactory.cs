@@ -5,6 +5,7 @@ using Dalrenix.Mobile.Xam.Utilities;
 using Dalrenix.Mobile.Xam.Validators;
 using System;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace Dalrenix.Mobile.Xam.UiComponents.Properties
 {

@@ -1,5 +1,5 @@
 using Dalrenix.Mobile.Xam.UiComponents.Entities;
-using Dalrenix.Mobile.Xam.Validators.SettingsValidators;
+using static Dalrenix.Mobile.Xam.Validators.SettingsValidators;
 using Xamarin.Forms;
 
 namespace Dalrenix.Mobile.Xam.UiComponents.Settings

@@ -1,4 +1,4 @@
-using Dalrenix.Mobile.Xam.Validators.SettingsValidators;
+using static Dalrenix.Mobile.Xam.Validators.SettingsValidators;
 using System.Collections.Generic;
 
 namespace Dalrenix.Mobile.Xam.UiComponents.Settings

@@ -1,6 +1,6 @@
 using Dalrenix.Contract.Xam.Mobile;
 using Dalrenix.Mobile.Xam.UiComponents.Entities;
-using Dalrenix.Mobile.Xam.Validators.SettingsValidators;
+using static Dalrenix.Mobile.Xam.Validators.SettingsValidators;
 using Xamarin.Forms;
 
 namespace Dalrenix.Mobile.Xam.UiComponents.Settings
