@@ -86,6 +86,18 @@ namespace Dalrenix.Mobile.Xam.Pages {
                 Order = ToolbarItemOrder.Secondary,
                 Command = _searchCommand
             });
+            Detail.ToolbarItems.Add(new ToolbarItem()
+            {
+                Text = "Scan",
+                Order = ToolbarItemOrder.Secondary,
+                Command = _scanCommand
+            });
+            Detail.ToolbarItems.Add(_tasksMenuItem = new ToolbarItem()
+            {
+                Text = "Tasks",
+                Order = ToolbarItemOrder.Secondary,
+                Command = _tasksCommand
+            });
             Detail.ToolbarItems.Add(new ToolbarItem() {
 				Text = "Sync",
 				Order = ToolbarItemOrder.Secondary,
@@ -356,6 +368,7 @@ namespace Dalrenix.Mobile.Xam.Pages {
 		}
 
 		private void RefreshTaskCount() {
+			_tasksMenuItem.Text = $"Tasks ({DatabaseService.Instance.GetAssignedTaskCount(UserService.Instance.UserId.Value)})";
 		}
 
 		private bool IsNavStackRefreshNeeded(List<MobileAssetGroup> groupHierarchy, List<MobileAsset> assetHierarchy) {
