@@ -1,0 +1,58 @@
+// Stand-in for Plugin.Media.CrossMedia. The camera and gallery are the device's: the picture the
+// user takes or picks next is an image file chosen beforehand (NextPicture); none chosen means the
+// user cancelled. The returned file is a copy in the device's data folder.
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Plugin.Media.Abstractions;
+using Xamarin.Essentials;
+
+namespace Plugin.Media
+{
+	public static class CrossMedia
+	{
+		public static IMedia Current { get; } = new Media();
+
+		/// <summary>Path of the image the user takes or picks next; used once.</summary>
+		public static string NextPicture { get => _next; set => _next = value; }
+		static string _next;
+
+		class Media : IMedia
+		{
+			public Task<bool> Initialize() => Task.FromResult(true);
+			public bool IsCameraAvailable => true;
+			public bool IsTakePhotoSupported => true;
+			public bool IsPickPhotoSupported => true;
+
+			public Task<MediaFile> PickPhotoAsync(PickMediaOptions options = null, CancellationToken token = default)
+			{
+				return Task.FromResult(CopyNextPicture(Path.Combine(DeviceState.DataFolder, "cache"), null));
+			}
+
+			public Task<MediaFile> TakePhotoAsync(StoreCameraMediaOptions options, CancellationToken token = default)
+			{
+				string dir = Path.Combine(DeviceState.DataFolder, "Pictures", options?.Directory ?? "");
+				string name = string.IsNullOrWhiteSpace(options?.Name) ? "IMG_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".jpg" : options.Name;
+				if (Path.GetExtension(name) == "")
+					name += ".jpg";
+				return Task.FromResult(CopyNextPicture(dir, name));
+			}
+
+			static MediaFile CopyNextPicture(string dir, string name)
+			{
+				string source = Interlocked.Exchange(ref _next, null);
+				if (source == null)
+					return null;
+				name = name ?? Path.GetFileName(source);
+				Directory.CreateDirectory(dir);
+				string path = Path.Combine(dir, name);
+				// An existing file of that name gets a numbered sibling, as the camera app does.
+				for (int i = 1; File.Exists(path); i++)
+					path = Path.Combine(dir, Path.GetFileNameWithoutExtension(name) + "_" + i + Path.GetExtension(name));
+				File.Copy(source, path);
+				return new MediaFile(path);
+			}
+		}
+	}
+}
