@@ -36,7 +36,7 @@ namespace Dalrenix.Mobile.Xam
 			dictionary["ErrorColor"] = ErrorColor;
 			dictionary["TextColor"] = TextColor;
 			dictionary["SecondaryTextColor"] = SecondaryTextColor;
-			dictionary["TitleTextColor"] = TitleTextColor;
+			dictionary["TitleColor"] = TitleColor;
 			dictionary["ButtonTextColor"] = ButtonTextColor;
 			dictionary["DeleteTextColor"] = DeleteTextColor;
 			dictionary["DetailTextColor"] = DetailTextColor;
@@ -62,7 +62,7 @@ namespace Dalrenix.Mobile.Xam
 		protected abstract Color ErrorColor { get; }
 		protected abstract Color TextColor { get; }
 		protected abstract Color SecondaryTextColor { get; }
-		protected abstract Color TitleTextColor { get; }
+		protected abstract Color TitleColor { get; }
 		protected abstract Color ButtonTextColor { get; }
 		protected abstract Color DeleteTextColor { get; }
 		protected abstract Color DetailTextColor { get; }
