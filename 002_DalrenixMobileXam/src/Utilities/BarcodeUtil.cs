@@ -58,43 +58,43 @@ namespace Dalrenix.Mobile.Xam.Utilities
                 case ZXing.BarcodeFormat.AZTEC:
                     return BarcodeFormat.Aztec;
                 case ZXing.BarcodeFormat.CODABAR:
-                    return BarcodeFormat.CODABAR;
+                    return BarcodeFormat.Codabar;
                 case ZXing.BarcodeFormat.CODE_128:
-                    return BarcodeFormat.CODE_128;
+                    return BarcodeFormat.Code128;
                 case ZXing.BarcodeFormat.CODE_39:
-                    return BarcodeFormat.CODE_39;
+                    return BarcodeFormat.Code39;
                 case ZXing.BarcodeFormat.CODE_93:
-                    return BarcodeFormat.CODE_93;
+                    return BarcodeFormat.Code93;
                 case ZXing.BarcodeFormat.DATA_MATRIX:
-                    return BarcodeFormat.DATA_MATRIX;
+                    return BarcodeFormat.DataMatrix;
                 case ZXing.BarcodeFormat.EAN_13:
-                    return BarcodeFormat.EAN_13;
+                    return BarcodeFormat.EAN13;
                 case ZXing.BarcodeFormat.EAN_8:
-                    return BarcodeFormat.EAN_8;
+                    return BarcodeFormat.EAN8;
                 case ZXing.BarcodeFormat.IMB:
-                    return BarcodeFormat.IMB;
+                    return BarcodeFormat.IMb;
                 case ZXing.BarcodeFormat.ITF:
                     return BarcodeFormat.ITF;
                 case ZXing.BarcodeFormat.MAXICODE:
-                    return BarcodeFormat.MAXICODE;
+                    return BarcodeFormat.MaxiCode;
                 case ZXing.BarcodeFormat.MSI:
                     return BarcodeFormat.MSI;
                 case ZXing.BarcodeFormat.PDF_417:
-                    return BarcodeFormat.PDF_417;
+                    return BarcodeFormat.PDF417;
                 case ZXing.BarcodeFormat.PLESSEY:
-                    return BarcodeFormat.PLESSEY;
+                    return BarcodeFormat.Plessey;
                 case ZXing.BarcodeFormat.QR_CODE:
-                    return BarcodeFormat.QR_CODE;
+                    return BarcodeFormat.QRCode;
                 case ZXing.BarcodeFormat.RSS_14:
-                    return BarcodeFormat.RSS_14;
+                    return BarcodeFormat.RSS14;
                 case ZXing.BarcodeFormat.RSS_EXPANDED:
-                    return BarcodeFormat.RSS_EXPANDED;
+                    return BarcodeFormat.RSSExpanded;
                 case ZXing.BarcodeFormat.UPC_A:
-                    return BarcodeFormat.UPC_A;
+                    return BarcodeFormat.UPCA;
                 case ZXing.BarcodeFormat.UPC_E:
-                    return BarcodeFormat.UPC_E;
+                    return BarcodeFormat.UPCE;
                 case ZXing.BarcodeFormat.UPC_EAN_EXTENSION:
-                    return BarcodeFormat.UPC_EAN_EXTENSION;
+                    return BarcodeFormat.UPCEANExtension;
                 default:
                     throw new ArgumentException("Unsupported barcode format: " + zxingFormat.ToString());
             }
@@ -109,43 +109,43 @@ namespace Dalrenix.Mobile.Xam.Utilities
             {
                 case BarcodeFormat.Aztec:
                     return ZXing.BarcodeFormat.AZTEC;
-                case BarcodeFormat.CODABAR:
+                case BarcodeFormat.Codabar:
                     return ZXing.BarcodeFormat.CODABAR;
-                case BarcodeFormat.CODE_128:
+                case BarcodeFormat.Code128:
                     return ZXing.BarcodeFormat.CODE_128;
-                case BarcodeFormat.CODE_39:
+                case BarcodeFormat.Code39:
                     return ZXing.BarcodeFormat.CODE_39;
-                case BarcodeFormat.CODE_93:
+                case BarcodeFormat.Code93:
                     return ZXing.BarcodeFormat.CODE_93;
-                case BarcodeFormat.DATA_MATRIX:
+                case BarcodeFormat.DataMatrix:
                     return ZXing.BarcodeFormat.DATA_MATRIX;
-                case BarcodeFormat.EAN_13:
+                case BarcodeFormat.EAN13:
                     return ZXing.BarcodeFormat.EAN_13;
-                case BarcodeFormat.EAN_8:
+                case BarcodeFormat.EAN8:
                     return ZXing.BarcodeFormat.EAN_8;
-                case BarcodeFormat.IMB:
+                case BarcodeFormat.IMb:
                     return ZXing.BarcodeFormat.IMB;
                 case BarcodeFormat.ITF:
                     return ZXing.BarcodeFormat.ITF;
-                case BarcodeFormat.MAXICODE:
+                case BarcodeFormat.MaxiCode:
                     return ZXing.BarcodeFormat.MAXICODE;
                 case BarcodeFormat.MSI:
                     return ZXing.BarcodeFormat.MSI;
-                case BarcodeFormat.PDF_417:
+                case BarcodeFormat.PDF417:
                     return ZXing.BarcodeFormat.PDF_417;
-                case BarcodeFormat.PLESSEY:
+                case BarcodeFormat.Plessey:
                     return ZXing.BarcodeFormat.PLESSEY;
-                case BarcodeFormat.QR_CODE:
+                case BarcodeFormat.QRCode:
                     return ZXing.BarcodeFormat.QR_CODE;
-                case BarcodeFormat.RSS_14:
+                case BarcodeFormat.RSS14:
                     return ZXing.BarcodeFormat.RSS_14;
-                case BarcodeFormat.RSS_EXPANDED:
+                case BarcodeFormat.RSSExpanded:
                     return ZXing.BarcodeFormat.RSS_EXPANDED;
-                case BarcodeFormat.UPC_A:
+                case BarcodeFormat.UPCA:
                     return ZXing.BarcodeFormat.UPC_A;
-                case BarcodeFormat.UPC_E:
+                case BarcodeFormat.UPCE:
                     return ZXing.BarcodeFormat.UPC_E;
-                case BarcodeFormat.UPC_EAN_EXTENSION:
+                case BarcodeFormat.UPCEANExtension:
                     return ZXing.BarcodeFormat.UPC_EAN_EXTENSION;
                 default:
                     throw new ArgumentException("Unsupported barcode format: " + format.ToString());
