@@ -286,7 +286,8 @@ namespace Dalrenix.Mobile.Xam.Pages
 			_downloadCancelTokenSource = new CancellationTokenSource();
 
 			var factory = new FormFieldInputModelFactory(form, BusyIndicator, new DownloadCancelTokenSourceProvider(this));
-			foreach (var value in form.MobileValues)
+			// A saved form of a type with no fields has no values.
+			foreach (var value in form.MobileValues ?? new List<MobileFormFieldValue>())
 			{
 				var model = factory.Create(value, isEditable);
 				if (model == null)
