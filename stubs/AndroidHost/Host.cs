@@ -15,13 +15,19 @@ namespace AndroidHost
 		/// calling thread, which becomes the main thread. extras: a tapped notification's.</summary>
 		public static Android.App.Activity Start(string dataFolder, Bundle extras = null, TextWriter log = null)
 		{
+			Boot(dataFolder, log);
+			return DeviceHost.Launch(Assembly.Load("Dalrenix.Mobile.Xam.Droid"), extras);
+		}
+
+		/// <summary>Boots the device with the app's data in dataFolder; the calling thread becomes the main thread.</summary>
+		public static void Boot(string dataFolder, TextWriter log = null)
+		{
 			DeviceHost.Boot(dataFolder, log);
 			// The app's storage: Preferences/SecureStorage in shared_prefs, and the personal folder
 			// (SpecialFolder.Personal, where SQLite.cs keeps the database) is the app's files dir.
 			Xamarin.Essentials.DeviceState.DataFolder = Path.Combine(dataFolder, "shared_prefs");
 			Xamarin.Essentials.DeviceState.Log = line => DeviceHost.Log("Essentials", line);
 			Environment.SetEnvironmentVariable("HOME", Android.App.Application.Context.FilesDir.AbsolutePath);
-			return DeviceHost.Launch(Assembly.Load("Dalrenix.Mobile.Xam.Droid"), extras);
 		}
 
 		/// <summary>dotnet run --project stubs/AndroidHost [-- --data DIR] [--notification "Title" "Body" [ObjectType ObjectId]]</summary>

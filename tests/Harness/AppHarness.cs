@@ -40,6 +40,17 @@ namespace Dalrenix.Tests.Harness
 			return h;
 		}
 
+		/// <summary>Boots the device and Xamarin.Forms as MainActivity does before it makes the App,
+		/// for tests of 003's platform services while the app cannot start yet.</summary>
+		public static AppHarness StartDevice()
+		{
+			var h = new AppHarness(Path.Combine(Path.GetTempPath(), "dalrenix-" + Guid.NewGuid().ToString("N")));
+			AndroidHost.Host.Boot(h.DataFolder);
+			System.Reflection.Assembly.Load("Dalrenix.Mobile.Xam.Droid");
+			Forms.Init(Android.App.Application.Context, null);
+			return h;
+		}
+
 		/// <summary>Runs the main-thread queue until condition holds; throws TimeoutException (with
 		/// the log's tail) when it does not within timeout.</summary>
 		public void RunUntil(Func<bool> condition, TimeSpan? timeout = null, string what = null)
