@@ -235,6 +235,7 @@ namespace Xamarin.Forms.Platform.Android
 			if (page == null)
 				return;
 			Render(page);
+			global::Android.DeviceHost.Log("Forms", $"appearing {page.GetType().Name} \"{page.Title}\"");
 			page.SendAppearing();
 			foreach (Page child in Visible(page))
 				Appear(child);

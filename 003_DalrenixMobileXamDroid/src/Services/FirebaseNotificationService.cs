@@ -49,7 +49,7 @@ namespace Dalrenix.Mobile.Xam.Droid.Services
             // OneShot means the PendingIntent can be sent only once.
             var pendingIntent = PendingIntent.GetActivity(this, notificationId, intent, PendingIntentFlags.OneShot);
 
-            notification = NotificationService.BuildNotification(this, pendingIntent, title, body);
+            notification = Services.NotificationService.BuildNotification(this, pendingIntent, title, body);
 
             NotificationManagerCompat.From(this).Notify(notificationId, notification);
         }

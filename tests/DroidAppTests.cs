@@ -1,0 +1,65 @@
+// Tests of the app's start on the device stand-in, started as AndroidHost starts it.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Android;
+using Dalrenix.Mobile.Xam;
+using Dalrenix.Mobile.Xam.Pages;
+using Dalrenix.Tests.Harness;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Dalrenix.Tests
+{
+	public class DroidAppTests
+	{
+		static readonly Dictionary<string, object> LocalServer = new Dictionary<string, object> { ["ServiceUrl_Key"] = "http://127.0.0.1:9/" };
+
+		[Fact]
+		public void StartWithoutStoredCredentialsShowsLoginPage()
+		{
+			using var h = AppHarness.Start(LocalServer);
+			h.WaitForPage<LoginPage>();
+			Assert.Contains("appearing LoginPage", h.Log);
+		}
+
+		[Fact]
+		public void ThemeChangeSwapsThePalette()
+		{
+			using var h = AppHarness.Start(LocalServer);
+			Color TitleColor() => (Color)(h.App.Resources.TryGetValue("TitleColor", out var value) ? value : null);
+			Assert.Equal(AppColors.DalrenixBlue, TitleColor());
+			Assert.False(App.IsDarkMode());
+
+			DeviceHost.SetNightMode(true);
+			Assert.True(App.IsDarkMode());
+			Assert.Equal(AppColors.DalrenixBrightBlue, TitleColor());
+			Assert.Single(h.App.Resources.MergedDictionaries);
+
+			DeviceHost.SetNightMode(false);
+			Assert.Equal(AppColors.DalrenixBlue, TitleColor());
+		}
+
+		[Fact]
+		public void PushMessageShowsANotificationWhoseTapReopensTheApp()
+		{
+			using var h = AppHarness.Start(LocalServer);
+			var activity = h.Activity;
+			DeviceHost.ReceivePush(new Firebase.Messaging.RemoteMessage("m-1", "Inspection due", "Pump 7 is due",
+				new Dictionary<string, string> { ["ShouldAlert"] = "true" }));
+
+			var notification = Assert.Single(DeviceHost.Notifications).Value;
+			Assert.Equal(("Inspection due", "Pump 7 is due"), (notification.Title, notification.Text));
+
+			DeviceHost.Tap(notification);
+			Assert.Same(activity, DeviceHost.CurrentActivity);
+			Assert.Empty(DeviceHost.Notifications);
+
+			// App.NotificationTapped waits for the main page, then shows the message.
+			MessagingCenter.Send(new MainPage(), "MainPageLoaded");
+			var dialog = h.Dialog();
+			Assert.Equal(("Inspection due", "Pump 7 is due"), (dialog.Title, dialog.Message));
+			h.Answer("OK");
+		}
+	}
+}
