@@ -263,21 +263,23 @@ namespace Xamarin.Forms.Platform.Android
 					nav.Popped += (s, e) => { if (IsShown(nav)) { Disappear(e.Page); Appear(nav.CurrentPage); } };
 					nav.PoppedToRoot += (s, e) => { if (IsShown(nav)) { foreach (Page p in ((PoppedToRootEventArgs)e).PoppedPages) Disappear(p); Appear(nav.CurrentPage); } };
 				}
-				Page leaving = null;
-				page.PropertyChanging += (s, e) =>
+				if (page is FlyoutPage || page is MultiPage<Page>)
 				{
-					if (IsShownPage(e.PropertyName))
-						leaving = (Page)page.GetType().GetProperty(e.PropertyName).GetValue(page);
-				};
-				page.PropertyChanged += (s, e) =>
-				{
-					if (!(page is NavigationPage) && (IsShownPage(e.PropertyName)))
+					Page leaving = null;
+					page.PropertyChanging += (s, e) =>
 					{
-						var coming = (Page)page.GetType().GetProperty(e.PropertyName).GetValue(page);
-						Render(coming);
-						if (IsShown(page)) { Disappear(leaving); Appear(coming); }
-					}
-				};
+						if (IsShownPage(e.PropertyName))
+							leaving = page.GetType().GetProperty(e.PropertyName)?.GetValue(page) as Page;
+					};
+					page.PropertyChanged += (s, e) =>
+					{
+						if (IsShownPage(e.PropertyName) && page.GetType().GetProperty(e.PropertyName)?.GetValue(page) is Page coming)
+						{
+							Render(coming);
+							if (IsShown(page)) { Disappear(leaving); Appear(coming); }
+						}
+					};
+				}
 			}
 			foreach (Page child in ((IElementController)page).LogicalChildren.OfType<Page>())
 				Render(child);
