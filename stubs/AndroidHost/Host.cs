@@ -28,6 +28,8 @@ namespace AndroidHost
 			Xamarin.Essentials.DeviceState.DataFolder = Path.Combine(dataFolder, "shared_prefs");
 			Xamarin.Essentials.DeviceState.Log = line => DeviceHost.Log("Essentials", line);
 			Environment.SetEnvironmentVariable("HOME", Android.App.Application.Context.FilesDir.AbsolutePath);
+			// .NET on Linux gives SpecialFolder.Personal as HOME/Documents, and "" while that does not exist.
+			Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify));
 		}
 
 		/// <summary>dotnet run --project stubs/AndroidHost [-- --data DIR] [--notification "Title" "Body" [ObjectType ObjectId]]</summary>

@@ -7,9 +7,13 @@ namespace Xamarin.Essentials
 {
 	public enum NetworkAccess { Unknown, None, Local, ConstrainedInternet, Internet }
 
+	public enum ConnectionProfile { Unknown, Bluetooth, Cellular, Ethernet, WiFi }
+
 	public static class Connectivity
 	{
 		public static NetworkAccess NetworkAccess => DeviceState.NetworkAccess;
+
+		public static System.Collections.Generic.IEnumerable<ConnectionProfile> ConnectionProfiles => DeviceState.ConnectionProfiles;
 	}
 
 	public readonly struct DeviceIdiom

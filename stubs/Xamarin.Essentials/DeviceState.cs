@@ -13,6 +13,9 @@ namespace Xamarin.Essentials
 
 		public static NetworkAccess NetworkAccess { get; set; } = NetworkAccess.Internet;
 
+		/// <summary>The kinds of network the device is connected through.</summary>
+		public static List<ConnectionProfile> ConnectionProfiles { get; } = new List<ConnectionProfile> { ConnectionProfile.WiFi };
+
 		/// <summary>The current GPS fix; null means the device has none.</summary>
 		public static Location Location { get; set; }
 

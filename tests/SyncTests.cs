@@ -1,0 +1,193 @@
+// Tests of signing in and syncing through UserService, SyncService and DatabaseService on the stand-in
+// device, against the stand-in server started in-process.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Dalrenix.Contract.Xam;
+using Dalrenix.Contract.Xam.Mobile;
+using Dalrenix.Mobile.Xam.Services;
+using Dalrenix.Tests.Harness;
+using Xamarin.Essentials;
+using Xunit;
+using Task = System.Threading.Tasks.Task;
+
+namespace Dalrenix.Tests
+{
+    public class SyncTests : IDisposable
+    {
+        static readonly Guid PumpId = Guid.Parse("30000000-0000-0000-0000-000000000001");
+
+        readonly ServerHarness _server = new ServerHarness();
+        readonly AppHarness _device = AppHarness.StartDevice();
+
+        DatabaseService Db => DatabaseService.Instance;
+
+        public SyncTests()
+        {
+            _server.PresetServiceUrl();
+        }
+
+        public void Dispose()
+        {
+            DeviceState.NetworkAccess = NetworkAccess.Internet;
+            DatabaseService.Instance.CloseAllConnections();
+            _server.Dispose();
+            _device.Dispose();
+        }
+
+        class Recorder : IProgress<SyncProgress>
+        {
+            public readonly List<SyncProgress> Steps = new List<SyncProgress>();
+            public void Report(SyncProgress value) { lock (Steps) Steps.Add(value); }
+        }
+
+        /// <summary>Runs the main-thread queue (where the app's awaits continue) until task ends.</summary>
+        T Run<T>(Task<T> task)
+        {
+            Run((Task)task);
+            return task.Result;
+        }
+
+        void Run(Task task)
+        {
+            _device.RunUntil(() => task.IsCompleted, TimeSpan.FromSeconds(60), "the task");
+            task.GetAwaiter().GetResult();
+        }
+
+        bool LogIn(string userName, string password) => Run(UserService.Instance.ValidateUser(userName, password, true)).Success;
+
+        List<SyncProgress> Sync(bool resetSync = false)
+        {
+            var recorder = new Recorder();
+            Run(SyncService.Instance.Sync(recorder, CancellationToken.None, resetSync));
+            return recorder.Steps;
+        }
+
+        List<SyncProgress> SignInAndSync()
+        {
+            Assert.True(LogIn("tech", "tech123"));
+            DatabaseService.ReinitializeDatabase();
+            return Sync();
+        }
+
+        [Fact]
+        public void LogInOnlineChecksThePasswordWithTheServer()
+        {
+            var wrong = Run(UserService.Instance.ValidateUser("tech", "wrong", true));
+            Assert.False(wrong.Success);
+            Assert.Equal("Failed to validate user. Incorrect email or password.", wrong.ErrorMessage);
+
+            Assert.True(LogIn("TECH", "tech123"));
+            Assert.Equal(("tech", Guid.Parse("10000000-0000-0000-0000-000000000002"), "Operator"),
+                (UserService.Instance.UserName, UserService.Instance.UserId.Value, UserService.Instance.Role.Name));
+        }
+
+        [Fact]
+        public void LogInOfflineChecksTheSavedCredentials()
+        {
+            Assert.True(LogIn("tech", "tech123"));
+            DeviceState.NetworkAccess = NetworkAccess.None;
+
+            var wrong = Run(UserService.Instance.ValidateUser("tech", "tech124", true));
+            Assert.Equal((false, "Failed to validate user. Incorrect email or password."), (wrong.Success, wrong.ErrorMessage));
+            Assert.True(LogIn("Tech", "tech123"));
+            Assert.Equal("tech", UserService.Instance.UserName);
+        }
+
+        [Fact]
+        public void FirstSyncFillsTheLocalDatabase()
+        {
+            var steps = SignInAndSync();
+
+            var expected = Enum.GetValues(typeof(SyncProgressSteps)).Cast<SyncProgressSteps>().Where(s => s != SyncProgressSteps.DeleteAllConfigurationData);
+            Assert.Equal(expected, steps.Select(s => s.CurrentStep).Distinct());
+            Assert.NotNull(Db.GetLastSyncDate());
+            Assert.Equal(3, Db.GetUsers().Count);
+            var root = Assert.Single(Db.GetAssetGroups(Guid.Empty));
+            Assert.Equal("North Plant", root.Name);
+            Assert.Equal(new[] { "Pump House" }, Db.GetAssetGroups(root.AssetGroupId).Select(g => g.Name));
+            Assert.Equal(new[] { "Motor M-101", "Pump P-101", "Tank T-1" }, Db.GetAssets().Select(a => a.Name).OrderBy(n => n));
+            var pump = Db.GetAsset(PumpId);
+            Assert.Equal((true, true, "Motor M-101"), (pump.HasMeasurementValueNeeded, root.HasMeasurementValueNeeded, Assert.Single(Db.GetAssets(null, PumpId)).Name));
+            Assert.Equal(new[] { "Condition", "Discharge Pressure" }, Db.GetMeasurementTypesWithPreviousValue(PumpId, DateTime.Now).Select(t => t.Name).OrderBy(n => n));
+            Assert.Equal(3, Assert.Single(Db.GetFormTypes(PumpId, pump.AssetType.AssetTypeId.Value)).Fields.Count);
+            Assert.Equal("SN-4411", Db.GetPropertyTypesWithCurrentValue(PumpId).Single(t => t.Name == "Serial Number").CurrentValue.ValueText);
+            Assert.Equal("72.5", Assert.Single(Db.GetMeasurements(Db.GetAssets().Single(a => a.Name == "Tank T-1").AssetId)).ValueText);
+            Assert.Equal("<p>Commissioned.</p>", Assert.Single(Db.GetNotes(PumpId)).NoteHTML);
+            Assert.Equal("Replace seal", Assert.Single(Run(Db.GetTasks(null))).Title);
+            Assert.Equal((2, 2), (Db.GetAttachmentCategories().Count, Db.GetTaskCategories().Count));
+        }
+
+        [Fact]
+        public void LocalChangesReachTheServerAndComeBackAfterAResetSync()
+        {
+            SignInAndSync();
+            var pump = Db.GetAsset(PumpId);
+            var date = DateTime.Now.Date.AddHours(9);
+            var pressure = Db.GetMeasurementTypesWithPreviousValue(PumpId, date).Single(t => t.Name == "Discharge Pressure");
+            var formType = Db.GetFormTypes(PumpId, pump.AssetType.AssetTypeId.Value).Single();
+            var seal = Db.GetPropertyTypesWithCurrentValue(PumpId).Single(t => t.Name == "Seal Type");
+            var measurement = Db.InsertMeasurement(new MobileMeasurement { Asset = pump, MeasurementType = pressure, ValueText = "120", IsValid = true, EffectiveDate = date });
+            var note = Db.InsertNote(new MobileNote { Asset = pump, EffectiveDate = date, NoteHTML = "<p>Seal replaced.</p>" });
+            var form = Db.InsertForm(new MobileForm
+            {
+                Asset = pump, FormType = formType, EffectiveDate = date,
+                Values = formType.Fields.Select(f => (FormFieldValue)new MobileFormFieldValue { FormTypeField = f, ValueText = f.Name == "Leaks" ? "False" : "Low", IsValid = true }).ToList()
+            });
+            var property = Db.InsertProperty(new MobileProperty { Asset = pump, PropertyType = seal, ValueText = "Packing", IsValid = true });
+            var task = Db.InsertTask(new MobileTask
+            {
+                Asset = pump, Title = "Check coupling", Priority = TaskPriority.High, AssignedOnDate = date,
+                TaskStatusType = new TaskStatusType { TaskStatusTypeId = TaskStatusType.NewTypeId },
+                AssignedToUser = new User { UserId = UserService.Instance.UserId }, Attachments = new List<TaskAttachment>()
+            });
+            Assert.All(new object[] { measurement, note, form, property, task }, Assert.NotNull);
+
+            var steps = Sync();
+
+            Assert.Contains(steps, s => s.CurrentStep == SyncProgressSteps.UploadForms && s.CurrentItem == 1 && s.TotalItemCount == 1);
+            var server = _server.Data;
+            var serverMeasurement = server.Measurements.Single(m => m.ValueText == "120");
+            var serverNote = server.Notes.Single(n => n.NoteHTML == "<p>Seal replaced.</p>");
+            var serverForm = server.Forms.Single(f => f.Asset.AssetId == PumpId);
+            var serverTask = server.Tasks.Single(t => t.Title == "Check coupling");
+            var serverProperty = server.Properties.Single(p => p.Asset.AssetId == PumpId && p.PropertyType.PropertyTypeId == seal.PropertyTypeId);
+            Assert.Equal(("Packing", 3, "tech"), (serverProperty.ValueText, serverForm.Values.Count, serverTask.CreateUser));
+            Assert.NotEqual(measurement.MeasurementId, serverMeasurement.MeasurementId);
+            Assert.Equal(serverMeasurement.MeasurementId, Db.GetTransientIdMapping(measurement.MeasurementId));
+            Assert.Empty(Db.GetUnsyncedMeasurements().Concat<object>(Db.GetUnsyncedNotes()).Concat(Run(Db.GetUnsyncedForms()))
+                .Concat(Db.GetUnsyncedProperties()).Concat(Run(Db.GetUnsyncedTasks())));
+
+            Sync(resetSync: true);
+
+            Assert.Equal(serverMeasurement.MeasurementId, Db.GetMeasurements(PumpId).Single(m => m.ValueText == "120").MeasurementId);
+            Assert.Equal(serverNote.NoteId, Db.GetNotes(PumpId).Single(n => n.NoteHTML == "<p>Seal replaced.</p>").NoteId);
+            var localForm = Assert.Single(Run(Db.GetForms(PumpId)));
+            Assert.Equal((serverForm.FormId, "False"), (localForm.FormId, localForm.Values.Single(v => v.FormTypeField.Name == "Leaks").ValueText));
+            Assert.Equal("Packing", Db.GetPropertyTypesWithCurrentValue(PumpId).Single(t => t.Name == "Seal Type").CurrentValue.ValueText);
+            Assert.Equal(serverTask.TaskId, (Run(Db.GetTasks(null))).Single(t => t.Title == "Check coupling").TaskId);
+            Assert.Equal(3, Db.GetAssets().Count);
+        }
+
+        [Fact]
+        public void SyncWithAnUnreachableServerFailsAndLeavesTheLocalData()
+        {
+            SignInAndSync();
+            var lastSync = Db.GetLastSyncDate();
+            Db.InsertNote(new MobileNote { Asset = Db.GetAsset(PumpId), EffectiveDate = DateTime.Now, NoteHTML = "<p>Offline note</p>" });
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Preferences.Set(ServerHarness.ServiceUrlKey, $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/");
+            listener.Stop();
+
+            Assert.Throws<SyncException>(() => Sync());
+
+            Assert.Equal("<p>Offline note</p>", Assert.Single(Db.GetUnsyncedNotes()).NoteHTML);
+            Assert.Equal((2, 3, lastSync), (Db.GetNotes(PumpId).Count, Db.GetAssets().Count, Db.GetLastSyncDate()));
+        }
+    }
+}
