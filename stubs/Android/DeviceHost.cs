@@ -114,7 +114,8 @@ namespace Android
 		public static Activity Launch(Assembly app, Bundle extras = null)
 		{
 			_app = app;
-			Type main = app.GetTypes().Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
+			Type main = app.GetTypes().SingleOrDefault(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true)
+				?? throw new InvalidOperationException($"{app.GetName().Name} has no MainLauncher activity");
 			var intent = new Intent(Intent.ActionMain);
 			intent.ComponentType = main;
 			if (extras != null)
