@@ -127,8 +127,7 @@ namespace Dalrenix.Mobile.Xam.Pages
 		private void ShowNotes(List<NotesListItem> items)
 		{
 			NotesListView.ItemsSource = items;
-			NotesListView.IsVisible = items.Count > 0;
-			NoNotesLabel.IsVisible = items.Count == 0;
+			ShowEditor(_editedNote != null);
 			RefreshButtons();
 		}
 
