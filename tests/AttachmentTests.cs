@@ -3,6 +3,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -12,9 +15,11 @@ using Dalrenix.Contract.Xam.Mobile;
 using Dalrenix.Mobile.Xam.Models;
 using Dalrenix.Mobile.Xam.Services;
 using Dalrenix.Tests.Harness;
+using Newtonsoft.Json;
 using SkiaSharp;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using UglyToad.PdfPig;
 using Xunit;
 
 namespace Dalrenix.Tests
@@ -23,6 +28,7 @@ namespace Dalrenix.Tests
 	{
 		readonly AppHarness _device = AppHarness.StartDevice();
 		readonly MobileAsset _asset;
+		ServerHarness _server;
 
 		static AbstractAttachmentService Attachments => DependencyService.Get<AbstractAttachmentService>();
 		static DatabaseService Db => DatabaseService.Instance;
@@ -38,15 +44,34 @@ namespace Dalrenix.Tests
 			_asset = Db.InsertAsset(new MobileAsset { AssetId = Guid.NewGuid(), AssetGroup = group, AssetType = new AssetType { AssetTypeId = Guid.NewGuid() }, Name = "P1", CompanyId = group.CompanyId });
 		}
 
-		public void Dispose() => _device.Dispose();
-
-		T Run<T>(Task<T> task)
+		public void Dispose()
 		{
-			_device.RunUntil(() => task.IsCompleted);
-			return task.GetAwaiter().GetResult();
+			_server?.Dispose();
+			_device.Dispose();
 		}
 
-		void Run(Task task) => Run(task.ContinueWith(t => { t.GetAwaiter().GetResult(); return 0; }));
+		/// <summary>Starts the stand-in server for the app and posts what another device uploaded.</summary>
+		void Upload(string path, HttpContent content)
+		{
+			_server ??= new ServerHarness();
+			_server.PresetServiceUrl();
+			using var client = new HttpClient();
+			client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:admin123")));
+			Assert.True(client.PostAsync(_server.Url + "mobile/" + path, content).Result.IsSuccessStatusCode);
+		}
+
+		/// <summary>Runs the main-thread queue until the task is done and gives its result.</summary>
+		T Run<T>(Task<T> task)
+		{
+			Run((Task)task);
+			return task.Result;
+		}
+
+		void Run(Task task)
+		{
+			_device.RunUntil(() => task.IsCompleted);
+			task.GetAwaiter().GetResult();
+		}
 
 		static byte[] Png(int width, int height)
 		{
@@ -96,6 +121,57 @@ namespace Dalrenix.Tests
 
 			Assert.Equal(new[] { false, true, false, true }, attachments.Select(a => File.Exists(Attachments.GetAttachmentFilePath(a, false))));
 			Assert.False(File.Exists(pdf));
+		}
+	
+		[Fact]
+		public void DownloadWritesTheFileThatOpenAttachmentOpensAndARefusalIsAnAttachmentException()
+		{
+			var report = new MobileAttachment { AttachmentId = Guid.NewGuid(), Name = "report.pdf", FileType = "application/pdf" };
+			byte[] content = Encoding.ASCII.GetBytes("%PDF-1.4 report");
+			Upload($"Attachments/{report.AttachmentId}/Content", new ByteArrayContent(content));
+
+			Run(Attachments.DownloadAttachmentContent(report, CancellationToken.None));
+			Assert.Equal(content, File.ReadAllBytes(Attachments.GetAttachmentFilePath(report, false)));
+			Assert.True(Attachments.OpenAttachment(report, out string error));
+			Assert.Contains($"act=android.intent.action.VIEW dat=content://", _device.Log);
+			Assert.Contains($"{report.AttachmentId.ToString().ToLower()}/report.pdf typ=application/pdf", _device.Log);
+
+			var missing = new MobileAttachment { AttachmentId = Guid.NewGuid(), Name = "gone.pdf" };
+			Assert.Contains("404", Assert.Throws<AttachmentException>(() => Run(Attachments.DownloadAttachmentContent(missing, CancellationToken.None))).Message);
+			Assert.False(File.Exists(Attachments.GetAttachmentFilePath(missing, false)));
+			Assert.Throws<TaskCanceledException>(() => Run(Attachments.DownloadAttachmentContent(missing, new CancellationToken(true))));
+		}
+
+		[Fact]
+		public void APreviewIsMadeForAnImageAndNotForAPdf()
+		{
+			var photo = new MobileAttachment { AttachmentId = Guid.NewGuid(), Name = "photo.png", FileType = "image/png" };
+			var report = new MobileAttachment { AttachmentId = Guid.NewGuid(), Name = "report.pdf", FileType = "application/pdf" };
+			Upload($"Attachments/{photo.AttachmentId}/Content", new ByteArrayContent(Png(800, 600)));
+			Upload($"Attachments/{report.AttachmentId}/Content", new ByteArrayContent(Encoding.ASCII.GetBytes("%PDF-1.4 report")));
+
+			Run(Attachments.LoadAttachmentPreview(photo, 100, 100, CancellationToken.None));
+			using (var preview = SKBitmap.Decode(Attachments.GetAttachmentPreviewFilePath(photo.AttachmentId.Value, 100, 100)))
+				Assert.Equal((100, 75), (preview.Width, preview.Height));
+
+			Assert.Throws<AttachmentException>(() => Run(Attachments.LoadAttachmentPreview(report, 100, 100, CancellationToken.None)));
+			Assert.False(File.Exists(Attachments.GetAttachmentPreviewFilePath(report.AttachmentId.Value, 100, 100)));
+		}
+
+		[Fact]
+		public void AFormsPdfIsDownloadedAndOpened()
+		{
+			var form = new Form { FormId = Guid.NewGuid() };
+			_server = new ServerHarness();
+			var type = _server.Data.AssetFormTypes[0];
+			Upload("Sync/Forms", new StringContent(JsonConvert.SerializeObject(new MobileForm { FormId = form.FormId, FormType = type.FormType, Asset = type.Asset, EffectiveDate = DateTime.Now, Values = new List<FormFieldValue>() }), Encoding.UTF8, "application/json"));
+			var pdfs = DependencyService.Get<AbstractFormPdfService>();
+
+			Run(pdfs.DownloadPdf(form, CancellationToken.None));
+			using (var pdf = PdfDocument.Open(pdfs.GetPdfFilePath(form)))
+				Assert.Contains(_server.Data.FormTypes.Single(t => t.FormTypeId == type.FormType.FormTypeId).Name, pdf.GetPage(1).Text);
+			Assert.True(pdfs.OpenPdf(form, out string error));
+			Assert.Contains($"{form.FormId}.pdf typ=application/pdf", _device.Log);
 		}
 	}
 }
