@@ -145,7 +145,8 @@ namespace Dalrenix.Tests
                 TaskStatusType = new TaskStatusType { TaskStatusTypeId = TaskStatusType.NewTypeId },
                 AssignedToUser = new User { UserId = UserService.Instance.UserId }, Attachments = new List<TaskAttachment>()
             });
-            Assert.All(new object[] { measurement, note, form, property, task }, Assert.NotNull);
+            var attachment = Db.InsertAttachment(new MobileAttachment { Asset = pump, Name = "seal.txt", FileType = "text/plain", FileSize = 3, Content = new byte[] { 1, 2, 3 } });
+            Assert.All(new object[] { measurement, note, form, property, task, attachment }, Assert.NotNull);
 
             var steps = Sync();
 
@@ -157,9 +158,11 @@ namespace Dalrenix.Tests
             var serverTask = server.Tasks.Single(t => t.Title == "Check coupling");
             var serverProperty = server.Properties.Single(p => p.Asset.AssetId == PumpId && p.PropertyType.PropertyTypeId == seal.PropertyTypeId);
             Assert.Equal(("Packing", 3, "tech"), (serverProperty.ValueText, serverForm.Values.Count, serverTask.CreateUser));
+            var serverAttachment = server.Attachments.Single(x => x.Name == "seal.txt");
+            Assert.Equal(new byte[] { 1, 2, 3 }, System.IO.File.ReadAllBytes(System.IO.Path.ChangeExtension(_server.DataFile, null) + "-files/" + serverAttachment.AttachmentId));
             Assert.NotEqual(measurement.MeasurementId, serverMeasurement.MeasurementId);
             Assert.Equal(serverMeasurement.MeasurementId, Db.GetTransientIdMapping(measurement.MeasurementId));
-            Assert.Empty(Db.GetUnsyncedMeasurements().Concat<object>(Db.GetUnsyncedNotes()).Concat(Run(Db.GetUnsyncedForms()))
+            Assert.Empty(Db.GetUnsyncedMeasurements().Concat<object>(Db.GetUnsyncedNotes()).Concat(Run(Db.GetUnsyncedForms())).Concat(Run(Db.GetUnsyncedAttachments()))
                 .Concat(Db.GetUnsyncedProperties()).Concat(Run(Db.GetUnsyncedTasks())));
 
             Sync(resetSync: true);
@@ -170,6 +173,7 @@ namespace Dalrenix.Tests
             Assert.Equal((serverForm.FormId, "False"), (localForm.FormId, localForm.Values.Single(v => v.FormTypeField.Name == "Leaks").ValueText));
             Assert.Equal("Packing", Db.GetPropertyTypesWithCurrentValue(PumpId).Single(t => t.Name == "Seal Type").CurrentValue.ValueText);
             Assert.Equal(serverTask.TaskId, (Run(Db.GetTasks(null))).Single(t => t.Title == "Check coupling").TaskId);
+            Assert.Equal(serverAttachment.AttachmentId, Assert.Single(Run(Db.GetAttachments(PumpId))).AttachmentId);
             Assert.Equal(3, Db.GetAssets().Count);
         }
 
@@ -188,6 +192,47 @@ namespace Dalrenix.Tests
 
             Assert.Equal("<p>Offline note</p>", Assert.Single(Db.GetUnsyncedNotes()).NoteHTML);
             Assert.Equal((2, 3, lastSync), (Db.GetNotes(PumpId).Count, Db.GetAssets().Count, Db.GetLastSyncDate()));
+        }
+        [Fact]
+        public void AutoSyncRunsOnlyWhenTheSettingAndTheNetworkAllowIt()
+        {
+            SignInAndSync();
+            Db.InsertNote(new MobileNote { Asset = Db.GetAsset(PumpId), EffectiveDate = DateTime.Now, NoteHTML = "<p>Auto</p>" });
+            DeviceState.ConnectionProfiles.Clear();
+            DeviceState.ConnectionProfiles.Add(ConnectionProfile.Cellular);
+            try
+            {
+                SettingsService.AutoSyncOption = AutoSyncOption.Off;
+                Run(SyncService.Instance.AutoSyncIfNecessary());
+                SettingsService.AutoSyncOption = AutoSyncOption.WifiOnly;
+                Run(SyncService.Instance.AutoSyncIfNecessary());
+                Assert.Single(Db.GetUnsyncedNotes());
+
+                SettingsService.AutoSyncOption = AutoSyncOption.WifiAndCellular;
+                Run(SyncService.Instance.AutoSyncIfNecessary());
+                Assert.Empty(Db.GetUnsyncedNotes());
+                Assert.Contains(_server.Data.Notes, n => n.NoteHTML == "<p>Auto</p>");
+            }
+            finally
+            {
+                DeviceState.ConnectionProfiles.Clear();
+                DeviceState.ConnectionProfiles.Add(ConnectionProfile.WiFi);
+            }
+        }
+
+        [Fact]
+        public void CancelSyncStopsTheRunningSync()
+        {
+            SignInAndSync();
+            var lastSync = Db.GetLastSyncDate();
+            Db.InsertNote(new MobileNote { Asset = Db.GetAsset(PumpId), EffectiveDate = DateTime.Now, NoteHTML = "<p>Kept</p>" });
+
+            var sync = SyncService.Instance.Sync(null, CancellationToken.None, false);
+            var cancel = SyncService.Instance.CancelSync(false);
+            Run(cancel);
+
+            Assert.ThrowsAny<OperationCanceledException>(() => Run(sync));
+            Assert.Equal((1, lastSync), (Db.GetUnsyncedNotes().Count, Db.GetLastSyncDate()));
         }
     }
 }
