@@ -9,6 +9,7 @@ using Dalrenix.Contract.Xam;
 using Dalrenix.Contract.Xam.Mobile;
 using Dalrenix.Mobile.Xam.Models;
 using Dalrenix.Mobile.Xam.Services;
+using Dalrenix.Tests.Harness;
 using SQLite;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -18,7 +19,7 @@ namespace Dalrenix.Tests
 {
     public class DatabaseTests : IDisposable
     {
-        readonly string _dataFolder = Path.Combine(Path.GetTempPath(), "dalrenix-" + Guid.NewGuid().ToString("N"));
+        readonly AppHarness _device = AppHarness.StartDevice();
         readonly MobileAssetGroup _group;
         readonly MobileAsset _asset;
         readonly MobileMeasurementType _measurementType;
@@ -30,7 +31,6 @@ namespace Dalrenix.Tests
 
         public DatabaseTests()
         {
-            StartDevice(_dataFolder);
             SignIn(Guid.NewGuid(), "user@example.com", "secret");
             DatabaseService.ReinitializeDatabase();
 
@@ -58,20 +58,8 @@ namespace Dalrenix.Tests
         public void Dispose()
         {
             DeviceState.NetworkAccess = NetworkAccess.Internet;
-            Directory.Delete(_dataFolder, true);
-        }
-
-        /// <summary>
-        /// Until 003's MainActivity builds (and AppHarness.Start with it), boots the device stand-in
-        /// and initialises Forms on it as AndroidHost and MainActivity do, without launching the app.
-        /// </summary>
-        static void StartDevice(string dataFolder)
-        {
-            Android.DeviceHost.Boot(dataFolder);
-            DeviceState.DataFolder = Path.Combine(dataFolder, "shared_prefs");
-            Environment.SetEnvironmentVariable("HOME", Android.App.Application.Context.FilesDir.AbsolutePath);
-            System.Reflection.Assembly.Load("Dalrenix.Mobile.Xam.Droid");
-            Forms.Init(Android.App.Application.Context, null);
+            DatabaseService.Instance.CloseAllConnections();
+            _device.Dispose();
         }
 
         static T Stamp<T>(T entity) where T : DalrenixXamarinEntity
