@@ -55,8 +55,9 @@ namespace Dalrenix.Tests
 			Assert.Same(activity, DeviceHost.CurrentActivity);
 			Assert.Empty(DeviceHost.Notifications);
 
-			// App.NotificationTapped waits for the main page, then shows the message.
-			MessagingCenter.Send(new MainPage(), "MainPageLoaded");
+			// App.NotificationTapped waits for the main page, then shows the message. A real
+			// MainPage needs a signed-in user; only its message counts here.
+			MessagingCenter.Send((MainPage)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(MainPage)), "MainPageLoaded");
 			var dialog = h.Dialog();
 			Assert.Equal(("Inspection due", "Pump 7 is due"), (dialog.Title, dialog.Message));
 			h.Answer("OK");

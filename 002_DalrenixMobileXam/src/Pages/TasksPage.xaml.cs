@@ -5,6 +5,7 @@ using Xamarin.Forms.Xaml;
 using Dalrenix.Utilities;
 using Dalrenix.Mobile.Xam.UiComponents;
 using Dalrenix.Contract;
+using Dalrenix.Contract.Xam.Mobile;
 using Plugin.Media;
 using Plugin.Media.Abstractions;
 
@@ -46,6 +47,17 @@ namespace Dalrenix.Mobile.Xam.Pages
 			// The bindings set while building the layout resolve against the BindingContext
 			// assigned above.
 			InitializeComponent();
+
+			TasksListView.ItemSelected += (sender, e) => RefreshButtons();
+			FiltersButton.Clicked += (sender, e) => OpenFilters();
+			AssignedToMeButton.Clicked += (sender, e) => FilterAssignedToMe();
+			NewButton.Clicked += (sender, e) => OpenNewTask();
+			ViewButton.Clicked += (sender, e) => OpenTask(ParentValues as MobileTask, false);
+			EditButton.Clicked += (sender, e) => OpenTask(ParentValues as MobileTask, true);
+			DeleteButton.Clicked += (sender, e) => OnDeleteButtonClick();
+			CloseButton.Clicked += (sender, e) => CloseTask();
+			CancelButton.Clicked += (sender, e) => CloseTask();
+			SaveButton.Clicked += SaveButton_Clicked;
 		}
 
 		/// <summary>
@@ -139,7 +151,7 @@ namespace Dalrenix.Mobile.Xam.Pages
 				IsVisible = false
 			};
 			TasksListView.SetDynamicResource(ListView.SeparatorColorProperty, "SeparatorColor");
-			TasksListView.ItemTemplate = new DataTemplate(LoadTaskItemTemplate);
+			TasksListView.ItemTemplate = LoadDataTemplate();
 			Grid.SetRow(TasksListView, 3);
 			mainGrid.Children.Add(TasksListView);
 
