@@ -1,93 +1,158 @@
-// Tests of the asset's Notes tab on the stand-in device, signed in and synced against the stand-in
-// server. Until the app itself can start (and with it AssetPage and FormsPage, which wait for App), the
-// tab is shown as MainPage's detail on a bare application loaded by a bare activity.
+// Tests of the asset's Forms and Notes tabs, through the running app signed in and synced against
+// the stand-in server.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
+using Dalrenix.Contract.Xam;
 using Dalrenix.Contract.Xam.Mobile;
 using Dalrenix.Mobile.Xam.Pages;
 using Dalrenix.Mobile.Xam.Services;
-using Dalrenix.Mobile.Xam.Utilities;
 using Dalrenix.Tests.Harness;
 using Xamarin.Forms;
-using Xamarin.Forms.Platform.Android;
 using Xunit;
-using Task = System.Threading.Tasks.Task;
 
 namespace Dalrenix.Tests
 {
-	public class FormsNotesTests : IDisposable, ICurrentAssetTabChecker
+	public class FormsNotesTests : IDisposable
 	{
-		static readonly Guid TankId = Guid.Parse("30000000-0000-0000-0000-000000000003");
+		static readonly Guid TankId = new Guid("30000000-0000-0000-0000-000000000003");
+		static readonly Guid TankCheckId = new Guid("60000000-0000-0000-0000-000000000009");
 
-		class Host : FormsAppCompatActivity
-		{
-			public void Show(Application app) => LoadApplication(app);
-		}
-
-		readonly ServerHarness _server = new ServerHarness();
-		readonly AppHarness _h = AppHarness.StartDevice();
-		readonly NotesPage _notesPage;
-
-		DatabaseService Db => DatabaseService.Instance;
+		readonly ServerHarness _server;
+		readonly AppHarness _app;
 
 		public FormsNotesTests()
 		{
-			_server.PresetServiceUrl();
-			Assert.True(Run(UserService.Instance.ValidateUser("tech", "tech123", true)).Success);
-			DatabaseService.ReinitializeDatabase();
-			Sync();
-			new Host().Show(new Application { MainPage = new DetailNavigationPage(_notesPage = new NotesPage(this)) });
-			_notesPage.Asset = Db.GetAsset(TankId);
-			_h.RunUntil(() => Shown<Label>(_notesPage).Any(l => l.Text == "No notes") && Shown<Button>(_notesPage).Any(b => b.Text == "New" && b.IsEnabled), null, "the empty note list");
+			// The tank gets a form whose Volume is calculated from its Depth, and an Inspector it needs.
+			_server = new ServerHarness(data =>
+			{
+				FormTypeField Field(int order, string name, Guid dataTypeId) => new FormTypeField
+				{
+					FormTypeFieldId = new Guid($"61000000-0000-0000-0000-00000000009{order}"),
+					Name = name, Label = name, DisplayOrder = order, DataType = new DataType { DataTypeId = dataTypeId }
+				};
+				var volume = Field(2, "Volume", DataType.DecimalTypeId);
+				volume.Expression = "[Field:Depth] * 12.5";
+				var inspector = Field(3, "Inspector", DataType.TextTypeId);
+				inspector.IsRequired = true;
+				var type = data.FormTypes[0];
+				data.FormTypes.Add(new MobileFormType
+				{
+					FormTypeId = TankCheckId, Name = "Tank Check", AssetType = data.Assets.Single(a => a.AssetId == TankId).AssetType,
+					Fields = new List<FormTypeField> { Field(1, "Depth", DataType.DecimalTypeId), volume, inspector },
+					CompanyId = type.CompanyId, CreateDate = type.CreateDate, CreateUser = type.CreateUser, LastModifiedDate = type.LastModifiedDate, LastModifiedUser = type.LastModifiedUser
+				});
+				var link = data.AssetFormTypes[0];
+				data.AssetFormTypes.Add(new MobileAssetFormType
+				{
+					AssetFormTypeId = new Guid("62000000-0000-0000-0000-000000000009"), Asset = new Asset { AssetId = TankId },
+					FormType = new FormType { FormTypeId = TankCheckId }, FrequencyNeeded = 30,
+					CompanyId = link.CompanyId, CreateDate = link.CreateDate, CreateUser = link.CreateUser, LastModifiedDate = link.LastModifiedDate, LastModifiedUser = link.LastModifiedUser
+				});
+			});
+			_app = AppHarness.Start(_server.Preferences);
+			_app.WaitForPage<LoginPage>();
+			_app.Find<Entry>("UsernameEntry").Text = "tech";
+			_app.Find<Entry>("PasswordEntry").Text = "tech123";
+			_app.Tap(_app.Find<Button>("LoginButton"));
+			_app.RunUntil(() => _app.App.MainPage is MainPage && _app.ModalStack.Count == 0, TimeSpan.FromSeconds(60), "the main page after the first sync");
 		}
-
-		public bool IsCurrentTab(AbstractAssetSubpage assetTab) => true;
 
 		public void Dispose()
 		{
+			_app.Dispose();
 			_server.Dispose();
-			_h.Dispose();
 		}
 
-		T Run<T>(System.Threading.Tasks.Task<T> task)
-		{
-			_h.RunUntil(() => task.IsCompleted, TimeSpan.FromSeconds(30), "a task");
-			return task.Result;
-		}
+		DatabaseService Db => DatabaseService.Instance;
+		MainPage Main => (MainPage)_app.App.MainPage;
 
-		void Sync() => Run(Task.Run(async () => { await SyncService.Instance.Sync(new Progress<SyncProgress>(), CancellationToken.None, false); return 0; }));
-
-		static IEnumerable<Element> All(Element element) =>
-			new[] { element }.Concat(((IElementController)element).LogicalChildren.SelectMany(All));
+		static IEnumerable<Element> Tree(Element element) =>
+			new[] { element }.Concat(((IElementController)element).LogicalChildren.SelectMany(Tree));
 
 		static bool IsShown(Element element) =>
-			element == null || element is Page || (element is VisualElement v && v.IsVisible && IsShown(element.Parent));
+			element is Page || (element is VisualElement v && v.IsVisible && IsShown(element.Parent));
 
-		static IEnumerable<T> Shown<T>(Page tab) where T : VisualElement => All(tab).OfType<T>().Where(IsShown);
+		static IEnumerable<T> Shown<T>(Page tab) where T : VisualElement => Tree(tab).OfType<T>().Where(IsShown);
 
-		void Tap(Page tab, string text) => _h.Tap(Shown<Button>(tab).Single(b => b.Text == text && b.IsEnabled));
+		void Tap(Page tab, string text) => _app.Tap(Shown<Button>(tab).Single(b => b.Text == text && b.IsEnabled));
 
-		void TapFirstItem(Page tab, Func<ListView, bool> list = null)
+		void TapFirstItem(Page tab)
 		{
-			_h.RunUntil(() => Shown<ListView>(tab).Any(list ?? (l => true)), null, "a list");
-			var listView = Shown<ListView>(tab).Single(list ?? (l => true));
-			_h.TapItem(listView, listView.ItemsSource.Cast<object>().First());
+			_app.RunUntil(() => Shown<ListView>(tab).Any(l => l.ItemsSource?.Cast<object>().Any() == true), what: "a list");
+			var list = Shown<ListView>(tab).Single();
+			_app.TapItem(list, list.ItemsSource.Cast<object>().First());
+		}
+
+		/// <summary>Opens the tank from the asset menu, as a user taps its rows, and shows the tab.</summary>
+		T OpenTankTab<T>() where T : AbstractAssetSubpage
+		{
+			foreach (var name in new[] { "North Plant", "Tank T-1" })
+			{
+				var list = Tree(Main.CurrentAssetSelector).OfType<ListView>().Single();
+				_app.RunUntil(() => list.ItemsSource?.Cast<object>().Any() == true, what: "the asset list");
+				_app.TapItem(list, list.ItemsSource.Cast<object>().Single(i => (string)i.GetType().GetProperty("Name").GetValue(i) == name));
+			}
+			var tab = Main.AssetPage.Children.OfType<T>().Single();
+			Main.AssetPage.CurrentPage = tab;
+			_app.RunUntil(() => Shown<Button>(tab).Any(b => b.Text == "New" && b.IsEnabled) || Shown<ListView>(tab).Any(), what: "the tab");
+			return tab;
+		}
+
+		[Fact]
+		public void FormWithACalculatedFieldIsSavedAndItsPdfOpensAfterASync()
+		{
+			var tab = OpenTankTab<FormsPage>();
+			Assert.True(tab.HasValueNeeded);
+			TapFirstItem(tab);
+			Tap(tab, "New");
+			var entries = Shown<Entry>(tab).ToList(); // Depth and Inspector; Volume is calculated
+			entries[0].Text = "2";
+			Assert.True(Main.AssetPage.IsFormsDirty);
+
+			Tap(tab, "Save");
+			Assert.Equal(("Save Failed", "Inspector is required."), (_app.Dialog().Title, _app.Dialog().Message));
+			_app.Answer("OK");
+			Assert.Empty(Db.GetForms(TankId).Result);
+
+			entries[1].Text = "Ann";
+			MobileAsset sent = null;
+			MessagingCenter.Subscribe<FormsPage, MobileAsset>(this, "FormsSaved", (page, asset) => sent = asset);
+			Tap(tab, "Save");
+			MessagingCenter.Unsubscribe<FormsPage, MobileAsset>(this, "FormsSaved");
+			var form = Assert.Single(Db.GetForms(TankId).Result);
+			Assert.Equal(new[] { "2", "25", "Ann" }, form.Values.Select(v => v.ValueText));
+			Assert.False(Db.GetAsset(TankId).HasFormValueNeeded || sent.HasFormValueNeeded || tab.HasValueNeeded || tab.IsDirty);
+
+			// Once synced, the saved form opens read-only and its PDF comes from the server.
+			_app.TapToolbarItem("Sync");
+			_app.RunUntil(() => _app.Find<Button>("DismissButton").Text == "OK", TimeSpan.FromSeconds(60), "the sync");
+			Assert.Equal("Sync completed successfully.", _app.Find<Label>("InfoLabel").Text);
+			_app.Tap(_app.Find<Button>("DismissButton"));
+			_app.RunUntil(() => _app.ModalStack.Count == 0, what: "the sync page to close");
+			TapFirstItem(tab);
+			Tap(tab, "Forms");
+			TapFirstItem(tab);
+			Tap(tab, "View");
+			Assert.Empty(Shown<Entry>(tab));
+			Assert.Contains(Shown<Label>(tab), l => l.Text == "25");
+			Tap(tab, "Close");
+			Tap(tab, "PDF");
+			_app.RunUntil(() => _app.Log.Contains("typ=application/pdf"), what: "the PDF viewer");
+			Assert.True(File.Exists(DependencyService.Get<AbstractFormPdfService>().GetPdfFilePath(Db.GetForms(TankId).Result.Single())));
 		}
 
 		[Fact]
 		public void NoteIsWrittenEditedAndDeleted()
 		{
-			var tab = _notesPage;
+			var tab = OpenTankTab<NotesPage>();
 			Tap(tab, "New");
 			var editor = Shown<Editor>(tab).Single();
 			editor.Text = "Level ok\nValve < 5 & seal";
-			Assert.True(tab.IsDirty);
+			Assert.True(Main.AssetPage.IsNotesDirty);
 			Tap(tab, "Save");
-			var note = Assert.Single(Db.GetNotes(TankId));
-			Assert.Equal("Level ok\nValve < 5 & seal", note.GetNoteText());
+			Assert.Equal("Level ok\nValve < 5 & seal", Assert.Single(Db.GetNotes(TankId)).GetNoteText());
 
 			TapFirstItem(tab);
 			Tap(tab, "Edit");

@@ -20,11 +20,18 @@ namespace Dalrenix.Tests.Harness
 		public string Url { get; }
 		public string DataFile { get; }
 
-		public ServerHarness()
+		/// <summary>change: edits the copy of the data file before the server reads it.</summary>
+		public ServerHarness(Action<Data> change = null)
 		{
 			Directory.CreateDirectory(_folder);
 			DataFile = Path.Combine(_folder, "data.json");
 			File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), DataFile);
+			if (change != null)
+			{
+				var data = Data;
+				change(data);
+				File.WriteAllText(DataFile, JsonConvert.SerializeObject(data));
+			}
 			// Started and stopped off the device's main thread, whose queue nobody may be running.
 			string url = null;
 			_app = System.Threading.Tasks.Task.Run(() => Program.Start(DataFile, out url)).Result;

@@ -51,7 +51,7 @@ namespace Dalrenix.Mobile.Xam.Pages
 		}
 
 		/// <summary>
-		/// Gives the page's current token source, which is replaced each time a form opens.
+		/// Gives the page's current token source, which is replaced each time a form closes.
 		/// </summary>
 		class DownloadCancelTokenSourceProvider : IProvider<CancellationTokenSource>
 		{
@@ -283,7 +283,6 @@ namespace Dalrenix.Mobile.Xam.Pages
 			EffectiveTimePicker.Time = form.EffectiveDate.Value.TimeOfDay;
 			EffectiveDateRow.IsEnabled = isEditable;
 			_openForm = form;
-			_downloadCancelTokenSource = new CancellationTokenSource();
 
 			var factory = new FormFieldInputModelFactory(form, BusyIndicator, new DownloadCancelTokenSourceProvider(this));
 			// A saved form of a type with no fields has no values.
@@ -312,7 +311,9 @@ namespace Dalrenix.Mobile.Xam.Pages
 			if (_openForm == null)
 				return;
 			_openForm = null;
+			// The form's downloads stop; later ones (a PDF) get a new source.
 			_downloadCancelTokenSource.Cancel();
+			_downloadCancelTokenSource = new CancellationTokenSource();
 			foreach (var model in _formFieldModels)
 				model.Dispose();
 			_formFieldModels.Clear();
