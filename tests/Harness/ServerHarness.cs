@@ -20,11 +20,18 @@ namespace Dalrenix.Tests.Harness
 		public string Url { get; }
 		public string DataFile { get; }
 
-		public ServerHarness()
+		/// <summary>seed: changes to the server's data before it starts.</summary>
+		public ServerHarness(Action<Data> seed = null)
 		{
 			Directory.CreateDirectory(_folder);
 			DataFile = Path.Combine(_folder, "data.json");
 			File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), DataFile);
+			if (seed != null)
+			{
+				var data = Data;
+				seed(data);
+				File.WriteAllText(DataFile, JsonConvert.SerializeObject(data, Formatting.Indented));
+			}
 			// Started and stopped off the device's main thread, whose queue nobody may be running.
 			string url = null;
 			_app = System.Threading.Tasks.Task.Run(() => Program.Start(DataFile, out url)).Result;

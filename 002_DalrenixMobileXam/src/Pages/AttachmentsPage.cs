@@ -195,10 +195,10 @@ namespace Dalrenix.Mobile.Xam.Pages
 
 		private void CancelDownloads()
 		{
+			// Not disposed: a download may still be registering on its token.
 			var cts = _downloadCancelTokenSource;
 			_downloadCancelTokenSource = new CancellationTokenSource();
 			cts.Cancel();
-			cts.Dispose();
 		}
 
 		/// <summary>

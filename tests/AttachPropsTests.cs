@@ -1,0 +1,249 @@
+// Tests of the Attachments and Properties tabs, through the running app signed in and synced against
+// the stand-in server.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using Dalrenix.Contract.Xam;
+using Dalrenix.Contract.Xam.Mobile;
+using Dalrenix.Mobile.Xam.Pages;
+using Dalrenix.Mobile.Xam.Services;
+using Dalrenix.Tests.Harness;
+using Newtonsoft.Json;
+using SkiaSharp;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Dalrenix.Tests
+{
+	public class AttachPropsTests : IDisposable
+	{
+		static readonly Guid PumpId = new Guid("30000000-0000-0000-0000-000000000001");
+		static readonly Guid MotorId = new Guid("30000000-0000-0000-0000-000000000002");
+
+		readonly ServerHarness _server;
+		AppHarness _app;
+
+		public AttachPropsTests()
+		{
+			_server = new ServerHarness(data =>
+			{
+				// A calculated field of the pump's form reads the pump's serial number.
+				data.FormTypes[0].Fields.Add(new FormTypeField
+				{
+					FormTypeFieldId = new Guid("61000000-0000-0000-0000-000000000009"),
+					Name = "Serial",
+					Label = "Serial",
+					DataType = new DataType { DataTypeId = DataType.TextTypeId },
+					DisplayOrder = 4,
+					Expression = "[Property:Serial Number]"
+				});
+			});
+		}
+
+		void SignIn()
+		{
+			_app = AppHarness.Start(_server.Preferences);
+			_app.WaitForPage<LoginPage>();
+			_app.Find<Entry>("UsernameEntry").Text = "tech";
+			_app.Find<Entry>("PasswordEntry").Text = "tech123";
+			_app.Tap(_app.Find<Button>("LoginButton"));
+			_app.RunUntil(() => _app.App.MainPage is MainPage && _app.ModalStack.Count == 0, TimeSpan.FromSeconds(60), "the main page after the first sync");
+		}
+
+		public void Dispose()
+		{
+			DeviceState.Location = null;
+			_app?.Dispose();
+			_server.Dispose();
+		}
+
+		DatabaseService Db => DatabaseService.Instance;
+		MainPage Main => (MainPage)_app.App.MainPage;
+
+		static IEnumerable<Element> Tree(Element element)
+		{
+			yield return element;
+			foreach (Element child in ((IElementController)element).LogicalChildren)
+				foreach (Element e in Tree(child))
+					yield return e;
+		}
+
+		static Button Button(Element element, string text) => Tree(element).OfType<Button>().First(b => b.Text == text);
+
+		static Button IconButton(Element element, string icon) => Tree(element).OfType<Button>().First(b => (b.ImageSource as FileImageSource)?.File == icon);
+
+		/// <summary>The row of a prompt: the innermost grid holding it.</summary>
+		static Grid Row(Page page, string prompt) =>
+			Tree(page).OfType<Grid>().Last(g => Tree(g).OfType<Label>().Any(l => l.FormattedText?.ToString().Contains(prompt + ": ") == true));
+
+		/// <summary>Taps the rows named in the asset menu, one selector after another, then the tab.</summary>
+		T OpenTab<T>(params string[] names) where T : AbstractAssetSubpage
+		{
+			foreach (var name in names)
+			{
+				var list = Tree(Main.CurrentAssetSelector).OfType<ListView>().Single();
+				_app.RunUntil(() => list.ItemsSource?.Cast<object>().Any() == true, what: "the asset list");
+				_app.TapItem(list, list.ItemsSource.Cast<object>().Single(i => (string)i.GetType().GetProperty("Name").GetValue(i) == name));
+			}
+			var page = Main.AssetPage.Children.OfType<T>().Single();
+			Main.AssetPage.CurrentPage = page;
+			_app.RunPending();
+			return page;
+		}
+
+		void Sync()
+		{
+			// The asset menu closes (as a swipe does) to show the main page's toolbar.
+			Main.IsPresented = false;
+			_app.TapToolbarItem("Sync");
+			var dismiss = _app.WaitForPage<SyncPage>().FindByName<Button>("DismissButton");
+			_app.RunUntil(() => dismiss.Text == "OK", TimeSpan.FromSeconds(60), "the sync");
+			_app.Tap(dismiss);
+		}
+
+		/// <summary>Stores an attachment on the server as another device's upload would.</summary>
+		void UploadToServer(MobileAttachment attachment)
+		{
+			using var client = new HttpClient();
+			client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:admin123")));
+			var response = client.PostAsync(_server.Url + "mobile/Sync/Attachments", new StringContent(JsonConvert.SerializeObject(attachment), Encoding.UTF8, "application/json")).Result;
+			Assert.True(response.IsSuccessStatusCode);
+		}
+
+		static string Picture()
+		{
+			string path = Path.Combine(Path.GetTempPath(), "attachprops-" + Guid.NewGuid().ToString("N") + ".png");
+			using var bitmap = new SKBitmap(800, 600);
+			bitmap.Erase(SKColors.OrangeRed);
+			using var image = SKImage.FromBitmap(bitmap);
+			File.WriteAllBytes(path, image.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+			return path;
+		}
+
+		[Fact]
+		public void PhotoFromTheCameraIsSavedWithItsPreviewAndSyncedToTheServer()
+		{
+			SignIn();
+			var page = OpenTab<AttachmentsPage>("North Plant", "Pump House", "Pump P-101");
+
+			_app.Tap(Button(page, "New"));
+			Plugin.Media.CrossMedia.NextPicture = Picture();
+			_app.Tap(IconButton(page, "AddPhotoIcon.png"));
+			_app.RunUntil(() => page.IsDirty, what: "the photo");
+			var category = Tree(page).OfType<Picker>().Single();
+			category.SelectedIndex = category.ItemsSource.IndexOf("Photos");
+			Tree(page).OfType<Editor>().Single().Text = "Seal weeps";
+			_app.Tap(Button(page, "Save"));
+			var list = Tree(page).OfType<ListView>().Single();
+			_app.RunUntil(() => list.IsVisible && list.ItemsSource.Cast<AttachmentsPage.AttachmentsListItem>().Any(), what: "the saved attachment");
+
+			var attachment = Assert.Single(Db.GetAttachments(PumpId).Result);
+			Assert.Equal(("Photos", "Seal weeps", "image/jpeg"), (attachment.AttachmentCategory.Name, attachment.Description, attachment.FileType));
+			var service = DependencyService.Get<AbstractAttachmentService>();
+			Assert.True(File.Exists(service.GetAttachmentFilePath(attachment, false)));
+			Assert.NotNull(Assert.Single(list.ItemsSource.Cast<AttachmentsPage.AttachmentsListItem>()).Preview);
+
+			Sync();
+			var onServer = Assert.Single(_server.Data.Attachments);
+			Assert.Equal((attachment.Name, "Seal weeps"), (onServer.Name, onServer.Description));
+			Assert.Equal(new FileInfo(service.GetAttachmentFilePath(attachment, false)).Length, onServer.FileSize);
+		}
+
+		[Fact]
+		public void AttachmentOnTheServerIsDownloadedAndOpenedWhenViewed()
+		{
+			byte[] manual = Encoding.ASCII.GetBytes("%PDF-1.4 pump manual");
+			UploadToServer(new MobileAttachment { Name = "manual.pdf", FileType = "application/pdf", Asset = new MobileAsset { AssetId = PumpId }, Content = manual });
+			UploadToServer(new MobileAttachment { Name = "lost.pdf", FileType = "application/pdf", Asset = new MobileAsset { AssetId = PumpId } });
+			SignIn();
+			var page = OpenTab<AttachmentsPage>("North Plant", "Pump House", "Pump P-101");
+			var list = Tree(page).OfType<ListView>().Single();
+			_app.RunUntil(() => list.ItemsSource?.Cast<object>().Count() == 2, what: "the synced attachments");
+			var items = list.ItemsSource.Cast<AttachmentsPage.AttachmentsListItem>().ToList();
+			var service = DependencyService.Get<AbstractAttachmentService>();
+
+			var item = items.Single(i => i.Name == "manual.pdf");
+			Assert.False(File.Exists(service.GetAttachmentFilePath(item.Attachment, false)));
+			_app.TapItem(list, item);
+			_app.Tap(Button(page, "View"));
+			_app.RunUntil(() => _app.Log.Contains("typ=application/pdf"), what: "the viewer");
+			Assert.Equal(manual, File.ReadAllBytes(service.GetAttachmentFilePath(item.Attachment, false)));
+
+			// The server has no content for the other one.
+			_app.TapItem(list, items.Single(i => i.Name == "lost.pdf"));
+			_app.Tap(Button(page, "View"));
+			var dialog = _app.Answer("OK");
+			Assert.Equal("Download Failed", dialog.Title);
+		}
+
+		[Fact]
+		public void SavedPropertyIsStoredAndRecalculatesTheOpenForm()
+		{
+			SignIn();
+			var forms = OpenTab<FormsPage>("North Plant", "Pump House", "Pump P-101");
+			var formTypes = Tree(forms).OfType<ListView>().First(l => l.IsVisible);
+			_app.RunUntil(() => formTypes.ItemsSource?.Cast<object>().Any() == true, what: "the form types");
+			_app.TapItem(formTypes, formTypes.ItemsSource.Cast<object>().Single());
+			_app.Tap(Button(forms, "New"));
+			_app.RunUntil(() => Tree(forms).OfType<Label>().Any(l => l.Text == "SN-4411"), what: "the calculated field");
+
+			var page = OpenTab<PropertiesPage>();
+			_app.RunUntil(() => page.Content.IsVisible && Tree(page).OfType<Entry>().Any(), what: "the property rows");
+			Tree(Row(page, "Serial Number")).OfType<Entry>().Single().Text = "SN-5000";
+			Tree(Row(page, "Seal Type")).OfType<Picker>().Single().SelectedItem = "Packing";
+			Assert.True(Main.AssetPage.IsPropertiesDirty);
+			_app.Tap(Button(page, "Save"));
+			_app.RunUntil(() => !page.IsDirty, what: "the save");
+
+			var values = Db.GetPropertyTypesWithCurrentValue(PumpId).ToDictionary(t => t.Name, t => t.CurrentValue?.ValueText);
+			Assert.Equal(("SN-5000", "Packing"), (values["Serial Number"], values["Seal Type"]));
+			Assert.Contains(Tree(forms).OfType<Label>(), l => l.Text == "SN-5000");
+
+			// A cleared value is removed.
+			Tree(Row(page, "Seal Type")).OfType<Picker>().Single().SelectedIndex = -1;
+			_app.Tap(Button(page, "Save"));
+			_app.RunUntil(() => !page.IsDirty, what: "the second save");
+			Assert.Null(Db.GetPropertyTypesWithCurrentValue(PumpId).Single(t => t.Name == "Seal Type").CurrentValue);
+		}
+
+		[Fact]
+		public void GpsLocationAndScannedBarcodeAreSavedAndABarcodeInUseIsRefused()
+		{
+			SignIn();
+			var page = OpenTab<PropertiesPage>("North Plant", "Pump House", "Pump P-101");
+			_app.RunUntil(() => Tree(page).OfType<Entry>().Any(), what: "the property rows");
+
+			DeviceState.Location = new Location(51.5, -0.125);
+			_app.Tap(IconButton(page, "CurrentLocationIcon.png"));
+			_app.Answer("Yes");
+			_app.RunUntil(() => page.IsDirty, what: "the location");
+
+			_app.Tap(IconButton(page, "ScanIcon.png"));
+			var scanner = _app.WaitForPage<ScannerPage>();
+			Tree(scanner).OfType<ZXing.Net.Mobile.Forms.ZXingScannerView>().Single().RaiseScanResult(new ZXing.Result("M-77", null, null, ZXing.BarcodeFormat.QR_CODE));
+			var barcodeEntry = Tree(Row(page, "Barcode")).OfType<Entry>().Single();
+			_app.RunUntil(() => _app.ModalStack.Count == 0 && barcodeEntry.Text == "M-77", what: "the scanned barcode");
+
+			_app.Tap(Button(page, "Save"));
+			_app.RunUntil(() => !page.IsDirty, what: "the save");
+			var pump = Db.GetAsset(PumpId);
+			Assert.Equal("POINT (-0.125 51.5)", pump.WellKnownText);
+			Assert.Equal("M-77", pump.Barcode.Code);
+
+			// The motor may not take the pump's barcode.
+			page = OpenTab<PropertiesPage>("Motor M-101");
+			_app.RunUntil(() => page.Asset?.AssetId == MotorId && Tree(page).OfType<Entry>().Any(), what: "the motor's rows");
+			_app.Tap(IconButton(page, "ScanIcon.png"));
+			Tree(_app.WaitForPage<ScannerPage>()).OfType<ZXing.Net.Mobile.Forms.ZXingScannerView>().Single().RaiseScanResult(new ZXing.Result("M-77", null, null, ZXing.BarcodeFormat.QR_CODE));
+			_app.RunUntil(() => page.IsDirty, what: "the scan");
+			_app.Tap(Button(page, "Save"));
+			Assert.Equal("There is already an asset with this barcode.", _app.Answer("OK").Message);
+			Assert.Null(Db.GetAsset(MotorId).Barcode);
+		}
+	}
+}
