@@ -351,15 +351,13 @@ namespace Dalrenix.Mobile.Xam.Pages
 
             task.Title = _titleModel.CurrentValue;
             task.Description = _descriptionModel.CurrentValue;
-            var asset = _assets.Find(a => a.Name == _assetModel.CurrentValue);
-            task.Asset = asset;
+            task.Asset = _assets.Find(asset => asset.Name == _assetModel.CurrentValue);
             task.TaskCategory = _categories.Find(category => category.Name == _categoryModel.CurrentValue);
             task.TaskStatusType = new TaskStatusType { TaskStatusTypeId = TaskStatusTypes.First(status => status.Value == _statusModel.CurrentValue).Key };
             task.Priority = TaskPriorities.First(priority => priority.Value == _priorityModel.CurrentValue).Key;
             task.AssignedToUser = _users.Find(user => user.UserName == _assignedToModel.CurrentValue);
-            // A task is assigned when it is first given to someone.
-            if (task.AssignedOnDate == null || (task.IsNew && task.TaskId == null))
-                task.AssignedOnDate = DateTime.Now;
+            // A new task is assigned when it is first saved.
+            task.AssignedOnDate = task.AssignedOnDate ?? DateTime.Now;
             task.DueDate = _dueDateModel.CurrentValue == null ? default(DateTime?) : DateTimeUtil.ParseFromDb(_dueDateModel.CurrentValue);
             if (TaskStatusType.CompletedTypeId.Equals(task.TaskStatusType.TaskStatusTypeId))
                 task.CompletedDate = task.CompletedDate ?? DateTime.Now;

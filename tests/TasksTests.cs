@@ -1,0 +1,155 @@
+// Tests of the task jobs on TasksPage through the running app, signed in as the administrator and
+// synced against the stand-in server.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Android;
+using Dalrenix.Contract.Xam;
+using Dalrenix.Contract.Xam.Mobile;
+using Dalrenix.Mobile.Xam.Pages;
+using Dalrenix.Mobile.Xam.Services;
+using Dalrenix.Tests.Harness;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Dalrenix.Tests
+{
+	public class TasksTests : IDisposable
+	{
+		static readonly Guid SealTaskId = Guid.Parse("90000000-0000-0000-0000-000000000001");
+
+		readonly ServerHarness _server = new ServerHarness();
+		readonly AppHarness _h;
+
+		public TasksTests()
+		{
+			_h = AppHarness.Start(_server.Preferences);
+			_h.Find<Entry>("UsernameEntry").Text = "admin";
+			_h.Find<Entry>("PasswordEntry").Text = "admin123";
+			_h.Tap(_h.Find<Button>("LoginButton"));
+			_h.RunUntil(() => _h.App.MainPage is MainPage && _h.ModalStack.Count == 0, TimeSpan.FromSeconds(60), "the synced main page");
+			((MainPage)_h.App.MainPage).IsPresented = false;
+		}
+
+		public void Dispose()
+		{
+			DatabaseService.Instance.CloseAllConnections();
+			_server.Dispose();
+			_h.Dispose();
+		}
+
+		TasksPage OpenTasks()
+		{
+			_h.TapToolbarItem(((MainPage)_h.App.MainPage).Detail.ToolbarItems.Single(t => t.Text.StartsWith("Tasks")).Text);
+			return _h.WaitForPage<TasksPage>();
+		}
+
+		static bool Shown(Element element) => element == null || (!(element is VisualElement v) || v.IsVisible) && Shown(element.Parent);
+		Button Button(string text) => _h.FindAll<Button>().Single(b => b.Text?.StartsWith(text) == true && Shown(b));
+		ListView List => _h.FindAll<ListView>().Single();
+		List<string> Titles => List.ItemsSource.Cast<TasksPage.TasksListItem>().Select(i => i.Title).ToList();
+		/// <summary>The choice row (of the editor or the filters) offering this value.</summary>
+		Picker Choice(string value) => _h.FindAll<Picker>().Single(p => p.Items.Contains(value));
+		MobileTask DbTask(Guid id) => DatabaseService.Instance.GetTasks(id).Result.SingleOrDefault();
+
+		void Filter(params (string Offered, string Value)[] choices)
+		{
+			_h.Tap(Button("Filters"));
+			_h.Tap(Button("Clear"));
+			foreach (var (offered, value) in choices)
+				Choice(offered).SelectedItem = value;
+			_h.Tap(Button("Apply"));
+		}
+
+		void Select(string title) => _h.TapItem(List, List.ItemsSource.Cast<TasksPage.TasksListItem>().Single(i => i.Title == title));
+
+		[Fact]
+		public void ListShowsSyncedTasksFiltersNarrowItAndANewTaskReachesTheServerWithItsNotification()
+		{
+			OpenTasks();
+			// At first only the tasks assigned to the signed-in user, none for admin.
+			Assert.Equal(("Filters (1)", true), (Button("Filters").Text, Button("Filters").IsEnabled));
+			Assert.Empty(Titles);
+
+			_h.Tap(Button("New"));
+			_h.FindAll<Entry>().First().Text = "Check vibration";
+			Choice("Tank T-1").SelectedItem = "Tank T-1";
+			Choice("viewer").SelectedItem = "admin";
+			Assert.True(_h.FindAll<CheckBox>().Single().IsChecked);
+			_h.Tap(Button("Save"));
+
+			var saved = DatabaseService.Instance.GetTasks(null).Result.Single(t => t.Title == "Check vibration");
+			Assert.Equal((true, "Tank T-1", "admin", TaskStatusType.NewTypeId), (saved.SendNotification, saved.Asset.Name, saved.AssignedToUser.UserName, saved.TaskStatusType.TaskStatusTypeId.Value));
+			Assert.Equal(new[] { "Check vibration" }, Titles);
+			Assert.Equal("Tasks (1)", ((MainPage)_h.App.MainPage).Detail.ToolbarItems.Single(t => t.Text.StartsWith("Tasks")).Text);
+
+			Filter();
+			Assert.Equal(new[] { "Check vibration", "Replace seal" }, Titles.OrderBy(t => t));
+			Assert.Equal("Filters (0)", Button("Filters").Text);
+			Filter(("Pump P-101", "Pump P-101"), ("In Progress", "New"));
+			Assert.Equal(new[] { "Replace seal" }, Titles);
+			Assert.Equal("Filters (2)", Button("Filters").Text);
+			Filter(("In Progress", "Completed"));
+			Assert.Empty(Titles);
+			_h.Tap(Button("Assigned To Me"));
+			Assert.Equal(new[] { "Check vibration" }, Titles);
+
+			// The save started an automatic sync, which uploads the task.
+			_h.RunUntil(() => _server.Data.Tasks.Any(t => t.Title == "Check vibration"), TimeSpan.FromSeconds(30), "the task on the server");
+			var onServer = _server.Data.Tasks.Single(t => t.Title == "Check vibration");
+			Assert.Equal((true, Guid.Parse("10000000-0000-0000-0000-000000000001")), (onServer.SendNotification, onServer.AssignedToUser.UserId.Value));
+		}
+
+		[Fact]
+		public void EditedStatusAndDeletionReachTheDatabaseAndTheList()
+		{
+			OpenTasks();
+			Filter();
+			Select("Replace seal");
+			_h.Tap(Button("Edit"));
+			Assert.False(Button("Save").IsEnabled);
+			Choice("In Progress").SelectedItem = "In Progress";
+			_h.Tap(Button("Save"));
+
+			Assert.Equal(TaskStatusType.InProgressTypeId, DbTask(SealTaskId).TaskStatusType.TaskStatusTypeId);
+			Assert.Equal(("In Progress", "Seal weeps at the shaft."), (List.ItemsSource.Cast<TasksPage.TasksListItem>().Single().Status, DbTask(SealTaskId).Description));
+
+			Select("Replace seal");
+			_h.Tap(Button("Delete"));
+			_h.RunUntil(() => Titles.Count == 0, what: "the emptied list");
+			Assert.Null(DbTask(SealTaskId));
+		}
+
+		[Fact]
+		public void EmptyTitleIsRefusedAndATappedNotificationOpensItsTask()
+		{
+			OpenTasks();
+			_h.Tap(Button("New"));
+			_h.FindAll<Editor>().First().Text = "No title given";
+			_h.Tap(Button("Save"));
+			var dialog = _h.Answer("OK");
+			Assert.Equal(("Save Failed", "Title is required."), (dialog.Title, dialog.Message));
+			Assert.Single(DatabaseService.Instance.GetTasks(null).Result);
+
+			void TapNotificationAbout(Guid taskId)
+			{
+				DeviceHost.ReceivePush(new Firebase.Messaging.RemoteMessage("m-" + taskId, "Task assigned", "A task for you",
+					new Dictionary<string, string> { ["ObjectType"] = "Task", ["ObjectId"] = taskId.ToString() }));
+				DeviceHost.Tap(DeviceHost.Notifications.Single().Value);
+				// Offered a sync first, as the device synced before the tap.
+				Assert.Equal("Warning", _h.Answer("No").Title);
+			}
+
+			TapNotificationAbout(SealTaskId);
+			var page = _h.WaitForPage<TasksPage>();
+			_h.RunUntil(() => _h.FindAll<Label>().Any(l => l.Text == "Replace seal" && Shown(l)), what: "the task in the viewer");
+			Assert.False(Shown(List));
+			Assert.NotNull(Button("Close"));
+
+			TapNotificationAbout(Guid.NewGuid());
+			dialog = _h.Answer("OK");
+			Assert.Equal(("Task Not Available", "This task is not currently available on your device."), (dialog.Title, dialog.Message));
+			Assert.Empty(_h.ModalStack);
+		}
+	}
+}
