@@ -60,9 +60,10 @@ namespace Dalrenix.Mobile.Xam.Pages
                     // exchange lets only the first one dismiss the page and fire the callback.
                     if (Interlocked.Exchange(ref callbackInvoked, 1) == 0)
                     {
-                        await Dismiss();
-                        // A null result still dismisses the page but never reaches the callback.
+                        // A null result still dismisses the page but never reaches the callback. The
+                        // callback runs first, so the page beneath sees its result when it reappears.
                         if (result != null) callback(new Barcode { Code = result.Text, Format = BarcodeUtil.FromZxingFormat(result.BarcodeFormat) });
+                        await Dismiss();
                     }
                 });
             };

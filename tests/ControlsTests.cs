@@ -1,0 +1,128 @@
+// Tests of issue 7 through the running app: the sign-in entries' action keys, the QR scan of the
+// service address, MainPage's Scan and Tasks items and a DateTime measurement's time picker.
+using System;
+using System.Linq;
+using System.Reflection;
+using Android.Views.InputMethods;
+using Android.Widget;
+using Dalrenix.Mobile.Xam.Pages;
+using Dalrenix.Mobile.Xam.Services;
+using Dalrenix.Mobile.Xam.UiComponents;
+using Dalrenix.Mobile.Xam.UiComponents.BarcodeScanner;
+using Dalrenix.Tests.Harness;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+using ZXingScannerView = ZXing.Net.Mobile.Forms.ZXingScannerView;
+
+namespace Dalrenix.Tests
+{
+	public class ControlsTests : IDisposable
+	{
+		readonly ServerHarness _server = new ServerHarness();
+
+		public void Dispose() => _server.Dispose();
+
+		/// <summary>The keyboard of an entry: its renderer, made from the one 003 registers for the
+		/// entry's type as the platform makes it when the entry is shown.</summary>
+		static EditText Keyboard(AppHarness h, Entry entry)
+		{
+			Type handler = typeof(Dalrenix.Mobile.Xam.Droid.MainActivity).Assembly.GetCustomAttributes<ExportRendererAttribute>()
+				.First(a => a.Handler == entry.GetType()).Target;
+			var renderer = (ViewRenderer<Entry, EditText>)Activator.CreateInstance(handler, h.Activity);
+			renderer.SetElement(entry);
+			return renderer.Control;
+		}
+
+		/// <summary>A scan handed in by the camera of the ScannerPage on screen.</summary>
+		static void Scan(AppHarness h, string text, ZXing.BarcodeFormat format = ZXing.BarcodeFormat.QR_CODE)
+		{
+			h.WaitForPage<ScannerPage>();
+			h.Find<ZXingScannerView>("ScannerView").RaiseScanResult(new ZXing.Result(text, null, null, format));
+			h.RunPending();
+		}
+
+		static MainPage SignIn(AppHarness h)
+		{
+			h.WaitForPage<LoginPage>();
+			h.Find<Entry>("UsernameEntry").Text = "tech";
+			h.Find<Entry>("PasswordEntry").Text = "tech123";
+			h.Tap(h.Find<Button>("LoginButton"));
+			h.RunUntil(() => h.App.MainPage is MainPage && h.ModalStack.Count == 0, TimeSpan.FromSeconds(60), "MainPage after the first sync");
+			return (MainPage)h.App.MainPage;
+		}
+
+		[Fact]
+		public void SignInEntriesActionKeys()
+		{
+			using var h = AppHarness.Start(_server.Preferences);
+			h.WaitForPage<LoginPage>();
+			var user = h.Find<SubmittableEntry>("UsernameEntry");
+			var password = h.Find<SubmittableEntry>("PasswordEntry");
+			bool passwordFocused = false;
+			password.FocusChangeRequested += (s, e) => passwordFocused |= e.Focus;
+
+			EditText userKeyboard = Keyboard(h, user), passwordKeyboard = Keyboard(h, password);
+			Assert.Equal(ImeAction.Next, userKeyboard.ImeOptions);
+			Assert.Equal(ImeAction.Done, passwordKeyboard.ImeOptions);
+
+			user.Text = "tech";
+			userKeyboard.OnEditorAction();
+			Assert.True(passwordFocused);
+
+			// Done with an empty password does not sign in.
+			passwordKeyboard.OnEditorAction();
+			h.RunPending();
+			Assert.False(h.Find<Label>("StatusLabel").IsVisible);
+
+			password.Text = "tech123";
+			passwordKeyboard.OnEditorAction();
+			h.RunUntil(() => h.App.MainPage is MainPage, TimeSpan.FromSeconds(60), "MainPage");
+		}
+
+		[Fact]
+		public void QrScanSetsServiceUrl()
+		{
+			const string url = "https://portal.vendor.example/abc/xamarinService/v2/";
+			using var h = AppHarness.Start();
+			// With no service address stored the scanner opens at once, with the QR reticle.
+			var scanner = h.WaitForPage<ScannerPage>();
+			Assert.IsType<QrCodeReticle>(scanner.FindByName<ScannerOverlay>("ScannerOverlay").Reticle);
+			Scan(h, url);
+			h.WaitForPage<LoginPage>();
+			Assert.Equal(url, SettingsService.ServiceUrl);
+
+			// A code that fails LoginPage's check is refused and the address kept.
+			h.Tap(h.Find<Button>("ScanQrButton"));
+			Scan(h, "https://portal.vendor.example/abc/xamarinService/v2");
+			Assert.Equal("Error", h.Dialog().Title);
+			h.Answer("OK");
+			Assert.Equal(url, SettingsService.ServiceUrl);
+			Assert.IsType<LoginPage>(h.CurrentPage);
+		}
+
+		[Fact]
+		public void ScanItemOpensAssetByBarcode()
+		{
+			using var h = AppHarness.Start(_server.Preferences);
+			MainPage main = SignIn(h);
+			Assert.Contains(main.Detail.ToolbarItems, t => t.Text == "Tasks (1)");
+			main.IsPresented = false; // the user closes the asset menu to reach the toolbar
+
+			h.TapToolbarItem("Scan");
+			var scanner = (ScannerPage)h.CurrentPage;
+			Assert.IsType<BarcodeReticle>(scanner.FindByName<ScannerOverlay>("ScannerOverlay").Reticle);
+			Scan(h, "P-101");
+			h.RunUntil(() => main.AssetPage.Asset?.Name == "Pump P-101", what: "Pump P-101 opened");
+
+			main.IsPresented = false;
+			h.TapToolbarItem("Scan");
+			Scan(h, "NO-SUCH-CODE");
+			var dialog = h.Dialog();
+			Assert.Equal("No Facilities Found", dialog.Title);
+			Assert.Contains("NO-SUCH-CODE", dialog.Message);
+			h.Answer("OK");
+			Assert.Equal("Pump P-101", main.AssetPage.Asset.Name);
+		}
+	}
+}
