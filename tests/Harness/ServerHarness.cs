@@ -20,17 +20,17 @@ namespace Dalrenix.Tests.Harness
 		public string Url { get; }
 		public string DataFile { get; }
 
-		/// <summary>change: edits the copy of the data file before the server reads it.</summary>
-		public ServerHarness(Action<Data> change = null)
+		/// <summary>seed: changes to the server's data before it starts.</summary>
+		public ServerHarness(Action<Data> seed = null)
 		{
 			Directory.CreateDirectory(_folder);
 			DataFile = Path.Combine(_folder, "data.json");
 			File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), DataFile);
-			if (change != null)
+			if (seed != null)
 			{
 				var data = Data;
-				change(data);
-				File.WriteAllText(DataFile, JsonConvert.SerializeObject(data));
+				seed(data);
+				File.WriteAllText(DataFile, JsonConvert.SerializeObject(data, Formatting.Indented));
 			}
 			// Started and stopped off the device's main thread, whose queue nobody may be running.
 			string url = null;
