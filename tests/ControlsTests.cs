@@ -5,11 +5,13 @@ using System.Linq;
 using System.Reflection;
 using Android.Views.InputMethods;
 using Android.Widget;
+using Dalrenix.Contract.Xam;
 using Dalrenix.Mobile.Xam.Pages;
 using Dalrenix.Mobile.Xam.Services;
 using Dalrenix.Mobile.Xam.UiComponents;
 using Dalrenix.Mobile.Xam.UiComponents.BarcodeScanner;
 using Dalrenix.Tests.Harness;
+using Newtonsoft.Json;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
@@ -19,7 +21,27 @@ namespace Dalrenix.Tests
 {
 	public class ControlsTests : IDisposable
 	{
-		readonly ServerHarness _server = new ServerHarness();
+		static readonly Guid TankId = new Guid("30000000-0000-0000-0000-000000000003");
+		static readonly Guid InspectedTypeId = new Guid("40000000-0000-0000-0000-000000000009");
+
+		// The tank gets a barcode and a DateTime measurement type "Inspected", made from its Level type.
+		readonly ServerHarness _server = new ServerHarness(d =>
+		{
+			d.Assets.Single(a => a.AssetId == TankId).Barcode = new Barcode { Code = "T-1", Format = Dalrenix.Contract.Xam.BarcodeFormat.QRCode };
+			var type = Clone(d.MeasurementTypes.Single(t => t.Name == "Level"));
+			type.MeasurementTypeId = InspectedTypeId;
+			type.Name = "Inspected";
+			type.DataType = new DataType { DataTypeId = DataType.DateTimeTypeId, Name = "DateTime" };
+			type.MinValue = type.MaxValue = null;
+			d.MeasurementTypes.Add(type);
+			var link = Clone(d.AssetMeasurementTypes.Single(l => l.Asset.AssetId == TankId));
+			link.AssetMeasurementTypeId = Guid.NewGuid();
+			link.MeasurementType.MeasurementTypeId = InspectedTypeId;
+			link.Label = "Inspected";
+			d.AssetMeasurementTypes.Add(link);
+		});
+
+		static T Clone<T>(T value) => JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(value));
 
 		public void Dispose() => _server.Dispose();
 
@@ -123,6 +145,28 @@ namespace Dalrenix.Tests
 			Assert.Contains("NO-SUCH-CODE", dialog.Message);
 			h.Answer("OK");
 			Assert.Equal("Pump P-101", main.AssetPage.Asset.Name);
+		}
+
+		[Fact]
+		public void DateTimeMeasurementTimePicked()
+		{
+			using var h = AppHarness.Start(_server.Preferences);
+			MainPage main = SignIn(h);
+			main.IsPresented = false;
+			h.TapToolbarItem("Scan");
+			Scan(h, "T-1");
+			NullableTimePicker timePicker = null;
+			h.RunUntil(() => (timePicker = h.FindAll<NullableTimePicker>().SingleOrDefault()) != null, what: "the Inspected row");
+			var datePicker = h.FindAll<NullableDatePicker>().Single();
+
+			// Picking the time first fills in today's date; the user then picks the date.
+			timePicker.Time = new TimeSpan(14, 30, 0);
+			Assert.Equal(DateTime.Today, datePicker.NullableDate);
+			datePicker.Date = new DateTime(2026, 5, 1);
+			h.Tap(h.FindAll<Button>().First(b => b.Text == "Save"));
+
+			var saved = DatabaseService.Instance.GetMeasurements(TankId, InspectedTypeId).Single();
+			Assert.Equal(new DateTime(2026, 5, 1, 14, 30, 0), DateTime.Parse(saved.ValueText));
 		}
 	}
 }

@@ -20,11 +20,18 @@ namespace Dalrenix.Tests.Harness
 		public string Url { get; }
 		public string DataFile { get; }
 
-		public ServerHarness()
+		/// <param name="edit">changes a test makes to the server's data before the server starts</param>
+		public ServerHarness(Action<Data> edit = null)
 		{
 			Directory.CreateDirectory(_folder);
 			DataFile = Path.Combine(_folder, "data.json");
 			File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), DataFile);
+			if (edit != null)
+			{
+				Data data = Data;
+				edit(data);
+				File.WriteAllText(DataFile, JsonConvert.SerializeObject(data));
+			}
 			// Started and stopped off the device's main thread, whose queue nobody may be running.
 			string url = null;
 			_app = System.Threading.Tasks.Task.Run(() => Program.Start(DataFile, out url)).Result;
