@@ -20,17 +20,17 @@ namespace Dalrenix.Tests.Harness
 		public string Url { get; }
 		public string DataFile { get; }
 
-		/// <param name="edit">changes a test makes to the server's data before the server starts</param>
-		public ServerHarness(Action<Data> edit = null)
+		/// <summary>seed: changes to the server's data before it starts.</summary>
+		public ServerHarness(Action<Data> seed = null)
 		{
 			Directory.CreateDirectory(_folder);
 			DataFile = Path.Combine(_folder, "data.json");
 			File.Copy(Path.Combine(AppContext.BaseDirectory, "data.json"), DataFile);
-			if (edit != null)
+			if (seed != null)
 			{
-				Data data = Data;
-				edit(data);
-				File.WriteAllText(DataFile, JsonConvert.SerializeObject(data));
+				var data = Data;
+				seed(data);
+				File.WriteAllText(DataFile, JsonConvert.SerializeObject(data, Formatting.Indented));
 			}
 			// Started and stopped off the device's main thread, whose queue nobody may be running.
 			string url = null;
