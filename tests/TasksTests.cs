@@ -76,10 +76,18 @@ namespace Dalrenix.Tests
 			Choice("Tank T-1").SelectedItem = "Tank T-1";
 			Choice("viewer").SelectedItem = "admin";
 			Assert.True(_h.FindAll<CheckBox>().Single().IsChecked);
+			// A picture picked from the gallery in the empty attachment row.
+			var picture = System.IO.Path.Combine(_h.DataFolder, "gauge.png");
+			using (var bitmap = new SkiaSharp.SKBitmap(8, 6))
+				System.IO.File.WriteAllBytes(picture, SkiaSharp.SKImage.FromBitmap(bitmap).Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray());
+			Plugin.Media.CrossMedia.NextPicture = picture;
+			_h.Tap(_h.FindAll<Button>().Single(b => (b.ImageSource as FileImageSource)?.File == "PhotoLibraryIcon.png"));
+			_h.RunUntil(() => _h.FindAll<Entry>().Last().Text != null, what: "the picked picture");
 			_h.Tap(Button("Save"));
 
 			var saved = DatabaseService.Instance.GetTasks(null).Result.Single(t => t.Title == "Check vibration");
 			Assert.Equal((true, "Tank T-1", "admin", TaskStatusType.NewTypeId), (saved.SendNotification, saved.Asset.Name, saved.AssignedToUser.UserName, saved.TaskStatusType.TaskStatusTypeId.Value));
+			Assert.NotNull(Assert.Single(saved.Attachments).FileSize);
 			Assert.Equal(new[] { "Check vibration" }, Titles);
 			Assert.Equal("Tasks (1)", ((MainPage)_h.App.MainPage).Detail.ToolbarItems.Single(t => t.Text.StartsWith("Tasks")).Text);
 
@@ -94,10 +102,13 @@ namespace Dalrenix.Tests
 			_h.Tap(Button("Assigned To Me"));
 			Assert.Equal(new[] { "Check vibration" }, Titles);
 
-			// The save started an automatic sync, which uploads the task.
-			_h.RunUntil(() => _server.Data.Tasks.Any(t => t.Title == "Check vibration"), TimeSpan.FromSeconds(30), "the task on the server");
+			// The save started an automatic sync, which uploads the task and its picture.
+			string ServerFile() => System.IO.Path.ChangeExtension(_server.DataFile, null) + "-files/" +
+				_server.Data.Tasks.SingleOrDefault(t => t.Title == "Check vibration")?.Attachments?.SingleOrDefault()?.TaskAttachmentId;
+			_h.RunUntil(() => System.IO.File.Exists(ServerFile()), TimeSpan.FromSeconds(30), "the task and its picture on the server");
 			var onServer = _server.Data.Tasks.Single(t => t.Title == "Check vibration");
 			Assert.Equal((true, Guid.Parse("10000000-0000-0000-0000-000000000001")), (onServer.SendNotification, onServer.AssignedToUser.UserId.Value));
+			Assert.Equal(onServer.Attachments.Single().FileSize, new System.IO.FileInfo(ServerFile()).Length);
 		}
 
 		[Fact]
