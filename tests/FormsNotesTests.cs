@@ -61,6 +61,7 @@ namespace Dalrenix.Tests
 
 		public void Dispose()
 		{
+			Xamarin.Essentials.DeviceState.Location = null;
 			_app.Dispose();
 			_server.Dispose();
 		}
@@ -117,13 +118,24 @@ namespace Dalrenix.Tests
 			Assert.Empty(Db.GetForms(TankId).Result);
 
 			entries[1].Text = "Ann";
+			var effectiveDate = DateTime.Today.AddDays(-1).AddHours(9);
+			DateTime? sentDate = null;
+			MessagingCenter.Subscribe<FormsPage, DateTime>(this, "FormEffectiveDateChanged", (page, date) => sentDate = date);
+			Shown<DatePicker>(tab).Single().Date = effectiveDate.Date;
+			Shown<TimePicker>(tab).Single().Time = effectiveDate.TimeOfDay;
+			Assert.Equal(effectiveDate, sentDate);
+			SettingsService.SaveFormLocations = true;
+			Xamarin.Essentials.DeviceState.Location = new Xamarin.Essentials.Location(51.5, -0.125);
 			MobileAsset sent = null;
 			MessagingCenter.Subscribe<FormsPage, MobileAsset>(this, "FormsSaved", (page, asset) => sent = asset);
 			Tap(tab, "Save");
 			MessagingCenter.Unsubscribe<FormsPage, MobileAsset>(this, "FormsSaved");
+			MessagingCenter.Unsubscribe<FormsPage, DateTime>(this, "FormEffectiveDateChanged");
 			var form = Assert.Single(Db.GetForms(TankId).Result);
+			Assert.Equal(effectiveDate, form.EffectiveDate);
 			Assert.Equal(new[] { "2", "25", "Ann" }, form.Values.Select(v => v.ValueText));
 			Assert.False(Db.GetAsset(TankId).HasFormValueNeeded || sent.HasFormValueNeeded || tab.HasValueNeeded || tab.IsDirty);
+			_app.RunUntil(() => Db.GetForms(TankId).Result.Single().WellKnownText == "POINT (-0.125 51.5)", what: "the form's location");
 
 			// Once synced, the saved form opens read-only and its PDF comes from the server.
 			_app.TapToolbarItem("Sync");
