@@ -24,9 +24,11 @@ namespace Dalrenix.Tests
 		static readonly Guid TankId = new Guid("30000000-0000-0000-0000-000000000003");
 		static readonly Guid InspectedTypeId = new Guid("40000000-0000-0000-0000-000000000009");
 
-		// The tank gets a barcode and a DateTime measurement type "Inspected", made from its Level type.
+		// The tank gets a barcode and a DateTime measurement type "Inspected", made from its Level type;
+		// the motor gets the pump's code in another format.
 		readonly ServerHarness _server = new ServerHarness(d =>
 		{
+			d.Assets.Single(a => a.Name == "Motor M-101").Barcode = new Barcode { Code = "P-101", Format = Dalrenix.Contract.Xam.BarcodeFormat.Code128 };
 			d.Assets.Single(a => a.AssetId == TankId).Barcode = new Barcode { Code = "T-1", Format = Dalrenix.Contract.Xam.BarcodeFormat.QRCode };
 			var type = Clone(d.MeasurementTypes.Single(t => t.Name == "Level"));
 			type.MeasurementTypeId = InspectedTypeId;
@@ -134,8 +136,17 @@ namespace Dalrenix.Tests
 			h.TapToolbarItem("Scan");
 			var scanner = (ScannerPage)h.CurrentPage;
 			Assert.IsType<BarcodeReticle>(scanner.FindByName<ScannerOverlay>("ScannerOverlay").Reticle);
+			// Two assets carry the code: the one whose format was scanned opens without asking ...
 			Scan(h, "P-101");
 			h.RunUntil(() => main.AssetPage.Asset?.Name == "Pump P-101", what: "Pump P-101 opened");
+
+			// ... and with neither format the user picks one.
+			main.IsPresented = false;
+			h.TapToolbarItem("Scan");
+			Scan(h, "P-101", ZXing.BarcodeFormat.CODE_39);
+			Assert.Equal("Multiple potential matches found:", h.Dialog().Title);
+			h.Answer("Motor: Motor M-101");
+			h.RunUntil(() => main.AssetPage.Asset?.Name == "Motor M-101", what: "Motor M-101 opened");
 
 			main.IsPresented = false;
 			h.TapToolbarItem("Scan");
@@ -144,7 +155,7 @@ namespace Dalrenix.Tests
 			Assert.Equal("No Facilities Found", dialog.Title);
 			Assert.Contains("NO-SUCH-CODE", dialog.Message);
 			h.Answer("OK");
-			Assert.Equal("Pump P-101", main.AssetPage.Asset.Name);
+			Assert.Equal("Motor M-101", main.AssetPage.Asset.Name);
 		}
 
 		[Fact]
