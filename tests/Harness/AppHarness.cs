@@ -23,10 +23,11 @@ namespace Dalrenix.Tests.Harness
 		public Application App => Application.Current;
 
 		/// <summary>Starts the app as AndroidHost does. preferences: values stored on the device
-		/// beforehand (string, bool or int); extras: a tapped notification's intent extras.</summary>
-		public static AppHarness Start(IDictionary<string, object> preferences = null, Bundle extras = null, bool run = true)
+		/// beforehand (string, bool or int); extras: a tapped notification's intent extras; dataFolder:
+		/// an earlier run's folder, to start the app again on what it stored.</summary>
+		public static AppHarness Start(IDictionary<string, object> preferences = null, Bundle extras = null, bool run = true, string dataFolder = null)
 		{
-			var h = new AppHarness(Path.Combine(Path.GetTempPath(), "dalrenix-" + Guid.NewGuid().ToString("N")));
+			var h = new AppHarness(dataFolder ?? Path.Combine(Path.GetTempPath(), "dalrenix-" + Guid.NewGuid().ToString("N")));
 			Xamarin.Essentials.DeviceState.DataFolder = Path.Combine(h.DataFolder, "shared_prefs");
 			foreach (var kv in preferences ?? new Dictionary<string, object>())
 			{
