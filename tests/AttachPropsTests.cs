@@ -115,9 +115,10 @@ namespace Dalrenix.Tests
 			Assert.True(response.IsSuccessStatusCode);
 		}
 
-		static string Picture()
+		/// <summary>A picture file in the device's data folder, for the camera to see.</summary>
+		string Picture()
 		{
-			string path = Path.Combine(Path.GetTempPath(), "attachprops-" + Guid.NewGuid().ToString("N") + ".png");
+			string path = Path.Combine(_app.DataFolder, "shot.png");
 			using var bitmap = new SKBitmap(800, 600);
 			bitmap.Erase(SKColors.OrangeRed);
 			using var image = SKImage.FromBitmap(bitmap);
