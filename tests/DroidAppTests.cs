@@ -43,7 +43,8 @@ namespace Dalrenix.Tests
 		[Fact]
 		public void PushMessageShowsANotificationWhoseTapReopensTheApp()
 		{
-			using var h = AppHarness.Start(LocalServer);
+			using var server = new ServerHarness();
+			using var h = AppHarness.Start(server.Preferences);
 			var activity = h.Activity;
 			DeviceHost.ReceivePush(new Firebase.Messaging.RemoteMessage("m-1", "Inspection due", "Pump 7 is due",
 				new Dictionary<string, string> { ["ShouldAlert"] = "true" }));
@@ -55,9 +56,13 @@ namespace Dalrenix.Tests
 			Assert.Same(activity, DeviceHost.CurrentActivity);
 			Assert.Empty(DeviceHost.Notifications);
 
-			// App.NotificationTapped waits for the main page, then shows the message. A real
-			// MainPage needs a signed-in user; only its message counts here.
-			MessagingCenter.Send((MainPage)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(MainPage)), "MainPageLoaded");
+			// App.NotificationTapped waits for the main page, which comes after sign-in and the first sync.
+			h.WaitForPage<LoginPage>();
+			Assert.Empty(DeviceHost.Dialogs);
+			h.Find<Entry>("UsernameEntry").Text = "tech";
+			h.Find<Entry>("PasswordEntry").Text = "tech123";
+			h.Tap(h.Find<Button>("LoginButton"));
+			h.RunUntil(() => h.App.MainPage is MainPage && h.ModalStack.Count == 0, TimeSpan.FromSeconds(60), "the main page after the first sync");
 			var dialog = h.Dialog();
 			Assert.Equal(("Inspection due", "Pump 7 is due"), (dialog.Title, dialog.Message));
 			h.Answer("OK");
