@@ -166,10 +166,7 @@ namespace Dalrenix.Mobile.Xam.Pages
 				_asset = value;
 				CancelDownloads();
 				CloseEditor();
-				if (value == null)
-					AssetPathLabel.SetNoAssetSelected();
-				else
-					AssetPathLabel.SetPath(value);
+				AssetPathLabel.SetPath(value);
 				_isRefreshNeeded = true;
 				if (_assetTabChecker.IsCurrentTab(this))
 					RefreshIfNecessary();
@@ -318,11 +315,8 @@ namespace Dalrenix.Mobile.Xam.Pages
 
 		private async void SaveButton_Clicked(object sender, EventArgs e)
 		{
-			if (!_fileModel.IsValid)
-			{
-				await DisplayAlert("Save Failed", _fileModel.InvalidMessage, "OK");
+			if (!await Validate(this, new[] { _fileModel }))
 				return;
-			}
 
 			var attachment = _fileModel.CurrentAttachment;
 			attachment.Asset = _asset;
@@ -382,43 +376,10 @@ namespace Dalrenix.Mobile.Xam.Pages
 				return;
 
 			if (!DatabaseService.Instance.TrashAttachment(attachment))
-			{
-				// Queued and not awaited, as TasksPage does, so the list refresh does not wait.
-				Device.BeginInvokeOnMainThread(async () =>
-					await DisplayAlert("Delete Failed", "An error occurred while deleting the attachment. Please try again or contact support.", "OK"));
-			}
+				ShowDeleteFailed("attachment");
 
 			LoadAttachmentsAsync().Forget();
 			SyncService.Instance.AutoSyncIfNecessary().Forget();
-		}
-
-		private static Button CreateToolbarButton(string text)
-		{
-			var button = new Button
-			{
-				Text = text,
-				BackgroundColor = Color.Transparent,
-				WidthRequest = 70,
-				HorizontalOptions = LayoutOptions.CenterAndExpand
-			};
-			button.SetDynamicResource(Button.TextColorProperty, "ButtonTextColor");
-			return button;
-		}
-
-		private static StackLayout CreateToolbarRow(params Button[] buttons)
-		{
-			var row = new StackLayout
-			{
-				Orientation = StackOrientation.Horizontal,
-				HorizontalOptions = LayoutOptions.FillAndExpand,
-				Padding = new Thickness(14, 0),
-				Spacing = 0
-			};
-			row.SetDynamicResource(BackgroundColorProperty, "ToolbarColor");
-			foreach (var button in buttons)
-				row.Children.Add(button);
-			Grid.SetRow(row, 5);
-			return row;
 		}
 
 		private static Label CreatePromptLabel(string text)
@@ -438,95 +399,42 @@ namespace Dalrenix.Mobile.Xam.Pages
 		/// </summary>
 		private void InitializeComponent()
 		{
-			Title = "Attachments";
-			this.SetDynamicResource(BackgroundColorProperty, "AssetBackgroundColor");
-
-			BusyIndicator = new BusyIndicator();
-
-			var mainGrid = new Grid
-			{
-				VerticalOptions = LayoutOptions.FillAndExpand,
-				RowSpacing = 0
-			};
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Star });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-
-			// Row 0: separator below the navigation bar
-			var topSeparator = new HorizontalSeparator();
-			topSeparator.SetDynamicResource(BackgroundColorProperty, "NavigationBarSeparatorColor");
-			mainGrid.Children.Add(topSeparator);
-
-			// Row 1: asset path
 			AssetPathLabel = new AssetPathLabel();
 			AssetPathLabel.SetNoAssetSelected();
-			Grid.SetRow(AssetPathLabel, 1);
-			mainGrid.Children.Add(AssetPathLabel);
-
-			// Row 2: separator
-			var listSeparator = new HorizontalSeparator();
-			Grid.SetRow(listSeparator, 2);
-			mainGrid.Children.Add(listSeparator);
+			var mainGrid = CreateFrame(this, "Attachments", AssetPathLabel, out BusyIndicator);
 
 			// Row 3: empty label, attachment list or attachment editor
-			NoAttachmentsLabel = new Label
-			{
-				Text = "No attachments",
-				HorizontalOptions = LayoutOptions.CenterAndExpand,
-				VerticalOptions = LayoutOptions.CenterAndExpand
-			};
-			Grid.SetRow(NoAttachmentsLabel, 3);
-			mainGrid.Children.Add(NoAttachmentsLabel);
+			NoAttachmentsLabel = AddEmptyLabel(mainGrid, "No attachments");
 
-			AttachmentsListView = new ListView(ListViewCachingStrategy.RetainElement)
+			AttachmentsListView = AddListView(mainGrid, new DataTemplate(() =>
 			{
-				HasUnevenRows = true,
-				BackgroundColor = Color.Transparent,
-				VerticalOptions = LayoutOptions.FillAndExpand,
-				IsVisible = false,
-				ItemTemplate = new DataTemplate(() =>
+				var previewImage = new Image { WidthRequest = 60, HeightRequest = 45, VerticalOptions = LayoutOptions.Center };
+				previewImage.SetBinding(Image.SourceProperty, "Preview");
+				var nameLabel = new Label { LineBreakMode = LineBreakMode.TailTruncation };
+				nameLabel.SetBinding(Label.TextProperty, "Name");
+				nameLabel.SetDynamicResource(Label.TextColorProperty, "TextColor");
+				var detailLabel = new Label { FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)) };
+				detailLabel.SetBinding(Label.TextProperty, "Detail");
+				detailLabel.SetDynamicResource(Label.TextColorProperty, "DetailTextColor");
+				var descriptionLabel = new Label { FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), LineBreakMode = LineBreakMode.WordWrap };
+				descriptionLabel.SetBinding(Label.TextProperty, "Description");
+				descriptionLabel.SetBinding(IsVisibleProperty, "HasDescription");
+				descriptionLabel.SetDynamicResource(Label.TextColorProperty, "TextColor");
+				return new ViewCell
 				{
-					var previewImage = new Image { WidthRequest = 60, HeightRequest = 45, VerticalOptions = LayoutOptions.Center };
-					previewImage.SetBinding(Image.SourceProperty, "Preview");
-					var nameLabel = new Label { LineBreakMode = LineBreakMode.TailTruncation };
-					nameLabel.SetBinding(Label.TextProperty, "Name");
-					nameLabel.SetDynamicResource(Label.TextColorProperty, "TextColor");
-					var detailLabel = new Label { FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)) };
-					detailLabel.SetBinding(Label.TextProperty, "Detail");
-					detailLabel.SetDynamicResource(Label.TextColorProperty, "DetailTextColor");
-					var descriptionLabel = new Label { FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), LineBreakMode = LineBreakMode.WordWrap };
-					descriptionLabel.SetBinding(Label.TextProperty, "Description");
-					descriptionLabel.SetBinding(IsVisibleProperty, "HasDescription");
-					descriptionLabel.SetDynamicResource(Label.TextColorProperty, "TextColor");
-					return new ViewCell
+					View = new StackLayout
 					{
-						View = new StackLayout
+						Orientation = StackOrientation.Horizontal,
+						Padding = new Thickness(15, 2),
+						Children =
 						{
-							Orientation = StackOrientation.Horizontal,
-							Padding = new Thickness(15, 2),
-							Children =
-							{
-								previewImage,
-								new StackLayout { Spacing = 2, HorizontalOptions = LayoutOptions.FillAndExpand, Children = { nameLabel, detailLabel, descriptionLabel } }
-							}
+							previewImage,
+							new StackLayout { Spacing = 2, HorizontalOptions = LayoutOptions.FillAndExpand, Children = { nameLabel, detailLabel, descriptionLabel } }
 						}
-					};
-				})
-			};
-			AttachmentsListView.SetDynamicResource(ListView.SeparatorColorProperty, "SeparatorColor");
-			Grid.SetRow(AttachmentsListView, 3);
-			mainGrid.Children.Add(AttachmentsListView);
+					}
+				};
+			}));
 
-			EditorScrollView = new ScrollView
-			{
-				Padding = new Thickness(15, 5),
-				IsVisible = false,
-				VerticalOptions = LayoutOptions.FillAndExpand
-			};
-			Grid.SetRow(EditorScrollView, 3);
 			CategoryPicker = new Picker
 			{
 				Title = "Category",
@@ -539,36 +447,22 @@ namespace Dalrenix.Mobile.Xam.Pages
 			};
 			DescriptionEditor.SetDynamicResource(BackgroundColorProperty, "InputBackgroundColor");
 			// The file row goes first when the editor opens.
-			EditorStack = new StackLayout
-			{
-				Orientation = StackOrientation.Vertical,
-				Spacing = 0,
-				Children = { CreatePromptLabel("Category:"), CategoryPicker, CreatePromptLabel("Description:"), DescriptionEditor }
-			};
-			EditorScrollView.Content = EditorStack;
-			mainGrid.Children.Add(EditorScrollView);
-
-			// Row 4: separator
-			var toolbarSeparator = new HorizontalSeparator();
-			Grid.SetRow(toolbarSeparator, 4);
-			mainGrid.Children.Add(toolbarSeparator);
+			EditorScrollView = AddScrollStack(mainGrid, out EditorStack);
+			foreach (var view in new View[] { CreatePromptLabel("Category:"), CategoryPicker, CreatePromptLabel("Description:"), DescriptionEditor })
+				EditorStack.Children.Add(view);
 
 			// Row 5: list buttons or editor buttons
 			NewButton = CreateToolbarButton("New");
 			ViewButton = CreateToolbarButton("View");
 			DeleteButton = CreateToolbarButton("Delete");
-			ListButtonsRow = CreateToolbarRow(NewButton, ViewButton, DeleteButton);
-			mainGrid.Children.Add(ListButtonsRow);
+			ListButtonsRow = AddToolbarRow(mainGrid, NewButton, ViewButton, DeleteButton);
 
 			CancelButton = CreateToolbarButton("Cancel");
 			SaveButton = CreateToolbarButton("Save");
-			EditorButtonsRow = CreateToolbarRow(CancelButton, SaveButton);
+			EditorButtonsRow = AddToolbarRow(mainGrid, CancelButton, SaveButton);
 			EditorButtonsRow.IsVisible = false;
-			mainGrid.Children.Add(EditorButtonsRow);
 
 			RefreshButtons();
-			BusyIndicator.Children.Add(mainGrid);
-			Content = BusyIndicator;
 		}
 	}
 }

@@ -147,10 +147,7 @@ namespace Dalrenix.Mobile.Xam.Pages
 				CloseForm();
 				_selectedFormType = null;
 				HasValueNeeded = value?.HasFormValueNeeded ?? false;
-				if (value == null)
-					AssetPathLabel.SetNoAssetSelected();
-				else
-					AssetPathLabel.SetPath(value);
+				AssetPathLabel.SetPath(value);
 				_isRefreshNeeded = true;
 				if (_assetTabChecker.IsCurrentTab(this))
 					RefreshIfNecessary();
@@ -336,26 +333,10 @@ namespace Dalrenix.Mobile.Xam.Pages
 			MessagingCenter.Send(this, "FormEffectiveDateChanged", effectiveDate);
 		}
 
-		/// <summary>
-		/// Stops at the first invalid field with its message, as SettingsPage does.
-		/// </summary>
-		private async Task<bool> Validate()
-		{
-			foreach (var model in _formFieldModels)
-			{
-				if (!model.IsValid)
-				{
-					await DisplayAlert("Save Failed", model.InvalidMessage, "OK");
-					return false;
-				}
-			}
-			return true;
-		}
-
 		private async void SaveButton_Clicked(object sender, EventArgs e)
 		{
 			var form = _openForm;
-			if (form == null || !await Validate())
+			if (form == null || !await Validate(this, _formFieldModels))
 				return;
 
 			form.EffectiveDate = GetEffectiveDate();
@@ -402,6 +383,7 @@ namespace Dalrenix.Mobile.Xam.Pages
 			FormsChanged();
 			CloseForm();
 			ShowForms(savedForm.MobileFormType).Forget();
+			SyncService.Instance.AutoSyncIfNecessary().Forget();
 		}
 
 		/// <summary>
@@ -438,14 +420,11 @@ namespace Dalrenix.Mobile.Xam.Pages
 			// The full asset lets the value-needed flags of its parents be refreshed too.
 			form.Asset = _asset;
 			if (!DatabaseService.Instance.TrashForm(form))
-			{
-				// Queued and not awaited, as TasksPage does, so the list refresh does not wait.
-				Device.BeginInvokeOnMainThread(async () =>
-					await DisplayAlert("Delete Failed", "An error occurred while deleting the form. Please try again or contact support.", "OK"));
-			}
+				ShowDeleteFailed("form");
 
 			FormsChanged();
 			ShowForms(_selectedFormType).Forget();
+			SyncService.Instance.AutoSyncIfNecessary().Forget();
 		}
 
 		private async void PdfButton_Clicked(object sender, EventArgs e)
@@ -480,61 +459,21 @@ namespace Dalrenix.Mobile.Xam.Pages
 
 		#endregion
 
-		private static Button CreateToolbarButton(string text)
+		private static DataTemplate CreateItemTemplate()
 		{
-			var button = new Button
+			return new DataTemplate(() =>
 			{
-				Text = text,
-				BackgroundColor = Color.Transparent,
-				WidthRequest = 70,
-				HorizontalOptions = LayoutOptions.CenterAndExpand
-			};
-			button.SetDynamicResource(Button.TextColorProperty, "ButtonTextColor");
-			return button;
-		}
-
-		private static StackLayout CreateToolbarRow(params Button[] buttons)
-		{
-			var row = new StackLayout
-			{
-				Orientation = StackOrientation.Horizontal,
-				HorizontalOptions = LayoutOptions.FillAndExpand,
-				Padding = new Thickness(14, 0),
-				Spacing = 0,
-				IsVisible = false
-			};
-			row.SetDynamicResource(BackgroundColorProperty, "ToolbarColor");
-			foreach (var button in buttons)
-				row.Children.Add(button);
-			Grid.SetRow(row, 5);
-			return row;
-		}
-
-		private static ListView CreateListView()
-		{
-			var listView = new ListView(ListViewCachingStrategy.RetainElement)
-			{
-				HasUnevenRows = true,
-				BackgroundColor = Color.Transparent,
-				VerticalOptions = LayoutOptions.FillAndExpand,
-				IsVisible = false,
-				ItemTemplate = new DataTemplate(() =>
+				var nameLabel = new Label { LineBreakMode = LineBreakMode.TailTruncation, HorizontalOptions = LayoutOptions.StartAndExpand };
+				nameLabel.SetBinding(Label.TextProperty, "Name");
+				nameLabel.SetDynamicResource(Label.TextColorProperty, "TextColor");
+				var valueNeededImage = new Image { Margin = new Thickness(6, 0, 0, 0) };
+				valueNeededImage.SetBinding(Image.SourceProperty, "ValueNeededCallout");
+				valueNeededImage.SetBinding(IsVisibleProperty, "HasValueNeeded");
+				return new ViewCell
 				{
-					var nameLabel = new Label { LineBreakMode = LineBreakMode.TailTruncation, HorizontalOptions = LayoutOptions.StartAndExpand };
-					nameLabel.SetBinding(Label.TextProperty, "Name");
-					nameLabel.SetDynamicResource(Label.TextColorProperty, "TextColor");
-					var valueNeededImage = new Image { Margin = new Thickness(6, 0, 0, 0) };
-					valueNeededImage.SetBinding(Image.SourceProperty, "ValueNeededCallout");
-					valueNeededImage.SetBinding(IsVisibleProperty, "HasValueNeeded");
-					return new ViewCell
-					{
-						View = new StackLayout { Orientation = StackOrientation.Horizontal, Padding = new Thickness(15, 10), Children = { nameLabel, valueNeededImage } }
-					};
-				})
-			};
-			listView.SetDynamicResource(ListView.SeparatorColorProperty, "SeparatorColor");
-			Grid.SetRow(listView, 3);
-			return listView;
+					View = new StackLayout { Orientation = StackOrientation.Horizontal, Padding = new Thickness(15, 10), Children = { nameLabel, valueNeededImage } }
+				};
+			});
 		}
 
 		/// <summary>
@@ -544,28 +483,6 @@ namespace Dalrenix.Mobile.Xam.Pages
 		/// </summary>
 		private void InitializeComponent()
 		{
-			Title = "Forms";
-			this.SetDynamicResource(BackgroundColorProperty, "AssetBackgroundColor");
-
-			BusyIndicator = new BusyIndicator();
-
-			var mainGrid = new Grid
-			{
-				VerticalOptions = LayoutOptions.FillAndExpand,
-				RowSpacing = 0
-			};
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Star });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-
-			// Row 0: separator below the navigation bar
-			var topSeparator = new HorizontalSeparator();
-			topSeparator.SetDynamicResource(BackgroundColorProperty, "NavigationBarSeparatorColor");
-			mainGrid.Children.Add(topSeparator);
-
 			// Row 1: asset path, and the form type's name below it once a type is open
 			AssetPathLabel = new AssetPathLabel();
 			AssetPathLabel.SetNoAssetSelected();
@@ -577,28 +494,13 @@ namespace Dalrenix.Mobile.Xam.Pages
 			};
 			FormTypeLabel.SetDynamicResource(Label.TextColorProperty, "TextColor");
 			var pathStack = new StackLayout { Spacing = 0, Children = { AssetPathLabel, FormTypeLabel } };
-			Grid.SetRow(pathStack, 1);
-			mainGrid.Children.Add(pathStack);
-
-			// Row 2: separator
-			var listSeparator = new HorizontalSeparator();
-			Grid.SetRow(listSeparator, 2);
-			mainGrid.Children.Add(listSeparator);
+			var mainGrid = CreateFrame(this, "Forms", pathStack, out BusyIndicator);
 
 			// Row 3: empty label, form type list, form list or the open form
-			NoItemsLabel = new Label
-			{
-				Text = "No form types",
-				HorizontalOptions = LayoutOptions.CenterAndExpand,
-				VerticalOptions = LayoutOptions.CenterAndExpand
-			};
-			Grid.SetRow(NoItemsLabel, 3);
-			mainGrid.Children.Add(NoItemsLabel);
+			NoItemsLabel = AddEmptyLabel(mainGrid, "No form types");
 
-			FormTypesListView = CreateListView();
-			mainGrid.Children.Add(FormTypesListView);
-			FormsListView = CreateListView();
-			mainGrid.Children.Add(FormsListView);
+			FormTypesListView = AddListView(mainGrid, CreateItemTemplate());
+			FormsListView = AddListView(mainGrid, CreateItemTemplate());
 
 			EffectiveDatePicker = new DatePicker { Format = DateUtil.ShortDateFormat };
 			EffectiveTimePicker = new TimePicker { Format = DateTimeUtil.TimeFormat };
@@ -623,37 +525,27 @@ namespace Dalrenix.Mobile.Xam.Pages
 			Grid.SetRow(FormScrollView, 3);
 			mainGrid.Children.Add(FormScrollView);
 
-			// Row 4: separator
-			var toolbarSeparator = new HorizontalSeparator();
-			Grid.SetRow(toolbarSeparator, 4);
-			mainGrid.Children.Add(toolbarSeparator);
-
 			// Row 5: form type buttons, form list buttons, viewer buttons or editor buttons
 			NewButton = CreateToolbarButton("New");
 			FormsButton = CreateToolbarButton("Forms");
-			TypeButtonsRow = CreateToolbarRow(NewButton, FormsButton);
-			TypeButtonsRow.IsVisible = true;
-			mainGrid.Children.Add(TypeButtonsRow);
+			TypeButtonsRow = AddToolbarRow(mainGrid, NewButton, FormsButton);
 
 			BackButton = CreateToolbarButton("Back");
 			ViewButton = CreateToolbarButton("View");
 			PdfButton = CreateToolbarButton("PDF");
 			DeleteButton = CreateToolbarButton("Delete");
-			FormsButtonsRow = CreateToolbarRow(BackButton, ViewButton, PdfButton, DeleteButton);
-			mainGrid.Children.Add(FormsButtonsRow);
+			FormsButtonsRow = AddToolbarRow(mainGrid, BackButton, ViewButton, PdfButton, DeleteButton);
 
 			CloseButton = CreateToolbarButton("Close");
-			ViewerButtonsRow = CreateToolbarRow(CloseButton);
-			mainGrid.Children.Add(ViewerButtonsRow);
+			ViewerButtonsRow = AddToolbarRow(mainGrid, CloseButton);
 
 			CancelButton = CreateToolbarButton("Cancel");
 			SaveButton = CreateToolbarButton("Save");
-			EditorButtonsRow = CreateToolbarRow(CancelButton, SaveButton);
-			mainGrid.Children.Add(EditorButtonsRow);
+			EditorButtonsRow = AddToolbarRow(mainGrid, CancelButton, SaveButton);
+			foreach (var row in new View[] { FormsButtonsRow, ViewerButtonsRow, EditorButtonsRow })
+				row.IsVisible = false;
 
 			RefreshButtons();
-			BusyIndicator.Children.Add(mainGrid);
-			Content = BusyIndicator;
 		}
 	}
 }

@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Dalrenix.Contract.Xam.Mobile;
 using Dalrenix.Mobile.Xam.Services;
 using Dalrenix.Mobile.Xam.UiComponents;
+using Dalrenix.Mobile.Xam.UiComponents.Entities;
 using Dalrenix.Mobile.Xam.UiComponents.MeasurementHistory;
 using Dalrenix.Mobile.Xam.Utilities;
 using Xamarin.Forms;
@@ -46,105 +47,19 @@ namespace Dalrenix.Mobile.Xam.Pages
 
 		private void InitializeComponent()
 		{
-			Title = _measurementType.Name;
-			this.SetDynamicResource(BackgroundColorProperty, "AssetBackgroundColor");
-
-			BusyIndicator = new BusyIndicator();
-
-			var mainGrid = new Grid
-			{
-				VerticalOptions = LayoutOptions.FillAndExpand,
-				RowSpacing = 0
-			};
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Star });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
-
-			// Row 0: separator below the navigation bar
-			var topSeparator = new HorizontalSeparator();
-			topSeparator.SetDynamicResource(BackgroundColorProperty, "NavigationBarSeparatorColor");
-			Grid.SetRow(topSeparator, 0);
-			mainGrid.Children.Add(topSeparator);
-
-			// Row 1: asset path
+			// Rows 0 to 2, 4 and 5 as on the asset's tabs; row 3 holds the measurement rows
 			AssetPathLabel = new AssetPathLabel();
-			Grid.SetRow(AssetPathLabel, 1);
-			mainGrid.Children.Add(AssetPathLabel);
-
-			// Row 2: separator
-			var listSeparator = new HorizontalSeparator();
-			Grid.SetRow(listSeparator, 2);
-			mainGrid.Children.Add(listSeparator);
+			var mainGrid = AbstractAssetSubpage.CreateFrame(this, _measurementType.Name, AssetPathLabel, out BusyIndicator);
 
 			// Row 3: empty label or measurement rows
-			NoMeasurementsLabel = new Label
-			{
-				Text = "No measurements",
-				HorizontalOptions = LayoutOptions.CenterAndExpand,
-				VerticalOptions = LayoutOptions.CenterAndExpand
-			};
-			Grid.SetRow(NoMeasurementsLabel, 3);
-			mainGrid.Children.Add(NoMeasurementsLabel);
+			NoMeasurementsLabel = AbstractAssetSubpage.AddEmptyLabel(mainGrid, "No measurements");
 
-			MeasurementsScrollView = new ScrollView
-			{
-				Padding = new Thickness(15, 5),
-				IsVisible = false,
-				VerticalOptions = LayoutOptions.FillAndExpand
-			};
-			Grid.SetRow(MeasurementsScrollView, 3);
-			MeasurementsStack = new StackLayout
-			{
-				Orientation = StackOrientation.Vertical,
-				Spacing = 0
-			};
-			MeasurementsScrollView.Content = MeasurementsStack;
-			mainGrid.Children.Add(MeasurementsScrollView);
-
-			// Row 4: separator
-			var toolbarSeparator = new HorizontalSeparator();
-			Grid.SetRow(toolbarSeparator, 4);
-			mainGrid.Children.Add(toolbarSeparator);
+			MeasurementsScrollView = AbstractAssetSubpage.AddScrollStack(mainGrid, out MeasurementsStack);
 
 			// Row 5: buttons
-			ButtonsRow = new StackLayout
-			{
-				Orientation = StackOrientation.Horizontal,
-				HorizontalOptions = LayoutOptions.FillAndExpand,
-				Padding = new Thickness(14, 0),
-				Spacing = 0
-			};
-			ButtonsRow.SetDynamicResource(BackgroundColorProperty, "ToolbarColor");
-			Grid.SetRow(ButtonsRow, 5);
-
-			CancelButton = new Button
-			{
-				Text = "Cancel",
-				BackgroundColor = Color.Transparent,
-				WidthRequest = 70,
-				HorizontalOptions = LayoutOptions.CenterAndExpand
-			};
-			CancelButton.SetDynamicResource(Button.TextColorProperty, "ButtonTextColor");
-			ButtonsRow.Children.Add(CancelButton);
-
-			SaveButton = new Button
-			{
-				Text = "Save",
-				BackgroundColor = Color.Transparent,
-				IsEnabled = false,
-				WidthRequest = 70,
-				HorizontalOptions = LayoutOptions.CenterAndExpand
-			};
-			SaveButton.SetDynamicResource(Button.TextColorProperty, "ButtonTextColor");
-			ButtonsRow.Children.Add(SaveButton);
-			mainGrid.Children.Add(ButtonsRow);
-
-			BusyIndicator.Children.Add(mainGrid);
-			Content = BusyIndicator;
+			CancelButton = AbstractAssetSubpage.CreateToolbarButton("Cancel");
+			SaveButton = AbstractAssetSubpage.CreateToolbarButton("Save", false);
+			ButtonsRow = AbstractAssetSubpage.AddToolbarRow(mainGrid, CancelButton, SaveButton);
 		}
 
 		private async Task LoadMeasurementsAsync()
@@ -212,24 +127,11 @@ namespace Dalrenix.Mobile.Xam.Pages
 
 		private async void SaveButton_Clicked(object sender, EventArgs e)
 		{
-			if (await Validate())
+			// Every history row is an entity view model of its data type.
+			if (await AbstractAssetSubpage.Validate(this, _rows.Cast<IEntityViewModel>()))
 			{
 				await Save();
 			}
-		}
-
-		private async Task<bool> Validate()
-		{
-			foreach (var row in _rows)
-			{
-				if (!row.IsValid)
-				{
-					await DisplayAlert("Save Failed", row.InvalidMessage, "OK");
-					return false;
-				}
-			}
-
-			return true;
 		}
 
 		private async Task Save()

@@ -60,41 +60,9 @@ namespace Dalrenix.Mobile.Xam.Pages
 
 		private void InitializeComponent()
 		{
-			Title = "Measurements";
-			this.SetDynamicResource(BackgroundColorProperty, "AssetBackgroundColor");
-
-			BusyIndicator = new BusyIndicator();
-
-			var mainGrid = new Grid
-			{
-				VerticalOptions = LayoutOptions.FillAndExpand,
-				RowSpacing = 0
-			};
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Star });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
-
-			// Row 0: separator below the navigation bar
-			var topSeparator = new HorizontalSeparator();
-			topSeparator.SetDynamicResource(BackgroundColorProperty, "NavigationBarSeparatorColor");
-			Grid.SetRow(topSeparator, 0);
-			mainGrid.Children.Add(topSeparator);
-
-			// Row 1: asset path
+			// Rows 0 to 2, 6 and 7 as on the other tabs; row 5 holds the measurement rows
 			AssetPathLabel = new AssetPathLabel();
-			Grid.SetRow(AssetPathLabel, 1);
-			mainGrid.Children.Add(AssetPathLabel);
-
-			// Row 2: separator
-			var pathSeparator = new HorizontalSeparator();
-			Grid.SetRow(pathSeparator, 2);
-			mainGrid.Children.Add(pathSeparator);
+			var mainGrid = CreateFrame(this, "Measurements", AssetPathLabel, out BusyIndicator, 5);
 
 			// Row 3: effective date and time, and the lock that keeps them for the next save
 			EffectiveDateRow = new StackLayout
@@ -131,71 +99,14 @@ namespace Dalrenix.Mobile.Xam.Pages
 			mainGrid.Children.Add(listSeparator);
 
 			// Row 5: empty label or measurement rows
-			NoMeasurementsLabel = new Label
-			{
-				Text = "No measurements",
-				HorizontalOptions = LayoutOptions.CenterAndExpand,
-				VerticalOptions = LayoutOptions.CenterAndExpand
-			};
-			Grid.SetRow(NoMeasurementsLabel, 5);
-			mainGrid.Children.Add(NoMeasurementsLabel);
+			NoMeasurementsLabel = AddEmptyLabel(mainGrid, "No measurements");
 
-			MeasurementsScrollView = new ScrollView
-			{
-				Padding = new Thickness(15, 5),
-				IsVisible = false,
-				VerticalOptions = LayoutOptions.FillAndExpand
-			};
-			Grid.SetRow(MeasurementsScrollView, 5);
-			MeasurementsStack = new StackLayout
-			{
-				Orientation = StackOrientation.Vertical,
-				Spacing = 0
-			};
-			MeasurementsScrollView.Content = MeasurementsStack;
-			mainGrid.Children.Add(MeasurementsScrollView);
-
-			// Row 6: separator
-			var toolbarSeparator = new HorizontalSeparator();
-			Grid.SetRow(toolbarSeparator, 6);
-			mainGrid.Children.Add(toolbarSeparator);
+			MeasurementsScrollView = AddScrollStack(mainGrid, out MeasurementsStack);
 
 			// Row 7: buttons
-			ButtonsRow = new StackLayout
-			{
-				Orientation = StackOrientation.Horizontal,
-				HorizontalOptions = LayoutOptions.FillAndExpand,
-				Padding = new Thickness(14, 0),
-				Spacing = 0
-			};
-			ButtonsRow.SetDynamicResource(BackgroundColorProperty, "ToolbarColor");
-			Grid.SetRow(ButtonsRow, 7);
-
-			CancelButton = new Button
-			{
-				Text = "Cancel",
-				BackgroundColor = Color.Transparent,
-				IsEnabled = false,
-				WidthRequest = 70,
-				HorizontalOptions = LayoutOptions.CenterAndExpand
-			};
-			CancelButton.SetDynamicResource(Button.TextColorProperty, "ButtonTextColor");
-			ButtonsRow.Children.Add(CancelButton);
-
-			SaveButton = new Button
-			{
-				Text = "Save",
-				BackgroundColor = Color.Transparent,
-				IsEnabled = false,
-				WidthRequest = 70,
-				HorizontalOptions = LayoutOptions.CenterAndExpand
-			};
-			SaveButton.SetDynamicResource(Button.TextColorProperty, "ButtonTextColor");
-			ButtonsRow.Children.Add(SaveButton);
-			mainGrid.Children.Add(ButtonsRow);
-
-			BusyIndicator.Children.Add(mainGrid);
-			Content = BusyIndicator;
+			CancelButton = CreateToolbarButton("Cancel", false);
+			SaveButton = CreateToolbarButton("Save", false);
+			ButtonsRow = AddToolbarRow(mainGrid, CancelButton, SaveButton);
 		}
 
 		/// <summary>
@@ -376,25 +287,10 @@ namespace Dalrenix.Mobile.Xam.Pages
 		private async void SaveButton_Clicked(object sender, EventArgs e)
 		{
 			// An invalid value keeps every value unsaved.
-			if (await Validate())
+			if (await Validate(this, _rows))
 			{
 				await Save();
 			}
-		}
-
-		private async Task<bool> Validate()
-		{
-			// Stops at the first invalid row, so the user sees one alert per save.
-			foreach (var row in _rows)
-			{
-				if (!row.IsValid)
-				{
-					await DisplayAlert("Save Failed", row.InvalidMessage, "OK");
-					return false;
-				}
-			}
-
-			return true;
 		}
 
 		private async Task Save()

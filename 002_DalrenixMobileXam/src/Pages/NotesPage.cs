@@ -79,10 +79,7 @@ namespace Dalrenix.Mobile.Xam.Pages
 			{
 				_asset = value;
 				CloseEditor();
-				if (value == null)
-					AssetPathLabel.SetNoAssetSelected();
-				else
-					AssetPathLabel.SetPath(value);
+				AssetPathLabel.SetPath(value);
 				_isRefreshNeeded = true;
 				if (_assetTabChecker.IsCurrentTab(this))
 					RefreshIfNecessary();
@@ -178,12 +175,6 @@ namespace Dalrenix.Mobile.Xam.Pages
 		private async void SaveButton_Clicked(object sender, EventArgs e)
 		{
 			var text = NoteEditor.Text ?? "";
-			if (string.IsNullOrWhiteSpace(text))
-			{
-				await DisplayAlert("Save Failed", "The note is empty.", "OK");
-				return;
-			}
-
 			var note = _editedNote;
 			note.Asset = _asset;
 			note.NoteHTML = ToNoteHtml(text);
@@ -198,6 +189,7 @@ namespace Dalrenix.Mobile.Xam.Pages
 
 			CloseEditor();
 			LoadNotesAsync().Forget();
+			SyncService.Instance.AutoSyncIfNecessary().Forget();
 		}
 
 		private void DeleteButton_Clicked(object sender, EventArgs e)
@@ -207,42 +199,10 @@ namespace Dalrenix.Mobile.Xam.Pages
 				return;
 
 			if (!DatabaseService.Instance.TrashNote(note))
-			{
-				// Queued and not awaited, as TasksPage does, so the list refresh does not wait.
-				Device.BeginInvokeOnMainThread(async () =>
-					await DisplayAlert("Delete Failed", "An error occurred while deleting the note. Please try again or contact support.", "OK"));
-			}
+				ShowDeleteFailed("note");
 
 			LoadNotesAsync().Forget();
-		}
-
-		private static Button CreateToolbarButton(string text)
-		{
-			var button = new Button
-			{
-				Text = text,
-				BackgroundColor = Color.Transparent,
-				WidthRequest = 70,
-				HorizontalOptions = LayoutOptions.CenterAndExpand
-			};
-			button.SetDynamicResource(Button.TextColorProperty, "ButtonTextColor");
-			return button;
-		}
-
-		private static StackLayout CreateToolbarRow(params Button[] buttons)
-		{
-			var row = new StackLayout
-			{
-				Orientation = StackOrientation.Horizontal,
-				HorizontalOptions = LayoutOptions.FillAndExpand,
-				Padding = new Thickness(14, 0),
-				Spacing = 0
-			};
-			row.SetDynamicResource(BackgroundColorProperty, "ToolbarColor");
-			foreach (var button in buttons)
-				row.Children.Add(button);
-			Grid.SetRow(row, 5);
-			return row;
+			SyncService.Instance.AutoSyncIfNecessary().Forget();
 		}
 
 		/// <summary>
@@ -251,72 +211,26 @@ namespace Dalrenix.Mobile.Xam.Pages
 		/// </summary>
 		private void InitializeComponent()
 		{
-			Title = "Notes";
-			this.SetDynamicResource(BackgroundColorProperty, "AssetBackgroundColor");
-
-			BusyIndicator = new BusyIndicator();
-
-			var mainGrid = new Grid
-			{
-				VerticalOptions = LayoutOptions.FillAndExpand,
-				RowSpacing = 0
-			};
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Star });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-
-			// Row 0: separator below the navigation bar
-			var topSeparator = new HorizontalSeparator();
-			topSeparator.SetDynamicResource(BackgroundColorProperty, "NavigationBarSeparatorColor");
-			mainGrid.Children.Add(topSeparator);
-
-			// Row 1: asset path
 			AssetPathLabel = new AssetPathLabel();
 			AssetPathLabel.SetNoAssetSelected();
-			Grid.SetRow(AssetPathLabel, 1);
-			mainGrid.Children.Add(AssetPathLabel);
-
-			// Row 2: separator
-			var listSeparator = new HorizontalSeparator();
-			Grid.SetRow(listSeparator, 2);
-			mainGrid.Children.Add(listSeparator);
+			var mainGrid = CreateFrame(this, "Notes", AssetPathLabel, out BusyIndicator);
 
 			// Row 3: empty label, note list or note editor
-			NoNotesLabel = new Label
-			{
-				Text = "No notes",
-				HorizontalOptions = LayoutOptions.CenterAndExpand,
-				VerticalOptions = LayoutOptions.CenterAndExpand
-			};
-			Grid.SetRow(NoNotesLabel, 3);
-			mainGrid.Children.Add(NoNotesLabel);
+			NoNotesLabel = AddEmptyLabel(mainGrid, "No notes");
 
-			NotesListView = new ListView(ListViewCachingStrategy.RetainElement)
+			NotesListView = AddListView(mainGrid, new DataTemplate(() =>
 			{
-				HasUnevenRows = true,
-				BackgroundColor = Color.Transparent,
-				VerticalOptions = LayoutOptions.FillAndExpand,
-				IsVisible = false,
-				ItemTemplate = new DataTemplate(() =>
+				var dateLabel = new Label { FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)) };
+				dateLabel.SetBinding(Label.TextProperty, "EffectiveDate");
+				dateLabel.SetDynamicResource(Label.TextColorProperty, "DetailTextColor");
+				var textLabel = new Label { LineBreakMode = LineBreakMode.WordWrap };
+				textLabel.SetBinding(Label.TextProperty, "Text");
+				textLabel.SetDynamicResource(Label.TextColorProperty, "TextColor");
+				return new ViewCell
 				{
-					var dateLabel = new Label { FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)) };
-					dateLabel.SetBinding(Label.TextProperty, "EffectiveDate");
-					dateLabel.SetDynamicResource(Label.TextColorProperty, "DetailTextColor");
-					var textLabel = new Label { LineBreakMode = LineBreakMode.WordWrap };
-					textLabel.SetBinding(Label.TextProperty, "Text");
-					textLabel.SetDynamicResource(Label.TextColorProperty, "TextColor");
-					return new ViewCell
-					{
-						View = new StackLayout { Padding = new Thickness(15, 2), Spacing = 2, Children = { dateLabel, textLabel } }
-					};
-				})
-			};
-			NotesListView.SetDynamicResource(ListView.SeparatorColorProperty, "SeparatorColor");
-			Grid.SetRow(NotesListView, 3);
-			mainGrid.Children.Add(NotesListView);
+					View = new StackLayout { Padding = new Thickness(15, 2), Spacing = 2, Children = { dateLabel, textLabel } }
+				};
+			}));
 
 			NoteEditor = new AutoExpandEditor
 			{
@@ -329,27 +243,18 @@ namespace Dalrenix.Mobile.Xam.Pages
 			Grid.SetRow(NoteEditor, 3);
 			mainGrid.Children.Add(NoteEditor);
 
-			// Row 4: separator
-			var toolbarSeparator = new HorizontalSeparator();
-			Grid.SetRow(toolbarSeparator, 4);
-			mainGrid.Children.Add(toolbarSeparator);
-
 			// Row 5: list buttons or editor buttons
 			NewButton = CreateToolbarButton("New");
 			EditButton = CreateToolbarButton("Edit");
 			DeleteButton = CreateToolbarButton("Delete");
-			ListButtonsRow = CreateToolbarRow(NewButton, EditButton, DeleteButton);
-			mainGrid.Children.Add(ListButtonsRow);
+			ListButtonsRow = AddToolbarRow(mainGrid, NewButton, EditButton, DeleteButton);
 
 			CancelButton = CreateToolbarButton("Cancel");
 			SaveButton = CreateToolbarButton("Save");
-			EditorButtonsRow = CreateToolbarRow(CancelButton, SaveButton);
+			EditorButtonsRow = AddToolbarRow(mainGrid, CancelButton, SaveButton);
 			EditorButtonsRow.IsVisible = false;
-			mainGrid.Children.Add(EditorButtonsRow);
 
 			RefreshButtons();
-			BusyIndicator.Children.Add(mainGrid);
-			Content = BusyIndicator;
 		}
 	}
 }

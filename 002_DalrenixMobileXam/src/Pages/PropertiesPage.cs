@@ -71,10 +71,7 @@ namespace Dalrenix.Mobile.Xam.Pages
 			{
 				_asset = value;
 				ShowRows(null);
-				if (value == null)
-					AssetPathLabel.SetNoAssetSelected();
-				else
-					AssetPathLabel.SetPath(value);
+				AssetPathLabel.SetPath(value);
 				_isRefreshNeeded = value != null;
 				if (_assetTabChecker.IsCurrentTab(this))
 					RefreshIfNecessary();
@@ -172,25 +169,10 @@ namespace Dalrenix.Mobile.Xam.Pages
 		private async void SaveButton_Clicked(object sender, EventArgs e)
 		{
 			// An invalid value keeps every value unsaved.
-			if (await Validate())
+			if (await Validate(this, AllModels))
 			{
 				await Save();
 			}
-		}
-
-		private async Task<bool> Validate()
-		{
-			// Stops at the first invalid row, so the user sees one alert per save.
-			foreach (var model in AllModels)
-			{
-				if (!model.IsValid)
-				{
-					await DisplayAlert("Save Failed", model.InvalidMessage, "OK");
-					return false;
-				}
-			}
-
-			return true;
 		}
 
 		private async Task Save()
@@ -279,96 +261,17 @@ namespace Dalrenix.Mobile.Xam.Pages
 		/// </summary>
 		private void InitializeComponent()
 		{
-			Title = "Properties";
-			this.SetDynamicResource(BackgroundColorProperty, "AssetBackgroundColor");
-
-			BusyIndicator = new BusyIndicator();
-
-			var mainGrid = new Grid
-			{
-				VerticalOptions = LayoutOptions.FillAndExpand,
-				RowSpacing = 0
-			};
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Star });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-
-			// Row 0: separator below the navigation bar
-			var topSeparator = new HorizontalSeparator();
-			topSeparator.SetDynamicResource(BackgroundColorProperty, "NavigationBarSeparatorColor");
-			mainGrid.Children.Add(topSeparator);
-
-			// Row 1: asset path
 			AssetPathLabel = new AssetPathLabel();
 			AssetPathLabel.SetNoAssetSelected();
-			Grid.SetRow(AssetPathLabel, 1);
-			mainGrid.Children.Add(AssetPathLabel);
-
-			// Row 2: separator
-			var listSeparator = new HorizontalSeparator();
-			Grid.SetRow(listSeparator, 2);
-			mainGrid.Children.Add(listSeparator);
+			var mainGrid = CreateFrame(this, "Properties", AssetPathLabel, out BusyIndicator);
 
 			// Row 3: location, barcode and property rows
-			PropertiesScrollView = new ScrollView
-			{
-				Padding = new Thickness(15, 5),
-				IsVisible = false,
-				VerticalOptions = LayoutOptions.FillAndExpand
-			};
-			Grid.SetRow(PropertiesScrollView, 3);
-			PropertiesStack = new StackLayout
-			{
-				Orientation = StackOrientation.Vertical,
-				Spacing = 0
-			};
-			PropertiesScrollView.Content = PropertiesStack;
-			mainGrid.Children.Add(PropertiesScrollView);
-
-			// Row 4: separator
-			var toolbarSeparator = new HorizontalSeparator();
-			Grid.SetRow(toolbarSeparator, 4);
-			mainGrid.Children.Add(toolbarSeparator);
+			PropertiesScrollView = AddScrollStack(mainGrid, out PropertiesStack);
 
 			// Row 5: buttons
-			ButtonsRow = new StackLayout
-			{
-				Orientation = StackOrientation.Horizontal,
-				HorizontalOptions = LayoutOptions.FillAndExpand,
-				Padding = new Thickness(14, 0),
-				Spacing = 0
-			};
-			ButtonsRow.SetDynamicResource(BackgroundColorProperty, "ToolbarColor");
-			Grid.SetRow(ButtonsRow, 5);
-
-			CancelButton = new Button
-			{
-				Text = "Cancel",
-				BackgroundColor = Color.Transparent,
-				IsEnabled = false,
-				WidthRequest = 70,
-				HorizontalOptions = LayoutOptions.CenterAndExpand
-			};
-			CancelButton.SetDynamicResource(Button.TextColorProperty, "ButtonTextColor");
-			ButtonsRow.Children.Add(CancelButton);
-
-			SaveButton = new Button
-			{
-				Text = "Save",
-				BackgroundColor = Color.Transparent,
-				IsEnabled = false,
-				WidthRequest = 70,
-				HorizontalOptions = LayoutOptions.CenterAndExpand
-			};
-			SaveButton.SetDynamicResource(Button.TextColorProperty, "ButtonTextColor");
-			ButtonsRow.Children.Add(SaveButton);
-			mainGrid.Children.Add(ButtonsRow);
-
-			BusyIndicator.Children.Add(mainGrid);
-			Content = BusyIndicator;
+			CancelButton = CreateToolbarButton("Cancel", false);
+			SaveButton = CreateToolbarButton("Save", false);
+			ButtonsRow = AddToolbarRow(mainGrid, CancelButton, SaveButton);
 		}
 	}
 }
