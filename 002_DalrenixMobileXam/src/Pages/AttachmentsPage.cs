@@ -113,7 +113,6 @@ namespace Dalrenix.Mobile.Xam.Pages
 		private readonly AbstractAttachmentService _attachmentService = DependencyService.Get<AbstractAttachmentService>();
 		private MobileAsset _asset;
 		private bool _isRefreshNeeded;
-		private bool _isDirty;
 		private List<MobileAttachmentCategory> _categories = new List<MobileAttachmentCategory>();
 		/// <summary>
 		/// The file row of the attachment in the editor; null while the list shows.
@@ -152,11 +151,7 @@ namespace Dalrenix.Mobile.Xam.Pages
 			DescriptionEditor.TextChanged += (sender, e) => RefreshIsDirty();
 		}
 
-		public override bool IsDirty
-		{
-			get => _isDirty;
-			protected set => _isDirty = value;
-		}
+		public override bool IsDirty { get; protected set; }
 
 		public override MobileAsset Asset
 		{

@@ -71,7 +71,6 @@ namespace Dalrenix.Mobile.Xam.Pages
 		private readonly ICurrentAssetTabChecker _assetTabChecker;
 		private MobileAsset _asset;
 		private bool _isRefreshNeeded;
-		private bool _isDirty;
 		private MobileFormType _selectedFormType;
 		private View _listContent;
 		private View _listButtonsRow;
@@ -132,11 +131,7 @@ namespace Dalrenix.Mobile.Xam.Pages
 			};
 		}
 
-		public override bool IsDirty
-		{
-			get => _isDirty;
-			protected set => _isDirty = value;
-		}
+		public override bool IsDirty { get; protected set; }
 
 		public override MobileAsset Asset
 		{

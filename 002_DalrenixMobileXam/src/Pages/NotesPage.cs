@@ -32,7 +32,6 @@ namespace Dalrenix.Mobile.Xam.Pages
 		private readonly ICurrentAssetTabChecker _assetTabChecker;
 		private MobileAsset _asset;
 		private bool _isRefreshNeeded;
-		private bool _isDirty;
 		/// <summary>
 		/// The note in the editor (a new one has no id yet) and the text it was opened with.
 		/// </summary>
@@ -66,11 +65,7 @@ namespace Dalrenix.Mobile.Xam.Pages
 			NoteEditor.TextChanged += (sender, e) => IsDirty = _editedNote != null && (NoteEditor.Text ?? "") != _savedText;
 		}
 
-		public override bool IsDirty
-		{
-			get => _isDirty;
-			protected set => _isDirty = value;
-		}
+		public override bool IsDirty { get; protected set; }
 
 		public override MobileAsset Asset
 		{
