@@ -21,7 +21,6 @@ namespace Android.App
 	{
 		public string Label { get; set; }
 		public string Icon { get; set; }
-		public string Theme { get; set; }
 		public bool MainLauncher { get; set; }
 		public LaunchMode LaunchMode { get; set; }
 		public ConfigChanges ConfigurationChanges { get; set; }
@@ -30,7 +29,6 @@ namespace Android.App
 	[AttributeUsage(AttributeTargets.Class)]
 	public sealed class ServiceAttribute : Attribute
 	{
-		public bool Exported { get; set; }
 	}
 
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -105,7 +103,6 @@ namespace Android.App
 
 	public class NotificationChannel : Java.Lang.Object
 	{
-		public NotificationChannel(string id, Java.Lang.ICharSequence name, NotificationImportance importance) { Id = id; Name = name.ToString(); }
 		public NotificationChannel(string id, string name, NotificationImportance importance) { Id = id; Name = name; }
 		public string Id { get; }
 		public string Name { get; }

@@ -157,11 +157,9 @@ namespace Android.OS
 	{
 		internal Dictionary<string, object> Values { get; } = new Dictionary<string, object>();
 		public void PutString(string key, string value) => Values[key] = value;
-		public void PutBoolean(string key, bool value) => Values[key] = value;
 		public bool ContainsKey(string key) => Values.ContainsKey(key);
 		public string GetString(string key) => Values.TryGetValue(key, out var v) ? v as string : null;
 		public bool GetBoolean(string key, bool defaultValue) => Values.TryGetValue(key, out var v) && v is bool b ? b : defaultValue;
-		public ICollection<string> KeySet() => Values.Keys;
 	}
 
 	/// <summary>The main thread's message queue. The host prepares it on its thread and loops it.</summary>
@@ -230,8 +228,6 @@ namespace Android.Util
 	public static class Log
 	{
 		public static int Debug(string tag, string msg) { DeviceHost.Log(tag, msg); return 0; }
-		public static int Info(string tag, string msg) { DeviceHost.Log(tag, msg); return 0; }
-		public static int Error(string tag, string msg) { DeviceHost.Log(tag, msg); return 0; }
 	}
 
 	public class DisplayMetrics

@@ -109,6 +109,10 @@ namespace Android
 
 		static Assembly _app;
 
+		/// <summary>The name of the app's drawable with that resource id, as its Resource.Drawable gives it.</summary>
+		internal static string DrawableName(int id) =>
+			_app.GetTypes().Single(t => t.FullName.EndsWith(".Resource+Drawable")).GetFields().First(f => (int)f.GetRawConstantValue() == id).Name;
+
 		/// <summary>Launches the app as the launcher does: its MainLauncher activity, with the extras
 		/// of a tapped notification when given.</summary>
 		public static Activity Launch(Assembly app, Bundle extras = null)

@@ -19,15 +19,12 @@ namespace Xamarin.Forms
 {
 	public static class Forms
 	{
-		public static bool IsInitialized { get; private set; }
-
 		public static void Init(Android.Content.Context activity, Bundle bundle)
 		{
 			Device.PlatformServices = new Platform.Android.AndroidPlatformServices();
 			Device.Info = new Platform.Android.AndroidDeviceInfo();
 			Device.SetIdiom(TargetIdiom.Phone);
 			DependencyService.Register<ISystemResourcesProvider, Platform.Android.ResourcesProvider>();
-			IsInitialized = true;
 		}
 	}
 
@@ -181,9 +178,10 @@ namespace Xamarin.Forms.Platform.Android
 		internal static void Show(Application app)
 		{
 			if (_current != null)
+			{
 				MessagingCenter.Unsubscribe<Page, AlertArguments>(_current, Page.AlertSignalName);
-			if (_current != null)
 				MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(_current, Page.ActionSheetSignalName);
+			}
 			var platform = _current = new Platform(app);
 			app.NavigationProxy.Inner = platform;
 			app.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(Application.MainPage)) platform.SetRoot(app.MainPage); };

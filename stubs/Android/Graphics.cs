@@ -51,8 +51,9 @@ namespace Android.Graphics
 			return skia == null ? null : new Bitmap(skia);
 		}
 
-		/// <summary>The app's drawables are blank placeholders: a 1x1 transparent bitmap.</summary>
-		public static Bitmap DecodeResource(Android.Content.Res.Resources res, int id) => new Bitmap(new SKBitmap(1, 1));
+		/// <summary>Decodes the app's drawable of that id, packaged beside the app as Resources/drawable/NAME.png.</summary>
+		public static Bitmap DecodeResource(Android.Content.Res.Resources res, int id) =>
+			new Bitmap(SKBitmap.Decode(Path.Combine(AppContext.BaseDirectory, "Resources", "drawable", DeviceHost.DrawableName(id) + ".png")));
 	}
 }
 

@@ -6,17 +6,6 @@ namespace Java.Lang
 	public class Object
 	{
 	}
-
-	public interface ICharSequence
-	{
-	}
-
-	public sealed class String : Object, ICharSequence
-	{
-		readonly string _value;
-		public String(string value) => _value = value;
-		public override string ToString() => _value;
-	}
 }
 
 namespace Java.IO

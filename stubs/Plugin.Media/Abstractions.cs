@@ -10,9 +10,6 @@ namespace Plugin.Media.Abstractions
 	public interface IMedia
 	{
 		Task<bool> Initialize();
-		bool IsCameraAvailable { get; }
-		bool IsTakePhotoSupported { get; }
-		bool IsPickPhotoSupported { get; }
 		Task<MediaFile> PickPhotoAsync(PickMediaOptions options = null, CancellationToken token = default);
 		Task<MediaFile> TakePhotoAsync(StoreCameraMediaOptions options, CancellationToken token = default);
 	}
@@ -37,7 +34,6 @@ namespace Plugin.Media.Abstractions
 
 	public class StoreCameraMediaOptions
 	{
-		public string Directory { get; set; }
 		public string Name { get; set; }
 		public PhotoSize PhotoSize { get; set; } = PhotoSize.Full;
 		public int CustomPhotoSize { get; set; } = 100;

@@ -23,9 +23,6 @@ namespace Plugin.Media
 		class Media : IMedia
 		{
 			public Task<bool> Initialize() => Task.FromResult(true);
-			public bool IsCameraAvailable => true;
-			public bool IsTakePhotoSupported => true;
-			public bool IsPickPhotoSupported => true;
 
 			public Task<MediaFile> PickPhotoAsync(PickMediaOptions options = null, CancellationToken token = default)
 			{
@@ -36,7 +33,7 @@ namespace Plugin.Media
 
 			public Task<MediaFile> TakePhotoAsync(StoreCameraMediaOptions options, CancellationToken token = default)
 			{
-				string dir = Path.Combine(DeviceState.DataFolder, "Pictures", options.Directory ?? "");
+				string dir = Path.Combine(DeviceState.DataFolder, "Pictures");
 				string name = string.IsNullOrWhiteSpace(options.Name) ? "IMG_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".jpg" : options.Name;
 				if (Path.GetExtension(name) == "")
 					name += ".jpg";

@@ -13,7 +13,7 @@ namespace Dalrenix.Tests.Harness
 {
 	public sealed class AppHarness : IDisposable
 	{
-		public static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(20);
+		static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(20);
 
 		AppHarness(string dataFolder) => DataFolder = dataFolder;
 
@@ -24,7 +24,7 @@ namespace Dalrenix.Tests.Harness
 
 		/// <summary>Starts the app as AndroidHost does. preferences: values stored on the device
 		/// beforehand (string, bool or int); extras: a tapped notification's intent extras.</summary>
-		public static AppHarness Start(IDictionary<string, object> preferences = null, Bundle extras = null, bool run = true)
+		public static AppHarness Start(IDictionary<string, object> preferences = null, Bundle extras = null)
 		{
 			var h = new AppHarness(Path.Combine(Path.GetTempPath(), "dalrenix-" + Guid.NewGuid().ToString("N")));
 			Xamarin.Essentials.DeviceState.DataFolder = Path.Combine(h.DataFolder, "shared_prefs");
@@ -35,8 +35,7 @@ namespace Dalrenix.Tests.Harness
 				else Xamarin.Essentials.Preferences.Set(kv.Key, kv.Value?.ToString());
 			}
 			h.Activity = AndroidHost.Host.Start(h.DataFolder, extras);
-			if (run)
-				h.RunPending();
+			h.RunPending();
 			return h;
 		}
 

@@ -1,8 +1,8 @@
+// Thrown when a file (attachment content, preview or form PDF) cannot be had from the server.
 using System;
 
 namespace Dalrenix.Mobile.Xam.Services
 {
-    // Thrown when a file (attachment content, preview or form PDF) cannot be had from the server.
     public class AttachmentException : Exception
     {
         /// <summary>

@@ -1,3 +1,4 @@
+// A platform locale identifier split into language and locale codes, for Localize's fallbacks.
 using System;
 
 namespace Dalrenix.Mobile.Xam.Droid.Localization

@@ -1,3 +1,4 @@
+// Android's IDisplayUnitConverter: pixels to display units and back with the screen's density.
 using System;
 
 using Android.App;

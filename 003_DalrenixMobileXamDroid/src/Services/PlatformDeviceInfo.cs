@@ -1,3 +1,4 @@
+// Android's IPlatformDeviceInfo: whether the device's clock shows 24 hours.
 using Android.App;
 
 using Dalrenix.Mobile.Xam;
