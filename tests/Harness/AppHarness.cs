@@ -13,7 +13,7 @@ namespace Dalrenix.Tests.Harness
 {
 	public sealed class AppHarness : IDisposable
 	{
-		public static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(20);
+		static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(20);
 
 		AppHarness(string dataFolder) => DataFolder = dataFolder;
 
@@ -25,7 +25,7 @@ namespace Dalrenix.Tests.Harness
 		/// <summary>Starts the app as AndroidHost does. preferences: values stored on the device
 		/// beforehand (string, bool or int); extras: a tapped notification's intent extras; dataFolder:
 		/// an earlier run's folder, to start the app again on what it stored.</summary>
-		public static AppHarness Start(IDictionary<string, object> preferences = null, Bundle extras = null, bool run = true, string dataFolder = null)
+		public static AppHarness Start(IDictionary<string, object> preferences = null, Bundle extras = null, string dataFolder = null)
 		{
 			var h = new AppHarness(dataFolder ?? Path.Combine(Path.GetTempPath(), "dalrenix-" + Guid.NewGuid().ToString("N")));
 			Xamarin.Essentials.DeviceState.DataFolder = Path.Combine(h.DataFolder, "shared_prefs");
@@ -36,8 +36,7 @@ namespace Dalrenix.Tests.Harness
 				else Xamarin.Essentials.Preferences.Set(kv.Key, kv.Value?.ToString());
 			}
 			h.Activity = AndroidHost.Host.Start(h.DataFolder, extras);
-			if (run)
-				h.RunPending();
+			h.RunPending();
 			return h;
 		}
 
