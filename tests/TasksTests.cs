@@ -109,6 +109,13 @@ namespace Dalrenix.Tests
 			var onServer = _server.Data.Tasks.Single(t => t.Title == "Check vibration");
 			Assert.Equal((true, Guid.Parse("10000000-0000-0000-0000-000000000001")), (onServer.SendNotification, onServer.AssignedToUser.UserId.Value));
 			Assert.Equal(onServer.Attachments.Single().FileSize, new System.IO.FileInfo(ServerFile()).Length);
+
+			// The sync brings the task back, sent with Notify to the signed-in user: its notification
+			// opens it.
+			_h.RunUntil(() => DeviceHost.Notifications.Values.Any(n => n.Title == "Check vibration"), what: "the task's notification");
+			DeviceHost.Tap(DeviceHost.Notifications.Values.Single(n => n.Title == "Check vibration"));
+			Assert.Equal("Check vibration", _h.Answer("OK").Title);
+			_h.RunUntil(() => !Shown(List) && _h.FindAll<Label>().Any(l => l.Text == "Check vibration" && Shown(l)), what: "the task in the viewer");
 		}
 
 		[Fact]

@@ -295,7 +295,13 @@ namespace Dalrenix.Mobile.Xam.Services
                     Apply(f.IsDeleted ? db.DeleteForm(f) : db.InsertForm(f, false) != null);
                 Report(SyncProgressSteps.DownloadTasks);
                 foreach (var t in await Download<MobileTask>("Tasks"))
+                {
                     Apply(t.IsDeleted ? db.DeleteTask(t) : db.InsertTask(t, false) != null);
+                    // A task sent with Notify to the signed-in user shows a local notification
+                    // that opens it when tapped (App.NotificationTapped).
+                    if (!t.IsDeleted && t.SendNotification && t.AssignedToUser?.UserId == UserService.Instance.UserId)
+                        Xamarin.Forms.DependencyService.Get<INotificationService>().ShowNotification(t.Title, t.Description, "Task", t.TaskId.ToString());
+                }
                 Report(SyncProgressSteps.DownloadProperties);
                 foreach (var p in await Download<MobileProperty>("Properties"))
                     Apply(p.IsDeleted ? db.DeleteProperty(p) : db.InsertProperty(p, false) != null);
