@@ -1,7 +1,6 @@
 // Tests of the Attachments and Properties tabs, through the running app signed in and synced against
 // the stand-in server.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -17,6 +16,7 @@ using SkiaSharp;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xunit;
+using static Dalrenix.Tests.Harness.AppSteps;
 
 namespace Dalrenix.Tests
 {
@@ -48,11 +48,7 @@ namespace Dalrenix.Tests
 		void SignIn()
 		{
 			_app = AppHarness.Start(_server.Preferences);
-			_app.WaitForPage<LoginPage>();
-			_app.Find<Entry>("UsernameEntry").Text = "tech";
-			_app.Find<Entry>("PasswordEntry").Text = "tech123";
-			_app.Tap(_app.Find<Button>("LoginButton"));
-			_app.RunUntil(() => _app.App.MainPage is MainPage && _app.ModalStack.Count == 0, TimeSpan.FromSeconds(60), "the main page after the first sync");
+			_app.SignIn("tech", "tech123");
 		}
 
 		public void Dispose()
@@ -65,35 +61,15 @@ namespace Dalrenix.Tests
 		DatabaseService Db => DatabaseService.Instance;
 		MainPage Main => (MainPage)_app.App.MainPage;
 
-		static IEnumerable<Element> Tree(Element element)
-		{
-			yield return element;
-			foreach (Element child in ((IElementController)element).LogicalChildren)
-				foreach (Element e in Tree(child))
-					yield return e;
-		}
-
 		static Button Button(Element element, string text) => Tree(element).OfType<Button>().First(b => b.Text == text);
 
 		static Button IconButton(Element element, string icon) => Tree(element).OfType<Button>().First(b => (b.ImageSource as FileImageSource)?.File == icon);
 
-		/// <summary>The row of a prompt: the innermost grid holding it.</summary>
-		static Grid Row(Page page, string prompt) =>
-			Tree(page).OfType<Grid>().Last(g => Tree(g).OfType<Label>().Any(l => l.FormattedText?.ToString().Contains(prompt + ": ") == true));
-
 		/// <summary>Taps the rows named in the asset menu, one selector after another, then the tab.</summary>
 		T OpenTab<T>(params string[] names) where T : AbstractAssetSubpage
 		{
-			foreach (var name in names)
-			{
-				var list = Tree(Main.CurrentAssetSelector).OfType<ListView>().Single();
-				_app.RunUntil(() => list.ItemsSource?.Cast<object>().Any() == true, what: "the asset list");
-				_app.TapItem(list, list.ItemsSource.Cast<object>().Single(i => (string)i.GetType().GetProperty("Name").GetValue(i) == name));
-			}
-			var page = Main.AssetPage.Children.OfType<T>().Single();
-			Main.AssetPage.CurrentPage = page;
-			_app.RunPending();
-			return page;
+			_app.OpenAsset(names);
+			return _app.ShowTab<T>();
 		}
 
 		void Sync()

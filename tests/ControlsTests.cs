@@ -66,16 +66,6 @@ namespace Dalrenix.Tests
 			h.RunPending();
 		}
 
-		static MainPage SignIn(AppHarness h)
-		{
-			h.WaitForPage<LoginPage>();
-			h.Find<Entry>("UsernameEntry").Text = "tech";
-			h.Find<Entry>("PasswordEntry").Text = "tech123";
-			h.Tap(h.Find<Button>("LoginButton"));
-			h.RunUntil(() => h.App.MainPage is MainPage && h.ModalStack.Count == 0, TimeSpan.FromSeconds(60), "MainPage after the first sync");
-			return (MainPage)h.App.MainPage;
-		}
-
 		[Fact]
 		public void SignInEntriesActionKeys()
 		{
@@ -129,9 +119,8 @@ namespace Dalrenix.Tests
 		public void ScanItemOpensAssetByBarcode()
 		{
 			using var h = AppHarness.Start(_server.Preferences);
-			MainPage main = SignIn(h);
+			MainPage main = h.SignIn("tech", "tech123");
 			Assert.Contains(main.Detail.ToolbarItems, t => t.Text == "Tasks (1)");
-			main.IsPresented = false; // the user closes the asset menu to reach the toolbar
 
 			h.TapToolbarItem("Scan");
 			var scanner = (ScannerPage)h.CurrentPage;
@@ -162,8 +151,7 @@ namespace Dalrenix.Tests
 		public void DateTimeMeasurementTimePicked()
 		{
 			using var h = AppHarness.Start(_server.Preferences);
-			MainPage main = SignIn(h);
-			main.IsPresented = false;
+			MainPage main = h.SignIn("tech", "tech123");
 			h.TapToolbarItem("Scan");
 			Scan(h, "T-1");
 			NullableTimePicker timePicker = null;

@@ -1,5 +1,4 @@
 // Tests of the app's start on the device stand-in, started as AndroidHost starts it.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Android;
@@ -59,10 +58,7 @@ namespace Dalrenix.Tests
 			// App.NotificationTapped waits for the main page, which comes after sign-in and the first sync.
 			h.WaitForPage<LoginPage>();
 			Assert.Empty(DeviceHost.Dialogs);
-			h.Find<Entry>("UsernameEntry").Text = "tech";
-			h.Find<Entry>("PasswordEntry").Text = "tech123";
-			h.Tap(h.Find<Button>("LoginButton"));
-			h.RunUntil(() => h.App.MainPage is MainPage && h.ModalStack.Count == 0, TimeSpan.FromSeconds(60), "the main page after the first sync");
+			h.SignIn("tech", "tech123");
 			var dialog = h.Dialog();
 			Assert.Equal(("Inspection due", "Pump 7 is due"), (dialog.Title, dialog.Message));
 			h.Answer("OK");

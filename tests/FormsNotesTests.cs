@@ -11,6 +11,7 @@ using Dalrenix.Mobile.Xam.Services;
 using Dalrenix.Tests.Harness;
 using Xamarin.Forms;
 using Xunit;
+using static Dalrenix.Tests.Harness.AppSteps;
 
 namespace Dalrenix.Tests
 {
@@ -52,11 +53,7 @@ namespace Dalrenix.Tests
 				});
 			});
 			_app = AppHarness.Start(_server.Preferences);
-			_app.WaitForPage<LoginPage>();
-			_app.Find<Entry>("UsernameEntry").Text = "tech";
-			_app.Find<Entry>("PasswordEntry").Text = "tech123";
-			_app.Tap(_app.Find<Button>("LoginButton"));
-			_app.RunUntil(() => _app.App.MainPage is MainPage && _app.ModalStack.Count == 0, TimeSpan.FromSeconds(60), "the main page after the first sync");
+			_app.SignIn("tech", "tech123");
 		}
 
 		public void Dispose()
@@ -68,9 +65,6 @@ namespace Dalrenix.Tests
 
 		DatabaseService Db => DatabaseService.Instance;
 		MainPage Main => (MainPage)_app.App.MainPage;
-
-		static IEnumerable<Element> Tree(Element element) =>
-			new[] { element }.Concat(((IElementController)element).LogicalChildren.SelectMany(Tree));
 
 		static bool IsShown(Element element) =>
 			element is Page || (element is VisualElement v && v.IsVisible && IsShown(element.Parent));
@@ -89,14 +83,8 @@ namespace Dalrenix.Tests
 		/// <summary>Opens the tank from the asset menu, as a user taps its rows, and shows the tab.</summary>
 		T OpenTankTab<T>() where T : AbstractAssetSubpage
 		{
-			foreach (var name in new[] { "North Plant", "Tank T-1" })
-			{
-				var list = Tree(Main.CurrentAssetSelector).OfType<ListView>().Single();
-				_app.RunUntil(() => list.ItemsSource?.Cast<object>().Any() == true, what: "the asset list");
-				_app.TapItem(list, list.ItemsSource.Cast<object>().Single(i => (string)i.GetType().GetProperty("Name").GetValue(i) == name));
-			}
-			var tab = Main.AssetPage.Children.OfType<T>().Single();
-			Main.AssetPage.CurrentPage = tab;
+			_app.OpenAsset("North Plant", "Tank T-1");
+			var tab = _app.ShowTab<T>();
 			_app.RunUntil(() => Shown<Button>(tab).Any(b => b.Text == "New" && b.IsEnabled) || Shown<ListView>(tab).Any(), what: "the tab");
 			return tab;
 		}

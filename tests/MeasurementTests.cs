@@ -1,7 +1,6 @@
 // Tests of the Measurements tab and the measurement history page, through the running app signed
 // in and synced against the stand-in server.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using Dalrenix.Contract.Xam.Mobile;
 using Dalrenix.Mobile.Xam.Pages;
@@ -9,6 +8,7 @@ using Dalrenix.Mobile.Xam.Services;
 using Dalrenix.Tests.Harness;
 using Xamarin.Forms;
 using Xunit;
+using static Dalrenix.Tests.Harness.AppSteps;
 
 namespace Dalrenix.Tests
 {
@@ -24,11 +24,7 @@ namespace Dalrenix.Tests
 		public MeasurementTests()
 		{
 			_app = AppHarness.Start(_server.Preferences);
-			_app.WaitForPage<LoginPage>();
-			_app.Find<Entry>("UsernameEntry").Text = "tech";
-			_app.Find<Entry>("PasswordEntry").Text = "tech123";
-			_app.Tap(_app.Find<Button>("LoginButton"));
-			_app.RunUntil(() => _app.App.MainPage is MainPage && _app.ModalStack.Count == 0, TimeSpan.FromSeconds(60), "the main page after the first sync");
+			_app.SignIn("tech", "tech123");
 		}
 
 		public void Dispose()
@@ -41,33 +37,15 @@ namespace Dalrenix.Tests
 		DatabaseService Db => DatabaseService.Instance;
 		MainPage Main => (MainPage)_app.App.MainPage;
 
-		static IEnumerable<Element> Tree(Element element)
-		{
-			yield return element;
-			foreach (Element child in ((IElementController)element).LogicalChildren)
-				foreach (Element e in Tree(child))
-					yield return e;
-		}
-
-		/// <summary>The row of a measurement type: the innermost grid holding its prompt.</summary>
-		static Grid Row(Page page, string prompt) =>
-			Tree(page).OfType<Grid>().Last(g => Tree(g).OfType<Label>().Any(l => l.FormattedText?.ToString().Contains(prompt + ": ") == true));
-
 		static Button Button(Element element, string text) => Tree(element).OfType<Button>().First(b => b.Text == text);
 
 		static Button HistoryButton(Grid row) => Tree(row).OfType<Button>().Single(b => (b.ImageSource as FileImageSource)?.File == "HistoryIcon.png");
 
-		/// <summary>Taps the rows named in the asset menu, one selector after another, and waits for
-		/// the Measurements tab of the asset opened to show its rows.</summary>
+		/// <summary>Taps the rows named in the asset menu and waits for the Measurements tab of the
+		/// asset opened to show its rows.</summary>
 		MeasurementsPage OpenAsset(params string[] names)
 		{
-			foreach (var name in names)
-			{
-				var selector = Main.CurrentAssetSelector;
-				var list = Tree(selector).OfType<ListView>().Single();
-				_app.RunUntil(() => list.ItemsSource?.Cast<object>().Any() == true, what: "the asset list");
-				_app.TapItem(list, list.ItemsSource.Cast<object>().Single(i => (string)i.GetType().GetProperty("Name").GetValue(i) == name));
-			}
+			_app.OpenAsset(names);
 			var page = (MeasurementsPage)Main.AssetPage.Children[0];
 			_app.RunUntil(() => Tree(page).OfType<Entry>().Any() || Tree(page).OfType<Picker>().Any(), what: "the measurement rows");
 			return page;

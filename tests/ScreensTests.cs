@@ -35,34 +35,12 @@ namespace Dalrenix.Tests
 
 		MainPage Main => (MainPage)_h.App.MainPage;
 
-		/// <summary>Types the credentials on LoginPage and presses Login.</summary>
-		void LogIn(string password, bool rememberMe = false)
-		{
-			_h.WaitForPage<LoginPage>();
-			_h.Find<Entry>("UsernameEntry").Text = "tech";
-			_h.Find<Entry>("PasswordEntry").Text = password;
-			_h.Find<Switch>("RememberMeSwitch").IsToggled = rememberMe;
-			_h.Tap(_h.Find<Button>("LoginButton"));
-		}
-
-		void WaitForMainPage() => _h.RunUntil(() => _h.App.MainPage is MainPage && _h.ModalStack.Count == 0, SyncTimeout, "MainPage");
-
+		/// <summary>Starts the app and signs in, leaving the asset menu open.</summary>
 		MainPage SignIn()
 		{
 			Start();
-			LogIn("tech123");
-			WaitForMainPage();
-			return Main;
-		}
-
-		static string Name(object item) => (string)item.GetType().GetProperty("Name").GetValue(item);
-
-		/// <summary>Taps the row named name in the asset selector on top of the side menu.</summary>
-		void TapRow(string name)
-		{
-			var list = _h.Find<ListView>("AssetSelectorListView");
-			_h.RunUntil(() => list.ItemsSource?.Cast<object>().Any(i => Name(i) == name) == true, what: "row " + name);
-			_h.TapItem(list, list.ItemsSource.Cast<object>().First(i => Name(i) == name));
+			_h.LogIn("tech", "tech123");
+			return _h.WaitForMainPage();
 		}
 
 		/// <summary>Closes the asset menu (as a swipe does) and taps the main page's toolbar item.</summary>
@@ -92,21 +70,19 @@ namespace Dalrenix.Tests
 			_h.Tap(_h.Find<Button>("DismissButton"));
 			Assert.Same(login, _h.App.MainPage);
 
-			LogIn("wrong");
+			_h.LogIn("tech", "wrong");
 			_h.RunUntil(() => _h.Find<Entry>("PasswordEntry").IsEnabled, what: "form enabled");
 			Assert.Equal("Failed to validate user. Incorrect email or password.", _h.Find<Label>("StatusLabel").Text);
 			Assert.Equal("", _h.Find<Entry>("PasswordEntry").Text);
 
-			LogIn("tech123", rememberMe: true);
-			WaitForMainPage();
+			_h.LogIn("tech", "tech123", rememberMe: true);
+			_h.WaitForMainPage();
 			Assert.Contains("appearing SyncPage", _h.Log);
 
 			// Groups, then assets, then child assets; a leaf opens in AssetPage and the menu closes.
-			TapRow("North Plant");
-			TapRow("Pump House");
-			TapRow("Pump P-101");
+			_h.OpenAsset("North Plant", "Pump House", "Pump P-101");
 			Assert.Equal(PumpId, Main.AssetPage.Asset.AssetId);
-			TapRow("Motor M-101");
+			_h.OpenAsset("Motor M-101");
 			Assert.Equal(MotorId, Main.AssetPage.Asset.AssetId);
 			Assert.False(Main.IsPresented);
 
@@ -124,7 +100,7 @@ namespace Dalrenix.Tests
 
 			// Next start: still signed in, the last asset reopened, the setting read back.
 			Start();
-			WaitForMainPage();
+			_h.WaitForMainPage();
 			_h.RunUntil(() => Main.AssetPage.Asset?.AssetId == MotorId, what: "last asset");
 			TapMainItem("Settings");
 			_h.WaitForPage<SettingsPage>();
@@ -243,7 +219,7 @@ namespace Dalrenix.Tests
 			Assert.Equal(PumpId, main.AssetPage.Asset.AssetId);
 
 			main.IsPresented = true;
-			TapRow("Motor M-101");
+			_h.OpenAsset("Motor M-101");
 			_h.Answer("OK");
 			_h.RunUntil(() => main.AssetPage.Asset?.AssetId == MotorId, what: "motor opened");
 		}

@@ -24,11 +24,7 @@ namespace Dalrenix.Tests
 		public TasksTests()
 		{
 			_h = AppHarness.Start(_server.Preferences);
-			_h.Find<Entry>("UsernameEntry").Text = "admin";
-			_h.Find<Entry>("PasswordEntry").Text = "admin123";
-			_h.Tap(_h.Find<Button>("LoginButton"));
-			_h.RunUntil(() => _h.App.MainPage is MainPage && _h.ModalStack.Count == 0, TimeSpan.FromSeconds(60), "the synced main page");
-			((MainPage)_h.App.MainPage).IsPresented = false;
+			_h.SignIn("admin", "admin123");
 		}
 
 		public void Dispose()
