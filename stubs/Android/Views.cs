@@ -2,7 +2,6 @@
 // app's renderers set. Nothing is drawn; the views only hold what is set on them.
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 
 namespace Android.Views
 {

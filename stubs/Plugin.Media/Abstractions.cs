@@ -1,6 +1,5 @@
 // Stand-in for Plugin.Media.Abstractions: the media interface, the picked or taken file and the
 // pick/store options.
-using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;

@@ -241,30 +241,26 @@ namespace Dalrenix.Server
 		private static DateTime? NeededDate(int? frequency, DateTime? lastValue) =>
 			frequency == null ? (DateTime?)null : lastValue?.AddDays(frequency.Value) ?? DateTime.MinValue;
 
-		private static void SetNeeded(MobileAssetMeasurementType t)
+		private static bool SetNeeded(MobileAssetMeasurementType t)
 		{
 			t.ValueNeededDate = NeededDate(t.FrequencyNeeded, t.LastValueDate);
-			t.HasValueNeeded = t.ValueNeededDate <= DateTime.UtcNow;
+			return t.HasValueNeeded = t.ValueNeededDate <= DateTime.UtcNow;
 		}
 
-		private static void SetNeeded(MobileAssetFormType t)
+		private static bool SetNeeded(MobileAssetFormType t)
 		{
 			t.ValueNeededDate = NeededDate(t.FrequencyNeeded, t.LastValueDate);
-			t.HasValueNeeded = t.ValueNeededDate <= DateTime.UtcNow;
+			return t.HasValueNeeded = t.ValueNeededDate <= DateTime.UtcNow;
 		}
 
 		private void SetFlags(MobileAsset a)
 		{
 			var children = D.Assets.Where(c => !c.IsDeleted && c.ParentAsset?.AssetId == a.AssetId).ToList();
 			children.ForEach(SetFlags);
-			a.HasMeasurementValueNeeded = D.AssetMeasurementTypes.Any(t => t.Asset.AssetId == a.AssetId && (SetNeededAndGet(t))) || children.Any(c => c.HasMeasurementValueNeeded);
-			a.HasFormValueNeeded = D.AssetFormTypes.Any(t => t.Asset.AssetId == a.AssetId && SetNeededAndGet(t)) || children.Any(c => c.HasFormValueNeeded);
+			a.HasMeasurementValueNeeded = D.AssetMeasurementTypes.Any(t => t.Asset.AssetId == a.AssetId && SetNeeded(t)) || children.Any(c => c.HasMeasurementValueNeeded);
+			a.HasFormValueNeeded = D.AssetFormTypes.Any(t => t.Asset.AssetId == a.AssetId && SetNeeded(t)) || children.Any(c => c.HasFormValueNeeded);
 			a.HasChildren = children.Count > 0;
 		}
-
-		private static bool SetNeededAndGet(MobileAssetMeasurementType t) { SetNeeded(t); return t.HasValueNeeded; }
-
-		private static bool SetNeededAndGet(MobileAssetFormType t) { SetNeeded(t); return t.HasValueNeeded; }
 
 		private void SetFlags(MobileAssetGroup g)
 		{

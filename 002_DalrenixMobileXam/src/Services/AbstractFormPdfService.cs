@@ -2,7 +2,6 @@
 // the platform decides where they live, writes them and opens one.
 using System.Net.Http;
 using System.Threading;
-using System.Threading.Tasks;
 using Task = System.Threading.Tasks.Task;
 
 using Dalrenix.Contract.Xam;

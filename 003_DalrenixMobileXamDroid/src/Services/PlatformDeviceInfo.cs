@@ -1,7 +1,6 @@
 // Android's IPlatformDeviceInfo: whether the device's clock shows 24 hours.
 using Android.App;
 
-using Dalrenix.Mobile.Xam;
 using Dalrenix.Mobile.Xam.Droid.Services;
 
 [assembly: Xamarin.Forms.Dependency(typeof(PlatformDeviceInfo))]
