@@ -29,6 +29,7 @@ namespace Dalrenix.Tests
 		/// <summary>Starts the app, again on the same data when it ran before (the database closed as the process ends).</summary>
 		void Start()
 		{
+			_h?.EndSync();
 			if (_h != null) DatabaseService.Instance.CloseAllConnections();
 			_h = AppHarness.Start(_server.Preferences, dataFolder: _h?.DataFolder);
 		}

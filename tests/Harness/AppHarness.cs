@@ -168,8 +168,17 @@ namespace Dalrenix.Tests.Harness
 
 		string LogTail(int lines) { lock (DeviceHost.LogLines) return string.Join("\n", DeviceHost.LogLines.Skip(Math.Max(0, DeviceHost.LogLines.Count - lines))); }
 
+		/// <summary>Ends a running (auto) sync as the app does on sign-out. Its awaits continue on this
+		/// queue only, so a sync left running would hold the sync lock past this app for good.</summary>
+		public void EndSync()
+		{
+			var syncEnded = Dalrenix.Mobile.Xam.Services.SyncService.Instance.Dispose();
+			RunUntil(() => syncEnded.IsCompleted, TimeSpan.FromSeconds(60), "the running sync to end");
+		}
+
 		public void Dispose()
 		{
+			EndSync();
 			try { Directory.Delete(DataFolder, true); } catch (IOException) { }
 		}
 	}
