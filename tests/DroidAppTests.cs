@@ -1,6 +1,5 @@
 // Tests of the app's start on the device stand-in, started as AndroidHost starts it.
 using System.Collections.Generic;
-using System.Linq;
 using Android;
 using Dalrenix.Mobile.Xam;
 using Dalrenix.Mobile.Xam.Pages;

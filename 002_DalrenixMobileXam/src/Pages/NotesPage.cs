@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading.Tasks;
 using Task = System.Threading.Tasks.Task;
 using Xamarin.Forms;
 using Dalrenix.Contract.Xam.Mobile;

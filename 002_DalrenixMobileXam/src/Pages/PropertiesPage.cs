@@ -8,7 +8,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Task = System.Threading.Tasks.Task;
 using Xamarin.Forms;
-using Dalrenix.Contract.Xam;
 using Dalrenix.Contract.Xam.Mobile;
 using Dalrenix.Mobile.Xam.Services;
 using Dalrenix.Mobile.Xam.UiComponents;
