@@ -327,26 +327,10 @@ namespace Dalrenix.Mobile.Xam.Pages
             ShowState(false, false);
         }
 
-        /// <summary>
-        /// Stops at the first invalid row with its message, as the asset tabs do.
-        /// </summary>
-        async Task<bool> Validate()
-        {
-            foreach (var model in _taskFieldModels)
-            {
-                if (!model.IsValid)
-                {
-                    await DisplayAlert("Save Failed", model.InvalidMessage, "OK");
-                    return false;
-                }
-            }
-            return true;
-        }
-
         async void SaveButton_Clicked(object sender, EventArgs e)
         {
             var task = _openTask;
-            if (task == null || !await Validate())
+            if (task == null || !await Validate(this, _taskFieldModels))
                 return;
 
             task.Title = _titleModel.CurrentValue;
