@@ -25,7 +25,8 @@ namespace Dalrenix.Tests
 
 		public FormsNotesTests()
 		{
-			// The tank gets a form whose Volume is calculated from its Depth, and an Inspector it needs.
+			// The tank gets a form whose Volume is calculated from its Depth, an Inspector it needs and
+			// an optional Photo.
 			_server = new ServerHarness(data =>
 			{
 				FormTypeField Field(int order, string name, Guid dataTypeId) => new FormTypeField
@@ -37,11 +38,13 @@ namespace Dalrenix.Tests
 				volume.Expression = "[Field:Depth] * 12.5";
 				var inspector = Field(3, "Inspector", DataType.TextTypeId);
 				inspector.IsRequired = true;
+				var photo = Field(4, "Photo", DataType.TextTypeId);
+				photo.IsAttachment = true;
 				var type = data.FormTypes[0];
 				data.FormTypes.Add(new MobileFormType
 				{
 					FormTypeId = TankCheckId, Name = "Tank Check", AssetType = data.Assets.Single(a => a.AssetId == TankId).AssetType,
-					Fields = new List<FormTypeField> { Field(1, "Depth", DataType.DecimalTypeId), volume, inspector },
+					Fields = new List<FormTypeField> { Field(1, "Depth", DataType.DecimalTypeId), volume, inspector, photo },
 					CompanyId = type.CompanyId, CreateDate = type.CreateDate, CreateUser = type.CreateUser, LastModifiedDate = type.LastModifiedDate, LastModifiedUser = type.LastModifiedUser
 				});
 				var link = data.AssetFormTypes[0];
@@ -121,14 +124,22 @@ namespace Dalrenix.Tests
 			MessagingCenter.Unsubscribe<FormsPage, DateTime>(this, "FormEffectiveDateChanged");
 			var form = Assert.Single(Db.GetForms(TankId).Result);
 			Assert.Equal(effectiveDate, form.EffectiveDate);
-			Assert.Equal(new[] { "2", "25", "Ann" }, form.Values.Select(v => v.ValueText));
+			Assert.Equal(new[] { "2", "25", "Ann", null }, form.Values.Select(v => v.ValueText));
 			Assert.False(Db.GetAsset(TankId).HasFormValueNeeded || sent.HasFormValueNeeded || tab.HasValueNeeded || tab.IsDirty);
 			_app.RunUntil(() => Db.GetForms(TankId).Result.Single().WellKnownText == "POINT (-0.125 51.5)", what: "the form's location");
+
+			// A note saved after the form, whose Photo was left empty, is synced with it.
+			var notes = _app.ShowTab<NotesPage>();
+			Tap(notes, "New");
+			Shown<Editor>(notes).Single().Text = "Depth checked";
+			Tap(notes, "Save");
+			_app.ShowTab<FormsPage>();
 
 			// Once synced, the saved form opens read-only and its PDF comes from the server.
 			_app.TapToolbarItem("Sync");
 			_app.RunUntil(() => _app.Find<Button>("DismissButton").Text == "OK", TimeSpan.FromSeconds(60), "the sync");
 			Assert.Equal("Sync completed successfully.", _app.Find<Label>("InfoLabel").Text);
+			Assert.Equal((1, 1), (_server.Data.Forms.Count(f => f.Asset.AssetId == TankId), _server.Data.Notes.Count(n => n.NoteHTML.Contains("Depth checked"))));
 			_app.Tap(_app.Find<Button>("DismissButton"));
 			_app.RunUntil(() => _app.ModalStack.Count == 0, what: "the sync page to close");
 			TapFirstItem(tab);

@@ -234,5 +234,40 @@ namespace Dalrenix.Tests
             Assert.ThrowsAny<OperationCanceledException>(() => Run(sync));
             Assert.Equal((1, lastSync), (Db.GetUnsyncedNotes().Count, Db.GetLastSyncDate()));
         }
+
+        [Fact]
+        public void ASyncCancelledWhileAnUploadIsAnsweredKeepsTheServersRow()
+        {
+            SignInAndSync();
+            var date = DateTime.Now.Date.AddHours(9);
+            var pressure = Db.GetMeasurementTypesWithPreviousValue(PumpId, date).Single(t => t.Name == "Discharge Pressure");
+            Db.InsertMeasurement(new MobileMeasurement { Asset = Db.GetAsset(PumpId), MeasurementType = pressure, ValueText = "120", IsValid = true, EffectiveDate = date });
+            // The server stores the automatic sync's upload, then holds its answer until the user's
+            // sync has cancelled the automatic one.
+            var stored = new TaskCompletionSource<bool>();
+            var answer = new TaskCompletionSource<bool>();
+            _server.Use = async (ctx, next) =>
+            {
+                if (ctx.Request.Method != "POST" || !ctx.Request.Path.Value.EndsWith("/Measurements")) { await next(); return; }
+                var body = ctx.Response.Body;
+                ctx.Response.Body = new System.IO.MemoryStream();
+                await next();
+                stored.TrySetResult(true);
+                await answer.Task;
+                ctx.Response.Body.Position = 0;
+                await ctx.Response.Body.CopyToAsync(body);
+            };
+
+            var auto = SyncService.Instance.AutoSyncIfNecessary();
+            _device.RunUntil(() => stored.Task.IsCompleted, what: "the upload stored");
+            var sync = SyncService.Instance.Sync(null, CancellationToken.None, false);
+            answer.SetResult(true);
+            Run(auto);
+            Run(sync);
+            Sync();
+
+            Assert.Single(_server.Data.Measurements, m => m.ValueText == "120");
+            Assert.Single(Db.GetMeasurements(PumpId), m => m.ValueText == "120");
+        }
     }
 }

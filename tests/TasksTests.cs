@@ -3,12 +3,17 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Threading;
 using Android;
 using Dalrenix.Contract.Xam;
 using Dalrenix.Contract.Xam.Mobile;
 using Dalrenix.Mobile.Xam.Pages;
 using Dalrenix.Mobile.Xam.Services;
 using Dalrenix.Tests.Harness;
+using Newtonsoft.Json;
 using Xamarin.Forms;
 using Xunit;
 
@@ -34,9 +39,11 @@ namespace Dalrenix.Tests
 			_h.Dispose();
 		}
 
+		ToolbarItem TasksItem => ((MainPage)_h.App.MainPage).Detail.ToolbarItems.Single(t => t.Text.StartsWith("Tasks"));
+
 		TasksPage OpenTasks()
 		{
-			_h.TapToolbarItem(((MainPage)_h.App.MainPage).Detail.ToolbarItems.Single(t => t.Text.StartsWith("Tasks")).Text);
+			_h.TapToolbarItem(TasksItem.Text);
 			return _h.WaitForPage<TasksPage>();
 		}
 
@@ -85,7 +92,7 @@ namespace Dalrenix.Tests
 			Assert.Equal((true, "Tank T-1", "admin", TaskStatusType.NewTypeId), (saved.SendNotification, saved.Asset.Name, saved.AssignedToUser.UserName, saved.TaskStatusType.TaskStatusTypeId.Value));
 			Assert.NotNull(Assert.Single(saved.Attachments).FileSize);
 			Assert.Equal(new[] { "Check vibration" }, Titles);
-			Assert.Equal("Tasks (1)", ((MainPage)_h.App.MainPage).Detail.ToolbarItems.Single(t => t.Text.StartsWith("Tasks")).Text);
+			Assert.Equal("Tasks (1)", TasksItem.Text);
 
 			Filter();
 			Assert.Equal(new[] { "Check vibration", "Replace seal" }, Titles.OrderBy(t => t));
@@ -105,13 +112,38 @@ namespace Dalrenix.Tests
 			var onServer = _server.Data.Tasks.Single(t => t.Title == "Check vibration");
 			Assert.Equal((true, Guid.Parse("10000000-0000-0000-0000-000000000001")), (onServer.SendNotification, onServer.AssignedToUser.UserId.Value));
 			Assert.Equal(onServer.Attachments.Single().FileSize, new System.IO.FileInfo(ServerFile()).Length);
+		}
 
-			// The sync brings the task back, sent with Notify to the signed-in user: its notification
-			// opens it.
-			_h.RunUntil(() => DeviceHost.Notifications.Values.Any(n => n.Title == "Check vibration"), what: "the task's notification");
-			DeviceHost.Tap(DeviceHost.Notifications.Values.Single(n => n.Title == "Check vibration"));
-			Assert.Equal("Check vibration", _h.Answer("OK").Title);
-			_h.RunUntil(() => !Shown(List) && _h.FindAll<Label>().Any(l => l.Text == "Check vibration" && Shown(l)), what: "the task in the viewer");
+		[Fact]
+		public void ATaskAssignedOnAnotherDeviceIsCountedAndNotifiedOnceAndNotForTheUsersOwnEdit()
+		{
+			// On another device tech assigns admin a task, sent with Notify.
+			var task = _server.Data.Tasks.Single();
+			(task.TaskId, task.Title, task.SendNotification, task.AssignedToUser) = (null, "Inspect valve", true, new User { UserId = Guid.Parse("10000000-0000-0000-0000-000000000001") });
+			using (var client = new HttpClient { BaseAddress = new Uri(_server.Url) })
+			{
+				client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("tech:tech123")));
+				client.PostAsync("mobile/Sync/Tasks", new StringContent(JsonConvert.SerializeObject(task), Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+			}
+			int Notified() => _h.Log.Split('\n').Count(l => l.Contains("notify") && l.Contains("\"Inspect valve\""));
+
+			_h.Sync();
+			Assert.Equal("Tasks (1)", TasksItem.Text);
+			_h.Sync();
+			Assert.Equal(1, Notified());
+
+			// Its notification opens it; the user's own edit, synced, is not notified.
+			DeviceHost.Tap(DeviceHost.Notifications.Values.Single());
+			Assert.Equal("Inspect valve", _h.Answer("OK").Title);
+			_h.RunUntil(() => !Shown(List) && _h.FindAll<Label>().Any(l => l.Text == "Inspect valve" && Shown(l)), what: "the task in the viewer");
+			_h.Tap(Button("Close"));
+			Select("Inspect valve");
+			_h.Tap(Button("Edit"));
+			Choice("In Progress").SelectedItem = "In Progress";
+			_h.Tap(Button("Save"));
+			var sync = SyncService.Instance.Sync(null, CancellationToken.None, false);
+			_h.RunUntil(() => sync.IsCompleted, TimeSpan.FromSeconds(60), "the sync");
+			Assert.Equal((TaskStatusType.InProgressTypeId, 1), (_server.Data.Tasks.Single(t => t.Title == "Inspect valve").TaskStatusType.TaskStatusTypeId, Notified()));
 		}
 
 		[Fact]

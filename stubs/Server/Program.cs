@@ -38,13 +38,15 @@ namespace Dalrenix.Server
 			app.WaitForShutdown();
 		}
 
-		/// <summary>Starts the server on 127.0.0.1 (port 0 = a free one); url ends with '/'.</summary>
-		public static WebApplication Start(string dataFile, out string url, int port = 0)
+		/// <summary>Starts the server on 127.0.0.1 (port 0 = a free one); url ends with '/'. use: a
+		/// middleware that each request passes through first.</summary>
+		public static WebApplication Start(string dataFile, out string url, int port = 0, Func<HttpContext, Func<Task>, Task> use = null)
 		{
 			var builder = WebApplication.CreateSlimBuilder();
 			builder.Logging.ClearProviders();
 			builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
 			var app = builder.Build();
+			if (use != null) app.Use(use);
 			new Endpoints(new Store(dataFile)).Map(app);
 			app.Start();
 			url = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First() + "/";

@@ -39,6 +39,16 @@ namespace Dalrenix.Tests.Harness
 			return main;
 		}
 
+		/// <summary>Taps Sync in the toolbar, waits for the sync to end well and closes its page.</summary>
+		public static void Sync(this AppHarness h)
+		{
+			h.TapToolbarItem("Sync");
+			h.RunUntil(() => h.Find<Button>("DismissButton").Text == "OK", SyncTimeout, "the sync");
+			Xunit.Assert.Equal("Sync completed successfully.", h.Find<Label>("InfoLabel").Text);
+			h.Tap(h.Find<Button>("DismissButton"));
+			h.RunUntil(() => h.ModalStack.Count == 0, what: "the sync page to close");
+		}
+
 		/// <summary>Taps the rows named in the asset menu, one selector after another, as a user does.</summary>
 		public static void OpenAsset(this AppHarness h, params string[] names)
 		{

@@ -4,7 +4,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Dalrenix.Server;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 
 namespace Dalrenix.Tests.Harness
@@ -19,6 +21,8 @@ namespace Dalrenix.Tests.Harness
 		/// <summary>The server's address, ending with '/'.</summary>
 		public string Url { get; }
 		public string DataFile { get; }
+		/// <summary>When set, each request passes through it before the server's endpoint.</summary>
+		public Func<HttpContext, Func<Task>, Task> Use { get; set; }
 
 		/// <summary>seed: changes to the server's data before it starts.</summary>
 		public ServerHarness(Action<Data> seed = null)
@@ -34,7 +38,7 @@ namespace Dalrenix.Tests.Harness
 			}
 			// Started and stopped off the device's main thread, whose queue nobody may be running.
 			string url = null;
-			_app = System.Threading.Tasks.Task.Run(() => Program.Start(DataFile, out url)).Result;
+			_app = System.Threading.Tasks.Task.Run(() => Program.Start(DataFile, out url, 0, (ctx, next) => Use == null ? next() : Use(ctx, next))).Result;
 			Url = url;
 		}
 

@@ -347,6 +347,7 @@ namespace Dalrenix.Mobile.Xam.Pages {
 
 			// Refresh current tasks selection.
 			RefreshTasksPage();
+			RefreshTaskCount();
 		}
 
 		private void RefreshAssetPage() {

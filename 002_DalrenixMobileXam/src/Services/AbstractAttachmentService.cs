@@ -51,10 +51,12 @@ namespace Dalrenix.Mobile.Xam.Services
         }
 
         /// <summary>
-        /// Reads the cached file into Content; an attachment with no cached file is left as it is.
+        /// Reads the cached file into Content; an attachment with no cached file, or with no file at
+        /// all (an attachment field left empty), is left as it is.
         /// </summary>
         public async Task LoadAttachmentContent(Attachment attachment, CancellationToken cancelToken)
         {
+            if (attachment.Name == null) return;
             string filePath = GetAttachmentFilePath(attachment, false);
             if (_file.Exists(filePath))
                 attachment.Content = await Task.Run(() => _file.ReadAllBytes(filePath), cancelToken);

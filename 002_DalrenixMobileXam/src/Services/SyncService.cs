@@ -173,13 +173,15 @@ namespace Dalrenix.Mobile.Xam.Services
                 // server id is mapped from the local one, and the copy is stored as synced.
                 bool MapId(Guid? localId, Guid? serverId) => localId == serverId || db.InsertTransientIdMapping(localId.Value, serverId.Value);
 
+                // A cancel is honoured between items (Report), never inside one: the server may have
+                // stored an upload already, so its answer is always awaited and applied.
                 async Task Upload<T, TSaved>(SyncProgressSteps step, string kind, List<T> items, Func<T, TSaved, bool> markSynced, Func<T, TSaved, Task> afterSend = null)
                 {
                     Report(step);
                     for (int i = 0; i < items.Count; i++)
                     {
                         Report(step, i + 1, items.Count);
-                        var saved = await Post<TSaved>(client, $"mobile/Sync/{kind}", items[i], token);
+                        var saved = await Post<TSaved>(client, $"mobile/Sync/{kind}", items[i]);
                         if (afterSend != null) await afterSend(items[i], saved);
                         if (!markSynced(items[i], saved))
                         {
@@ -204,7 +206,7 @@ namespace Dalrenix.Mobile.Xam.Services
                 }, async (a, s) =>
                 {
                     if (!a.IsDeleted && contents[a]?.Length > 0)
-                        await PostContent(client, $"mobile/Attachments/{s.AttachmentId}/Content", contents[a], token);
+                        await PostContent(client, $"mobile/Attachments/{s.AttachmentId}/Content", contents[a]);
                 });
 
                 await Upload<MobileForm, MobileForm>(SyncProgressSteps.UploadForms, "Forms", forms, (f, s) =>
@@ -221,7 +223,7 @@ namespace Dalrenix.Mobile.Xam.Services
                         foreach (var a in t.Attachments ?? new List<TaskAttachment>())
                         {
                             if (taskAttachmentBytes.TryGetValue(a.TaskAttachmentId.Value, out var bytes))
-                                await PostContent(client, $"mobile/TaskAttachments/{a.TaskAttachmentId}/Content", bytes, token);
+                                await PostContent(client, $"mobile/TaskAttachments/{a.TaskAttachmentId}/Content", bytes);
                         }
                     });
 
@@ -296,10 +298,13 @@ namespace Dalrenix.Mobile.Xam.Services
                 Report(SyncProgressSteps.DownloadTasks);
                 foreach (var t in await Download<MobileTask>("Tasks"))
                 {
+                    var known = t.IsDeleted ? null : (await db.GetTasks(t.TaskId))?.SingleOrDefault();
                     Apply(t.IsDeleted ? db.DeleteTask(t) : db.InsertTask(t, false) != null);
-                    // A task sent with Notify to the signed-in user shows a local notification
-                    // that opens it when tapped (App.NotificationTapped).
-                    if (!t.IsDeleted && t.SendNotification && t.AssignedToUser?.UserId == UserService.Instance.UserId)
+                    // A task sent with Notify that is new to this device or newly assigned to the
+                    // signed-in user shows a local notification that opens it when tapped
+                    // (App.NotificationTapped). The user's own uploads came back theirs already.
+                    var userId = UserService.Instance.UserId;
+                    if (!t.IsDeleted && t.SendNotification && t.AssignedToUser?.UserId == userId && known?.AssignedToUser?.UserId != userId)
                         Xamarin.Forms.DependencyService.Get<INotificationService>().ShowNotification(t.Title, t.Description, "Task", t.TaskId.ToString());
                 }
                 Report(SyncProgressSteps.DownloadProperties);
@@ -362,17 +367,17 @@ namespace Dalrenix.Mobile.Xam.Services
             }
         }
 
-        private static async System.Threading.Tasks.Task<T> Post<T>(HttpClient client, string path, object item, CancellationToken token)
+        private static async System.Threading.Tasks.Task<T> Post<T>(HttpClient client, string path, object item)
         {
-            using (var response = await client.PostAsync(path, new StringContent(JsonConvert.SerializeObject(item), Encoding.UTF8, "application/json"), token))
+            using (var response = await client.PostAsync(path, new StringContent(JsonConvert.SerializeObject(item), Encoding.UTF8, "application/json")))
             {
                 return await Read<T>(response);
             }
         }
 
-        private static async Task PostContent(HttpClient client, string path, byte[] content, CancellationToken token)
+        private static async Task PostContent(HttpClient client, string path, byte[] content)
         {
-            using (var response = await client.PostAsync(path, new ByteArrayContent(content), token))
+            using (var response = await client.PostAsync(path, new ByteArrayContent(content)))
             {
                 await Read<long>(response);
             }

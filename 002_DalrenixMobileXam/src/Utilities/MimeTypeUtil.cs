@@ -3,9 +3,12 @@ namespace Dalrenix.Mobile.Xam.Utilities
 {
     public static class MimeTypeUtil
     {
+        /// <summary>
+        /// A value with no file, such as an attachment field left empty, has no type and is no image.
+        /// </summary>
         public static bool IsImage(this string mimeType)
         {
-            return Contract.Xam.Utilities.IsImage(mimeType);
+            return mimeType != null && Contract.Xam.Utilities.IsImage(mimeType);
         }
     }
 }
