@@ -37,10 +37,10 @@ namespace Dalrenix.Tests
 		MainPage Main => (MainPage)_h.App.MainPage;
 
 		/// <summary>Starts the app and signs in, leaving the asset menu open.</summary>
-		MainPage SignIn()
+		MainPage SignIn(bool rememberMe = false)
 		{
 			Start();
-			_h.LogIn("tech", "tech123");
+			_h.LogIn("tech", "tech123", rememberMe);
 			return _h.WaitForMainPage();
 		}
 
@@ -111,7 +111,7 @@ namespace Dalrenix.Tests
 		[Fact]
 		public void SyncFromMainPageResetAndCancelThenSignOut()
 		{
-			SignIn();
+			SignIn(rememberMe: true);
 			var list = _h.Find<ListView>("AssetSelectorListView");
 			_h.RunUntil(() => list.ItemsSource != null, what: "asset menu");
 			var items = list.ItemsSource;
@@ -159,7 +159,8 @@ namespace Dalrenix.Tests
 			_h.RunUntil(() => sync.FindByName<Label>("InfoLabel").Text == "Sync cancelled.", what: "cancelled");
 			Assert.Empty(_h.ModalStack);
 
-			// Sign out during a sync: the sync stopped, LoginPage, the stored password forgotten, the database closed.
+			// Sign out during a sync: the sync stopped, LoginPage, the stored password forgotten, the database closed;
+			// the next start asks for the password again.
 			Assert.NotNull(DatabaseService.Instance.GetLastSyncDate());
 			var running = SyncService.Instance.Sync(null, System.Threading.CancellationToken.None, false);
 			TapMainItem("Sign Out");
@@ -168,6 +169,8 @@ namespace Dalrenix.Tests
 			Assert.Equal("tech", _h.Find<Entry>("UsernameEntry").Text);
 			Assert.Null(CredentialService.ReadCredentials().Result.Password);
 			Assert.Null(DatabaseService.Instance.GetLastSyncDate());
+			Start();
+			Assert.IsType<LoginPage>(_h.App.MainPage);
 		}
 
 		[Fact]

@@ -190,6 +190,7 @@ namespace Dalrenix.Mobile.Xam.Services
 
 				credentials.Password = null;
 				credentials.RememberMe = false;
+				_currentCredentials = credentials;
 				await CredentialService.WriteCredentials(credentials);
 			}
 			finally
