@@ -63,11 +63,13 @@ namespace Dalrenix.Tests
 		public void LogInBrowseAndChangeSettingsAreKeptAtTheNextStart()
 		{
 			Start();
-			// Eight taps on the version label open DeviceInfoPage; its button returns to the login form.
+			// Eight taps on the version label open DeviceInfoPage, with the screen's size in units (1080 x 1920
+			// pixels at density 2); its button returns to the login form.
 			var login = _h.WaitForPage<LoginPage>();
 			for (int i = 0; i < 8; i++) _h.Tap(_h.Find<Button>("VersionLabelButton"));
 			var info = _h.WaitForPage<DeviceInfoPage>();
 			Assert.Contains(info.FindByName<StackLayout>("LabelColumn").Children.OfType<Label>(), l => l.Text == "App Version: ");
+			Assert.Equal(new[] { "540", "960" }, info.FindByName<StackLayout>("ValueColumn").Children.OfType<Label>().TakeLast(2).Select(l => l.Text));
 			_h.Tap(_h.Find<Button>("DismissButton"));
 			Assert.Same(login, _h.App.MainPage);
 

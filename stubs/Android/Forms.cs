@@ -233,6 +233,7 @@ namespace Xamarin.Forms.Platform.Android
 			if (page == null)
 				return;
 			Render(page);
+			page.Layout(new Rectangle(Point.Zero, Device.Info.ScaledScreenSize));
 			global::Android.DeviceHost.Log("Forms", $"appearing {page.GetType().Name} \"{page.Title}\"");
 			page.SendAppearing();
 			foreach (Page child in Visible(page))
