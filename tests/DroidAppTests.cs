@@ -44,6 +44,7 @@ namespace Dalrenix.Tests
 			using var server = new ServerHarness();
 			using var h = AppHarness.Start(server.Preferences);
 			var activity = h.Activity;
+			Assert.Contains("FirebaseMessaging: subscribe Test", h.Log);
 			DeviceHost.ReceivePush(new Firebase.Messaging.RemoteMessage("m-1", "Inspection due", "Pump 7 is due",
 				new Dictionary<string, string> { ["ShouldAlert"] = "true" }));
 

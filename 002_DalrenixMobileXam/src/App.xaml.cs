@@ -41,6 +41,9 @@ namespace Dalrenix.Mobile.Xam
 				ILocalize localize = DependencyService.Get<ILocalize>();
 				var current = localize.GetCurrentCultureInfo();
 				localize.SetLocale(current);
+#if DEBUG
+				DependencyService.Get<AbstractFirebaseCloudMessagingService>().SubscribeTopic(DebugFcmTopic);
+#endif
 			}
 
 			MainPage = new BusyPage();
