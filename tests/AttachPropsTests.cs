@@ -222,5 +222,19 @@ namespace Dalrenix.Tests
 			Assert.Equal("There is already an asset with this barcode.", _app.Answer("OK").Message);
 			Assert.Null(Db.GetAsset(MotorId).Barcode);
 		}
+
+		[Fact]
+		public void NavigateOpensTheMapAtTheAssetOrSaysItHasNoLocation()
+		{
+			SignIn();
+			OpenTab<PropertiesPage>("North Plant", "Pump House", "Pump P-101");
+			Main.IsPresented = false;
+			_app.TapToolbarItem("Navigate");
+			Assert.Contains("Map: open 29.7604,-95.3698 \"Pump P-101\"", _app.Log);
+
+			_app.OpenAsset("Motor M-101");
+			_app.TapToolbarItem("Navigate");
+			Assert.Equal("This asset does not have a valid location.", _app.Answer("OK").Message);
+		}
 	}
 }

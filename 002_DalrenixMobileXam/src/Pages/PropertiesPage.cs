@@ -47,6 +47,7 @@ namespace Dalrenix.Mobile.Xam.Pages
 
 			CancelButton.Clicked += (sender, e) => LoadPropertiesAsync().Forget();
 			SaveButton.Clicked += SaveButton_Clicked;
+			ToolbarItems.Add(new ToolbarItem("Navigate", null, NavigateToAsset));
 		}
 
 		/// <summary>
@@ -172,6 +173,16 @@ namespace Dalrenix.Mobile.Xam.Pages
 			{
 				await Save();
 			}
+		}
+
+		/// <summary>
+		/// Opens the map at the asset's location; a message tells the user when it cannot.
+		/// </summary>
+		private async void NavigateToAsset()
+		{
+			string message = await NavigationUtil.Navigate(_asset?.WellKnownText, _asset?.Name);
+			if (message != null)
+				await DisplayAlert("Navigation Failed", message, "OK");
 		}
 
 		private async Task Save()
