@@ -164,12 +164,18 @@ namespace Dalrenix.Tests
 			var form = new Form { FormId = Guid.NewGuid() };
 			_server = new ServerHarness();
 			var type = _server.Data.AssetFormTypes[0];
-			Upload("Sync/Forms", new StringContent(JsonConvert.SerializeObject(new MobileForm { FormId = form.FormId, FormType = type.FormType, Asset = type.Asset, EffectiveDate = DateTime.Now, Values = new List<FormFieldValue>() }), Encoding.UTF8, "application/json"));
+			var formType = _server.Data.FormTypes.Single(t => t.FormTypeId == type.FormType.FormTypeId);
+			// A multi-line answer is written a line at a time.
+			var remarks = new FormFieldValue { FormTypeField = formType.Fields.Single(f => f.Name == "Remarks"), ValueText = "Seal weeps\nat the flange" };
+			Upload("Sync/Forms", new StringContent(JsonConvert.SerializeObject(new MobileForm { FormId = form.FormId, FormType = type.FormType, Asset = type.Asset, EffectiveDate = DateTime.Now, Values = new List<FormFieldValue> { remarks } }), Encoding.UTF8, "application/json"));
 			var pdfs = DependencyService.Get<AbstractFormPdfService>();
 
 			Run(pdfs.DownloadPdf(form, CancellationToken.None));
 			using (var pdf = PdfDocument.Open(pdfs.GetPdfFilePath(form)))
-				Assert.Contains(_server.Data.FormTypes.Single(t => t.FormTypeId == type.FormType.FormTypeId).Name, pdf.GetPage(1).Text);
+			{
+				Assert.Contains(formType.Name, pdf.GetPage(1).Text);
+				Assert.Contains("at the flange", pdf.GetPage(1).GetWords().GroupBy(w => w.Letters[0].StartBaseLine.Y).Select(line => string.Join(" ", line.Select(w => w.Text))));
+			}
 			Assert.True(pdfs.OpenPdf(form, out string error));
 			Assert.Contains($"{form.FormId}.pdf typ=application/pdf", _device.Log);
 		}

@@ -440,7 +440,7 @@ namespace Dalrenix.Server
 					foreach (var field in (type?.Fields ?? new List<FormTypeField>()).OrderBy(x => x.DisplayOrder))
 					{
 						var value = form.Values?.FirstOrDefault(v => v.FormTypeField?.FormTypeFieldId == field.FormTypeFieldId);
-						lines.Add($"{field.Label ?? field.Name}: {(field.IsAttachment ? value?.FileName : value?.ValueText)}");
+						lines.AddRange($"{field.Label ?? field.Name}: {(field.IsAttachment ? value?.FileName : value?.ValueText)}".Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.None));
 					}
 					var builder = new PdfDocumentBuilder();
 					var font = builder.AddStandard14Font(Standard14Font.Helvetica);
