@@ -3,15 +3,12 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text;
 using Dalrenix.Contract.Xam;
 using Dalrenix.Contract.Xam.Mobile;
 using Dalrenix.Mobile.Xam.Pages;
 using Dalrenix.Mobile.Xam.Services;
 using Dalrenix.Tests.Harness;
-using Newtonsoft.Json;
 using SkiaSharp;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -72,25 +69,6 @@ namespace Dalrenix.Tests
 			return _app.ShowTab<T>();
 		}
 
-		void Sync()
-		{
-			// The asset menu closes (as a swipe does) to show the main page's toolbar.
-			Main.IsPresented = false;
-			_app.TapToolbarItem("Sync");
-			var dismiss = _app.WaitForPage<SyncPage>().FindByName<Button>("DismissButton");
-			_app.RunUntil(() => dismiss.Text == "OK", TimeSpan.FromSeconds(60), "the sync");
-			_app.Tap(dismiss);
-		}
-
-		/// <summary>Stores an attachment on the server as another device's upload would.</summary>
-		void UploadToServer(MobileAttachment attachment)
-		{
-			using var client = new HttpClient();
-			client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:admin123")));
-			var response = client.PostAsync(_server.Url + "mobile/Sync/Attachments", new StringContent(JsonConvert.SerializeObject(attachment), Encoding.UTF8, "application/json")).Result;
-			Assert.True(response.IsSuccessStatusCode);
-		}
-
 		/// <summary>A picture file in the device's data folder, for the camera to see.</summary>
 		string Picture()
 		{
@@ -125,7 +103,7 @@ namespace Dalrenix.Tests
 			Assert.True(File.Exists(service.GetAttachmentFilePath(attachment, false)));
 			Assert.NotNull(Assert.Single(list.ItemsSource.Cast<AttachmentsPage.AttachmentsListItem>()).Preview);
 
-			Sync();
+			_app.Sync();
 			var onServer = Assert.Single(_server.Data.Attachments);
 			Assert.Equal((attachment.Name, "Seal weeps"), (onServer.Name, onServer.Description));
 			Assert.Equal(new FileInfo(service.GetAttachmentFilePath(attachment, false)).Length, onServer.FileSize);
@@ -135,8 +113,8 @@ namespace Dalrenix.Tests
 		public void AttachmentOnTheServerIsDownloadedAndOpenedWhenViewed()
 		{
 			byte[] manual = Encoding.ASCII.GetBytes("%PDF-1.4 pump manual");
-			UploadToServer(new MobileAttachment { Name = "manual.pdf", FileType = "application/pdf", Asset = new MobileAsset { AssetId = PumpId }, Content = manual });
-			UploadToServer(new MobileAttachment { Name = "lost.pdf", FileType = "application/pdf", Asset = new MobileAsset { AssetId = PumpId } });
+			_server.Upload("Attachments", new MobileAttachment { Name = "manual.pdf", FileType = "application/pdf", Asset = new MobileAsset { AssetId = PumpId }, Content = manual }, "admin", "admin123");
+			_server.Upload("Attachments", new MobileAttachment { Name = "lost.pdf", FileType = "application/pdf", Asset = new MobileAsset { AssetId = PumpId } }, "admin", "admin123");
 			SignIn();
 			var page = OpenTab<AttachmentsPage>("North Plant", "Pump House", "Pump P-101");
 			var list = Tree(page).OfType<ListView>().Single();

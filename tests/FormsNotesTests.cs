@@ -136,12 +136,8 @@ namespace Dalrenix.Tests
 			_app.ShowTab<FormsPage>();
 
 			// Once synced, the saved form opens read-only and its PDF comes from the server.
-			_app.TapToolbarItem("Sync");
-			_app.RunUntil(() => _app.Find<Button>("DismissButton").Text == "OK", TimeSpan.FromSeconds(60), "the sync");
-			Assert.Equal("Sync completed successfully.", _app.Find<Label>("InfoLabel").Text);
+			_app.Sync();
 			Assert.Equal((1, 1), (_server.Data.Forms.Count(f => f.Asset.AssetId == TankId), _server.Data.Notes.Count(n => n.NoteHTML.Contains("Depth checked"))));
-			_app.Tap(_app.Find<Button>("DismissButton"));
-			_app.RunUntil(() => _app.ModalStack.Count == 0, what: "the sync page to close");
 			TapFirstItem(tab);
 			Tap(tab, "Forms");
 			TapFirstItem(tab);

@@ -3,9 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text;
 using System.Threading;
 using Android;
 using Dalrenix.Contract.Xam;
@@ -13,7 +10,6 @@ using Dalrenix.Contract.Xam.Mobile;
 using Dalrenix.Mobile.Xam.Pages;
 using Dalrenix.Mobile.Xam.Services;
 using Dalrenix.Tests.Harness;
-using Newtonsoft.Json;
 using Xamarin.Forms;
 using Xunit;
 
@@ -120,11 +116,7 @@ namespace Dalrenix.Tests
 			// On another device tech assigns admin a task, sent with Notify.
 			var task = _server.Data.Tasks.Single();
 			(task.TaskId, task.Title, task.SendNotification, task.AssignedToUser) = (null, "Inspect valve", true, new User { UserId = Guid.Parse("10000000-0000-0000-0000-000000000001") });
-			using (var client = new HttpClient { BaseAddress = new Uri(_server.Url) })
-			{
-				client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("tech:tech123")));
-				client.PostAsync("mobile/Sync/Tasks", new StringContent(JsonConvert.SerializeObject(task), Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
-			}
+			_server.Upload("Tasks", task, "tech", "tech123");
 			int Notified() => _h.Log.Split('\n').Count(l => l.Contains("notify") && l.Contains("\"Inspect valve\""));
 
 			_h.Sync();

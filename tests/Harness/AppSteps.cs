@@ -39,9 +39,11 @@ namespace Dalrenix.Tests.Harness
 			return main;
 		}
 
-		/// <summary>Taps Sync in the toolbar, waits for the sync to end well and closes its page.</summary>
+		/// <summary>Closes the asset menu (as a swipe does), taps Sync in the toolbar, waits for the
+		/// sync to end well and closes its page.</summary>
 		public static void Sync(this AppHarness h)
 		{
+			((MainPage)h.App.MainPage).IsPresented = false;
 			h.TapToolbarItem("Sync");
 			h.RunUntil(() => h.Find<Button>("DismissButton").Text == "OK", SyncTimeout, "the sync");
 			Xunit.Assert.Equal("Sync completed successfully.", h.Find<Label>("InfoLabel").Text);

@@ -3,8 +3,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Dalrenix.Server;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
 using System.Threading.Tasks;
+using Dalrenix.Server;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
@@ -50,6 +53,14 @@ namespace Dalrenix.Tests.Harness
 
 		/// <summary>What the server holds now, as written to its data file.</summary>
 		public Data Data => JsonConvert.DeserializeObject<Data>(File.ReadAllText(DataFile));
+
+		/// <summary>Stores a row of this kind on the server as another device's upload would.</summary>
+		public void Upload(string kind, object row, string userName, string password)
+		{
+			using var client = new HttpClient();
+			client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes($"{userName}:{password}")));
+			client.PostAsync(Url + "mobile/Sync/" + kind, new StringContent(JsonConvert.SerializeObject(row), Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+		}
 
 		public void Dispose()
 		{
