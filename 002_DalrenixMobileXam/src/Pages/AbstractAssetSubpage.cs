@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Dalrenix.Contract.Xam.Mobile;
 using Dalrenix.Mobile.Xam.UiComponents;
 using Dalrenix.Mobile.Xam.UiComponents.Entities;
+using Dalrenix.Mobile.Xam.Utilities;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -27,8 +28,32 @@ namespace Dalrenix.Mobile.Xam.Pages
 			set => SetValue(HasValueNeededProperty, value);
 		}
 
+		private bool _isRefreshNeeded;
+
 		public virtual void RefreshIfNecessary()
 		{
+			if (!_isRefreshNeeded)
+				return;
+			_isRefreshNeeded = false;
+			Load();
+		}
+
+		/// <summary>
+		/// Reads the tab's content for Asset again; called by RefreshIfNecessary.
+		/// </summary>
+		protected virtual void Load()
+		{
+		}
+
+		/// <summary>
+		/// Marks the tab's content for a reload (or not), done at once when the tab is the current
+		/// one and otherwise when it is next shown.
+		/// </summary>
+		protected void RequestRefresh(ICurrentAssetTabChecker assetTabChecker, bool isNeeded = true)
+		{
+			_isRefreshNeeded = isNeeded;
+			if (assetTabChecker.IsCurrentTab(this))
+				RefreshIfNecessary();
 		}
 
 		/// <summary>

@@ -112,7 +112,6 @@ namespace Dalrenix.Mobile.Xam.Pages
 		private readonly ICurrentAssetTabChecker _assetTabChecker;
 		private readonly AbstractAttachmentService _attachmentService = DependencyService.Get<AbstractAttachmentService>();
 		private MobileAsset _asset;
-		private bool _isRefreshNeeded;
 		private List<MobileAttachmentCategory> _categories = new List<MobileAttachmentCategory>();
 		/// <summary>
 		/// The file row of the attachment in the editor; null while the list shows.
@@ -162,17 +161,12 @@ namespace Dalrenix.Mobile.Xam.Pages
 				CancelDownloads();
 				CloseEditor();
 				AssetPathLabel.SetPath(value);
-				_isRefreshNeeded = true;
-				if (_assetTabChecker.IsCurrentTab(this))
-					RefreshIfNecessary();
+				RequestRefresh(_assetTabChecker);
 			}
 		}
 
-		public override void RefreshIfNecessary()
+		protected override void Load()
 		{
-			if (!_isRefreshNeeded)
-				return;
-			_isRefreshNeeded = false;
 			LoadAttachmentsAsync().Forget();
 		}
 

@@ -70,7 +70,6 @@ namespace Dalrenix.Mobile.Xam.Pages
 
 		private readonly ICurrentAssetTabChecker _assetTabChecker;
 		private MobileAsset _asset;
-		private bool _isRefreshNeeded;
 		private MobileFormType _selectedFormType;
 		private View _listContent;
 		private View _listButtonsRow;
@@ -143,17 +142,12 @@ namespace Dalrenix.Mobile.Xam.Pages
 				_selectedFormType = null;
 				HasValueNeeded = value?.HasFormValueNeeded ?? false;
 				AssetPathLabel.SetPath(value);
-				_isRefreshNeeded = true;
-				if (_assetTabChecker.IsCurrentTab(this))
-					RefreshIfNecessary();
+				RequestRefresh(_assetTabChecker);
 			}
 		}
 
-		public override void RefreshIfNecessary()
+		protected override void Load()
 		{
-			if (!_isRefreshNeeded)
-				return;
-			_isRefreshNeeded = false;
 			(_selectedFormType == null ? ShowFormTypes() : ShowForms(_selectedFormType)).Forget();
 		}
 

@@ -25,7 +25,6 @@ namespace Dalrenix.Mobile.Xam.Pages
 		private readonly List<AbstractEntityViewModel<MobileMeasurementType>> _rows = new List<AbstractEntityViewModel<MobileMeasurementType>>();
 		private MobileAsset _asset;
 		private bool _isDirty;
-		private bool _isRefreshNeeded;
 		private bool _isSettingEffectiveDate;
 		private CancellationTokenSource _loadCancelSource;
 
@@ -141,18 +140,12 @@ namespace Dalrenix.Mobile.Xam.Pages
 				if (!EffectiveDateLockSwitch.IsLocked)
 					SetEffectiveDate(DateTime.Now);
 
-				_isRefreshNeeded = value != null;
-				if (_assetTabChecker.IsCurrentTab(this))
-					RefreshIfNecessary();
+				RequestRefresh(_assetTabChecker, value != null);
 			}
 		}
 
-		public override void RefreshIfNecessary()
+		protected override void Load()
 		{
-			if (!_isRefreshNeeded)
-				return;
-
-			_isRefreshNeeded = false;
 			LoadMeasurementTypesAsync(null).Forget();
 		}
 

@@ -30,7 +30,6 @@ namespace Dalrenix.Mobile.Xam.Pages
 
 		private readonly ICurrentAssetTabChecker _assetTabChecker;
 		private MobileAsset _asset;
-		private bool _isRefreshNeeded;
 		/// <summary>
 		/// The note in the editor (a new one has no id yet) and the text it was opened with.
 		/// </summary>
@@ -74,17 +73,12 @@ namespace Dalrenix.Mobile.Xam.Pages
 				_asset = value;
 				CloseEditor();
 				AssetPathLabel.SetPath(value);
-				_isRefreshNeeded = true;
-				if (_assetTabChecker.IsCurrentTab(this))
-					RefreshIfNecessary();
+				RequestRefresh(_assetTabChecker);
 			}
 		}
 
-		public override void RefreshIfNecessary()
+		protected override void Load()
 		{
-			if (!_isRefreshNeeded)
-				return;
-			_isRefreshNeeded = false;
 			LoadNotesAsync().Forget();
 		}
 

@@ -30,7 +30,6 @@ namespace Dalrenix.Mobile.Xam.Pages
 		private BarcodeEntityViewModel _barcodeModel;
 		private MobileAsset _asset;
 		private bool _isDirty;
-		private bool _isRefreshNeeded;
 
 		private BusyIndicator BusyIndicator;
 		private AssetPathLabel AssetPathLabel;
@@ -72,17 +71,12 @@ namespace Dalrenix.Mobile.Xam.Pages
 				_asset = value;
 				ShowRows(null);
 				AssetPathLabel.SetPath(value);
-				_isRefreshNeeded = value != null;
-				if (_assetTabChecker.IsCurrentTab(this))
-					RefreshIfNecessary();
+				RequestRefresh(_assetTabChecker, value != null);
 			}
 		}
 
-		public override void RefreshIfNecessary()
+		protected override void Load()
 		{
-			if (!_isRefreshNeeded)
-				return;
-			_isRefreshNeeded = false;
 			LoadPropertiesAsync().Forget();
 		}
 
