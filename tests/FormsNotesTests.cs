@@ -144,6 +144,9 @@ namespace Dalrenix.Tests
 			Tap(tab, "View");
 			Assert.Empty(Shown<Entry>(tab));
 			Assert.Contains(Shown<Label>(tab), l => l.Text == "25");
+			_app.Tap(Shown<Button>(tab).Single(b => (b.ImageSource as FileImageSource)?.File == "OpenInBrowserIcon.png"));
+			Assert.Equal(("Download Failed", "This field has no file."), (_app.Dialog().Title, _app.Dialog().Message));
+			_app.Answer("OK");
 			Tap(tab, "Close");
 			Tap(tab, "PDF");
 			_app.RunUntil(() => _app.Log.Contains("typ=application/pdf"), what: "the PDF viewer");

@@ -72,11 +72,12 @@ namespace Dalrenix.Mobile.Xam.Services
 
         /// <summary>
         /// Fetches the content from the server into the cache unless it is cached already.
-        /// Throws AttachmentException when the server cannot give it, TaskCanceledException when
-        /// cancelled.
+        /// Throws AttachmentException when there is no file (a field left empty) or the server
+        /// cannot give it, TaskCanceledException when cancelled.
         /// </summary>
         public async Task DownloadAttachmentContent(Attachment attachment, CancellationToken cancelToken)
         {
+            if (attachment.Name == null) throw new AttachmentException("This field has no file.");
             string filePath = GetAttachmentFilePath(attachment);
             if (_file.Exists(filePath)) return;
 
