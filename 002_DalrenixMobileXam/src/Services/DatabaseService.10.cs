@@ -259,7 +259,8 @@ namespace Dalrenix.Mobile.Xam.Services
                     var sql = @"SELECT 
                               t.TaskId, t.Title, t.AssetId, a.Name AS AssetName, t.CompanyId, t.IsNew
                            FROM TaskTrash t
-                              LEFT JOIN Asset a ON (t.AssetId = a.AssetId)";
+                              LEFT JOIN Asset a ON (t.AssetId = a.AssetId)
+                           WHERE t.CompanyId = ?";
 
                     var rows = sqlLiteConnection.CustomQuery(sql, args.ToArray());
 

@@ -330,7 +330,8 @@ namespace Dalrenix.Mobile.Xam.Services
                            FROM MeasurementTrash m
                               INNER JOIN MeasurementType mt ON mt.MeasurementTypeId = m.MeasurementTypeId
                               INNER JOIN Asset a ON a.AssetId = m.AssetId
-                              LEFT JOIN AssetMeasurementType amt ON (mt.MeasurementTypeId = amt.MeasurementTypeId AND m.AssetId = amt.AssetId)";
+                              LEFT JOIN AssetMeasurementType amt ON (mt.MeasurementTypeId = amt.MeasurementTypeId AND m.AssetId = amt.AssetId)
+                           WHERE m.CompanyId = ?";
 
                     // A failure in the trash query or its mapping discards the unsynced readings
                     // already loaded and returns null.

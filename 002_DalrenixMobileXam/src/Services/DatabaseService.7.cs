@@ -118,9 +118,8 @@ namespace Dalrenix.Mobile.Xam.Services
                string query2 = @"SELECT 
                               a.AttachmentId, a.Name, a.AssetId, ast.Name AS AssetName, a.CreateDate, a.CompanyId, a.IsNew
                            FROM AttachmentTrash a
-                              INNER JOIN Asset ast ON (a.AssetId = ast.AssetId)";
-               // The trash query has no placeholder, so the company id passed here filters
-               // nothing. Trash rows from any company are returned.
+                              INNER JOIN Asset ast ON (a.AssetId = ast.AssetId)
+                           WHERE a.CompanyId = ?";
                var results2 = connection.CustomQuery(query2, whereParameters.ToArray());
                foreach (var row in results2)
                {
@@ -293,9 +292,8 @@ namespace Dalrenix.Mobile.Xam.Services
                string query2 = @"SELECT 
                               n.NoteId, n.EffectiveDate, n.AssetId, a.Name AS AssetName, n.CompanyId, n.IsNew
                            FROM NoteTrash n
-                              INNER JOIN Asset a ON (n.AssetId = a.AssetId)";
-               // As with attachments, the trash query has no placeholder, so the company id
-               // filters nothing here.
+                              INNER JOIN Asset a ON (n.AssetId = a.AssetId)
+                           WHERE n.CompanyId = ?";
                var results2 = connection.CustomQuery(query2, whereParameters.ToArray());
                foreach (var row in results2)
                {

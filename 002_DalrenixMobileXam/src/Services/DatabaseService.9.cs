@@ -324,7 +324,8 @@ namespace Dalrenix.Mobile.Xam.Services
                               p.AssetId, a.Name as AssetName, p.CompanyId, p.IsNew
                            FROM PropertyTrash p
                               INNER JOIN PropertyType pt ON p.PropertyTypeId = pt.PropertyTypeId
-                              INNER JOIN Asset a ON p.AssetId = a.AssetId";
+                              INNER JOIN Asset a ON p.AssetId = a.AssetId
+                           WHERE p.CompanyId = ?";
                     
                     // Each trash row is inserted at index 0, so deleted properties come before the
                     // unsynced ones but in reverse of the order this query reads them.
