@@ -226,7 +226,10 @@ namespace Dalrenix.Mobile.Xam.Services
                     var childAssetGroups = GetAssetGroups(assetGroupId, null, null);
                     foreach (var childAssetGroup in childAssetGroups)
                     {
-                        DeleteAssetGroup(childAssetGroup.AssetGroupId.Value, newConnection, false);
+                        if (!DeleteAssetGroup(childAssetGroup.AssetGroupId.Value, newConnection, false))
+                        {
+                            throw new InvalidOperationException("A child asset group could not be deleted.");
+                        }
                     }
 
                     MobileAssetGroup existingAssetGroup = null;
@@ -295,7 +298,10 @@ namespace Dalrenix.Mobile.Xam.Services
                     var childAssets = GetAssets(null, assetId, null, null);
                     foreach (var childAsset in childAssets)
                     {
-                        DeleteAsset(childAsset.AssetId.Value, newConnection, false);
+                        if (!DeleteAsset(childAsset.AssetId.Value, newConnection, false))
+                        {
+                            throw new InvalidOperationException("A child asset could not be deleted.");
+                        }
                     }
 
                     // The asset is read before the delete, so its parent and group are still known
@@ -307,7 +313,7 @@ namespace Dalrenix.Mobile.Xam.Services
                     var sql = @"DELETE FROM Asset WHERE AssetId = ?";                    
                     connection.Execute(sql, assetId);
 
-                    if (updateValueNeeded && existingAsset.HasMeasurementValueNeeded)
+                    if (updateValueNeeded && existingAsset != null && existingAsset.HasMeasurementValueNeeded)
                     {
                         // A parent asset takes precedence over the group. The group is refreshed
                         // only for top-level assets.
@@ -324,7 +330,7 @@ namespace Dalrenix.Mobile.Xam.Services
 
                     // The form flag is handled separately from the measurement flag. Either, both
                     // or neither may trigger a refresh.
-                    if (updateValueNeeded && existingAsset.HasFormValueNeeded)
+                    if (updateValueNeeded && existingAsset != null && existingAsset.HasFormValueNeeded)
                     {
                         if (assetParentAsset != null)
                         {
