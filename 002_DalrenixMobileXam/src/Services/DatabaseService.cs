@@ -320,36 +320,37 @@ namespace Dalrenix.Mobile.Xam.Services
                         asset.AssetType.Name, asset.Name, asset.Description, asset.DisplayOrder, asset.WellKnownText, asset.Barcode?.Code, barcodeFormat, asset.HasMeasurementValueNeeded, asset.HasFormValueNeeded, asset.CompanyId, 
                         asset.CreateDate.ToUniversalIsoString(), asset.CreateUser, asset.CreateMachine, asset.LastModifiedDate.ToUniversalIsoString(), asset.LastModifiedUser, asset.LastModifiedMachine);
                     
-                    // added is true only when the UPDATE changed an existing row. Propagation
-                    // below therefore runs only in that case, and only for flags that are true.
+                    // added is true only when the UPDATE changed an existing row. As for groups,
+                    // a changed row refreshes its parent's flags, which may have to be cleared,
+                    // and a new row only pushes up the flags that are true.
                     bool added = updateCount > 0;
                     var parent = asset.ParentAsset;
                     var parentId = parent?.AssetId;
                     var groupId = asset.AssetGroup?.AssetGroupId;
-                    if (added)
+                    if (added || asset.HasMeasurementValueNeeded || asset.HasFormValueNeeded)
                     {
                         // A parent asset takes precedence over the group: only top-level assets
                         // push their flags straight up to the asset group.
                         if (parentId != null)
                         {
-                            if (asset.HasMeasurementValueNeeded)
+                            if (added || asset.HasMeasurementValueNeeded)
                             {
                                 // The grandparent id and the parent's group are passed along so
                                 // the refresh can keep walking up the hierarchy from the parent.
                                 RefreshAssetHasMeasurementValueNeeded(parentId.Value, parent.ParentAsset?.AssetId, parent.AssetGroup?.AssetGroupId, asset.HasMeasurementValueNeeded, connection);
                             }
-                            if (asset.HasFormValueNeeded)
+                            if (added || asset.HasFormValueNeeded)
                             {
                                 RefreshAssetHasFormValueNeeded(parentId.Value, parent.ParentAsset?.AssetId, parent.AssetGroup?.AssetGroupId, asset.HasFormValueNeeded, connection);
                             }
                         }
                         else if (groupId != null)
                         {
-                            if (asset.HasMeasurementValueNeeded)
+                            if (added || asset.HasMeasurementValueNeeded)
                             {
                                 RefreshAssetGroupHasMeasurementValueNeeded(groupId, asset.HasMeasurementValueNeeded, connection);
                             }
-                            if (asset.HasFormValueNeeded)
+                            if (added || asset.HasFormValueNeeded)
                             {
                                 RefreshAssetGroupHasFormValueNeeded(groupId, asset.HasFormValueNeeded, connection);
                             }
