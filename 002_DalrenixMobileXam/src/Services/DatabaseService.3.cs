@@ -94,15 +94,15 @@ namespace Dalrenix.Mobile.Xam.Services {
                     }
                     AbstractAttachmentService dependencyService
                         = Xamarin.Forms.DependencyService.Get<AbstractAttachmentService>();
-                    // Non-empty content replaces the stored file: the old file is deleted first,
-                    // then the new one is saved. With empty or null content, only the existing
-                    // cached file is brought in line with the new record.
-                    if (attachment.Content != null && attachment.Content.Length > 0) {
+                    // When the row was written, non-empty content replaces the stored file: the old
+                    // file is deleted first, then the new one is saved. With empty or null content,
+                    // only the existing cached file is brought in line with the new record.
+                    if (isDifferent && attachment.Content != null && attachment.Content.Length > 0) {
                         if (cachedAttachment != null) {
                             dependencyService.DeleteAttachmentContent(cachedAttachment);
                         }
                         dependencyService.SaveAttachmentContent(attachment);
-                    } else if (cachedAttachment != null) {
+                    } else if (isDifferent && cachedAttachment != null) {
                         dependencyService.UpdateCachedAttachment(cachedAttachment, attachment);
                     }
                     // Commit only a transaction this call started. Inside an outer transaction,
