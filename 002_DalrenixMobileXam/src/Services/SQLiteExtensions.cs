@@ -20,9 +20,9 @@ namespace Dalrenix.Mobile.Xam.Services
             var statement = connection.CreateCommand(query, args);
 
             var stmt = SQLite3.Prepare2(connection.Handle, statement.CommandText);
-            BindAll(stmt, args);
             try
             {
+                BindAll(stmt, args);
                 var columCount = SQLite3.ColumnCount(stmt);
                 var resultList = new List<Dictionary<string, object>>();
                 while (SQLite3.Step(stmt) == SQLite3.Result.Row)
@@ -45,9 +45,10 @@ namespace Dalrenix.Mobile.Xam.Services
                                 resultRow[name] = SQLite3.ColumnDouble(stmt, i);
                                 break;
                             case SQLite3.ColType.Integer:
-                                // ColumnInt reads 32 bits, so integers outside the int range, such
-                                // as ticks stored by BindAll, do not come back intact.
-                                resultRow[name] = SQLite3.ColumnInt(stmt, i);
+                                // Integers in the int range come back as int; wider ones, such as
+                                // ticks stored by BindAll or large file sizes, as long.
+                                var integer = SQLite3.ColumnInt64(stmt, i);
+                                resultRow[name] = integer >= int.MinValue && integer <= int.MaxValue ? (object)(int)integer : integer;
                                 break;
                             case SQLite3.ColType.Null:
                                 resultRow[name] = null;
@@ -62,8 +63,8 @@ namespace Dalrenix.Mobile.Xam.Services
             }
             finally
             {
-                // Finalizes the statement on every exit path, including when a step or a read
-                // throws.
+                // Finalizes the statement on every exit path, including when binding, a step or a
+                // read throws.
                 SQLite3.Finalize(stmt);
             }
         }
