@@ -82,7 +82,7 @@ namespace Dalrenix.Mobile.Xam.Services
                         },
                         HasMeasurementValueNeeded = Convert.ToBoolean(row["HasMeasurementValueNeeded"]),
                         HasFormValueNeeded = Convert.ToBoolean(row["HasFormValueNeeded"]),
-                        Distance = GetDistance(latitude, longitude, Convert.ToDouble(row["Latitude"]), Convert.ToDouble(row["Longitude"])),
+                        Distance = GetDistance(latitude, longitude, Convert.ToDouble(row["Latitude"], DB_CULTURE), Convert.ToDouble(row["Longitude"], DB_CULTURE)),
                         CompanyId = Guid.Parse((string)row["CompanyId"]),
                         CreateDate = DateTime.Parse((string)row["CreateDate"]),
                         CreateUser = (string)row["CreateUser"],

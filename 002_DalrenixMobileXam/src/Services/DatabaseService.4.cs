@@ -361,10 +361,7 @@ namespace Dalrenix.Mobile.Xam.Services
 
                         foreach (var attachment in attachments)
                         {
-                            // Unlike the form path, this lookup ignores customConnection and
-                            // passes null, so it may read through a different connection from the
-                            // one holding the transaction.
-                            existingAttachments.Add((Guid)attachment.TaskAttachmentId, GetTaskAttachment(attachment.TaskAttachmentId, null));
+                            existingAttachments.Add((Guid)attachment.TaskAttachmentId, GetTaskAttachment(attachment.TaskAttachmentId, connection));
                         }
                     }
 
