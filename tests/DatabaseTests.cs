@@ -2,9 +2,11 @@
 // SQL of the DatabaseService pieces, a round trip per entity the jobs save, and the rules they rest on.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Dalrenix.Contract.Xam;
 using Dalrenix.Contract.Xam.Mobile;
 using Dalrenix.Mobile.Xam.Models;
@@ -55,6 +57,13 @@ namespace Dalrenix.Tests
             Assert.True(UserService.Instance.ValidateUser(userName, password, true).Result.Success);
         }
 
+        /// <summary>Hands the table's trashed rows to another company kept in the same device database.</summary>
+        static void GiveTrashToAnotherCompany(string table)
+        {
+            using (var connection = DependencyService.Get<ISQLite>().GetConnection())
+                connection.Execute($"UPDATE {table} SET CompanyId = ?", Guid.NewGuid());
+        }
+
         public void Dispose()
         {
             DeviceState.NetworkAccess = NetworkAccess.Internet;
@@ -92,6 +101,14 @@ namespace Dalrenix.Tests
         [Fact]
         public void MeasurementRoundTripClearsAndRestoresTheValueNeededFlags()
         {
+            // A synced asset's flag reaches its parent and group when it is new, and leaves them when it is cleared.
+            var child = Db.InsertAsset(Stamp(new MobileAsset { AssetId = Guid.NewGuid(), ParentAsset = _asset, AssetGroup = _group, AssetType = _asset.AssetType, Name = "P1a", DisplayOrder = 2, HasMeasurementValueNeeded = true }));
+            Assert.True(Db.GetAssetGroup(_group.AssetGroupId.Value).HasMeasurementValueNeeded);
+            child.HasMeasurementValueNeeded = false;
+            Db.InsertAsset(child);
+            Assert.False(Db.GetAsset(_asset.AssetId.Value).HasMeasurementValueNeeded);
+            Assert.False(Db.GetAssetGroup(_group.AssetGroupId.Value).HasMeasurementValueNeeded);
+
             Db.InsertAssetMeasurementType(Stamp(new MobileAssetMeasurementType { AssetMeasurementTypeId = Guid.NewGuid(), Asset = _asset, MeasurementType = _measurementType, HasValueNeeded = true }));
             Assert.True(Db.GetAsset(_asset.AssetId.Value).HasMeasurementValueNeeded);
             Assert.True(Db.GetAssetGroup(_group.AssetGroupId.Value).HasMeasurementValueNeeded);
@@ -112,6 +129,8 @@ namespace Dalrenix.Tests
             Assert.True(Assert.Single(Db.GetUnsyncedMeasurements()).IsDeleted);
             Assert.True(Db.GetAsset(_asset.AssetId.Value).HasMeasurementValueNeeded);
             Assert.True(Db.GetAssetGroup(_group.AssetGroupId.Value).HasMeasurementValueNeeded);
+            GiveTrashToAnotherCompany("MeasurementTrash");
+            Assert.Empty(Db.GetUnsyncedMeasurements());
         }
 
         [Fact]
@@ -139,6 +158,8 @@ namespace Dalrenix.Tests
             Assert.True(Db.TrashNote(note));
             Assert.Empty(Db.GetNotes(_asset.AssetId));
             Assert.Equal(note.NoteId, Assert.Single(Db.GetUnsyncedNotes(), n => n.IsDeleted).NoteId);
+            GiveTrashToAnotherCompany("NoteTrash");
+            Assert.Empty(Db.GetUnsyncedNotes());
         }
 
         [Fact]
@@ -177,6 +198,8 @@ namespace Dalrenix.Tests
             Assert.True(Db.TrashProperty(property));
             Assert.Null(Assert.Single(Db.GetPropertyTypesWithCurrentValue(_asset.AssetId.Value)).CurrentValue);
             Assert.True(Assert.Single(Db.GetUnsyncedProperties()).IsDeleted);
+            GiveTrashToAnotherCompany("PropertyTrash");
+            Assert.Empty(Db.GetUnsyncedProperties());
         }
 
         [Fact]
@@ -185,11 +208,19 @@ namespace Dalrenix.Tests
             var attachment = Db.InsertAttachment(new MobileAttachment { Asset = _asset, Name = "photo.jpg", FileType = "image/jpeg", FileSize = 3 });
             Assert.Equal("photo.jpg", Assert.Single(Db.GetAttachments(_asset.AssetId).Result).Name);
             attachment.Description = "valve";
+            attachment.Content = new byte[] { 1, 2, 3 };
             Db.InsertAttachment(attachment);
             Assert.Equal("valve", Db.GetAttachment(attachment.AttachmentId).Description);
+            // A sync copy of an attachment edited here is not written, and neither is its file.
+            Assert.NotNull(Db.InsertAttachment(Stamp(new MobileAttachment { AttachmentId = attachment.AttachmentId, Asset = _asset, Name = "photo.jpg", FileType = "image/jpeg", FileSize = 1, Content = new byte[] { 9 } }), false));
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(DependencyService.Get<AbstractAttachmentService>().GetAttachmentFilePath(attachment, false)));
             Assert.True(Db.TrashAttachment(attachment));
             Assert.Empty(Db.GetAttachments(_asset.AssetId).Result);
             Assert.True(Assert.Single(Db.GetUnsyncedAttachments().Result).IsDeleted);
+            var video = Db.InsertAttachment(Stamp(new MobileAttachment { AttachmentId = Guid.NewGuid(), Asset = _asset, Name = "survey.mp4", FileType = "video/mp4", FileSize = 5_000_000_000 }), false);
+            Assert.Equal(5_000_000_000, Db.GetAttachment(video.AttachmentId).FileSize);
+            GiveTrashToAnotherCompany("AttachmentTrash");
+            Assert.Empty(Db.GetUnsyncedAttachments().Result);
         }
 
         [Fact]
@@ -205,6 +236,8 @@ namespace Dalrenix.Tests
             Assert.True(Db.TrashTask(task));
             Assert.Empty(Db.GetTasks(null).Result);
             Assert.True(Assert.Single(Db.GetUnsyncedTasks().Result).IsDeleted);
+            GiveTrashToAnotherCompany("TaskTrash");
+            Assert.Empty(Db.GetUnsyncedTasks().Result);
         }
 
         [Fact]
@@ -220,11 +253,40 @@ namespace Dalrenix.Tests
             Assert.True(Db.DeleteFormType(_formType.FormTypeId.Value));
             Db.InsertNote(new MobileNote { Asset = _asset, NoteHTML = "n", EffectiveDate = _date });
             Db.InsertProperty(new MobileProperty { Asset = _asset, PropertyType = _propertyType, ValueText = "1" });
+
+            // A child that cannot be deleted fails its parent's delete, which then keeps the whole tree.
+            var line = Db.InsertAssetGroup(Stamp(new MobileAssetGroup { AssetGroupId = Guid.NewGuid(), ParentGroup = _group, Name = "Line", DisplayOrder = 2 }));
+            Db.InsertAsset(Stamp(new MobileAsset { AssetId = Guid.NewGuid(), ParentAsset = _asset, AssetGroup = line, AssetType = _asset.AssetType, Name = "M1", DisplayOrder = 1 }));
+            using (var connection = DependencyService.Get<ISQLite>().GetConnection())
+            {
+                connection.Execute("CREATE TRIGGER KeepM1 BEFORE DELETE ON Asset WHEN old.Name = 'M1' BEGIN SELECT RAISE(ABORT, 'kept'); END");
+                Assert.False(Db.DeleteAsset(_asset.AssetId.Value));
+                Assert.NotNull(Db.GetAsset(_asset.AssetId.Value));
+                Assert.False(Db.DeleteAssetGroup(_group.AssetGroupId.Value));
+                Assert.NotNull(Db.GetAssetGroup(_group.AssetGroupId.Value));
+                connection.Execute("DROP TRIGGER KeepM1");
+            }
             Assert.True(Db.DeleteAssetGroup(_group.AssetGroupId.Value));
             using (var connection = DependencyService.Get<ISQLite>().GetConnection())
             {
                 foreach (var table in new[] { "Form", "FormFieldValue", "FormTypeField", "Asset", "Note", "Property" })
                     Assert.Equal(0, connection.ExecuteScalar<int>($"SELECT COUNT(*) FROM {table}"));
+            }
+        }
+
+        [Fact]
+        public void LocationSearchReadsTheStoredCoordinatesWhateverTheDevicesCulture()
+        {
+            Assert.True(Db.UpdateAssetLocation(_asset.AssetId.Value, "POINT (4.9 52.4)"));
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                Assert.True(Assert.Single(Db.SearchForAssetsByLocation(52.4, 4.9, CancellationToken.None)).Distance < 1);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
             }
         }
 
