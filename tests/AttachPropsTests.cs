@@ -214,5 +214,23 @@ namespace Dalrenix.Tests
 			_app.TapToolbarItem("Navigate");
 			Assert.Equal("This asset does not have a valid location.", _app.Answer("OK").Message);
 		}
+
+		[Fact]
+		public void BoundDatePickerAndLockSwitchShowTheValueTheSourceChangesTo()
+		{
+			// Each is bound after its binding context is set; the source then changes.
+			_app = AppHarness.StartDevice();
+			var source = new DatePicker();
+			var picker = new Dalrenix.Mobile.Xam.UiComponents.NullableDatePicker { Format = "d", BindingContext = source };
+			picker.SetBinding(Dalrenix.Mobile.Xam.UiComponents.NullableDatePicker.NullableDateProperty, "Date");
+			source.Date = new DateTime(2026, 5, 1);
+			Assert.Equal((new DateTime(2026, 5, 1), "d"), (picker.Date, picker.Format));
+
+			var toggle = new Switch();
+			var lockSwitch = new Dalrenix.Mobile.Xam.UiComponents.LockSwitch { BindingContext = toggle };
+			lockSwitch.SetBinding(Dalrenix.Mobile.Xam.UiComponents.LockSwitch.IsLockedProperty, "IsToggled");
+			toggle.IsToggled = true;
+			Assert.Equal("LockClosedIcon.png", ((FileImageSource)((Image)lockSwitch.Content).Source).File);
+		}
 	}
 }

@@ -16,7 +16,8 @@ namespace Dalrenix.Mobile.Xam.UiComponents
         /// Two-way, so a tap pushes the new state back to the bound source.
         /// </summary>
         public static readonly BindableProperty IsLockedProperty = BindableProperty.Create(
-            nameof(IsLocked), typeof (bool), typeof (LockSwitch), default(bool), BindingMode.TwoWay);
+            nameof(IsLocked), typeof (bool), typeof (LockSwitch), default(bool), BindingMode.TwoWay,
+            propertyChanged: (bindable, oldValue, newValue) => ((LockSwitch)bindable)._icon.Source = (bool)newValue ? LockedIcon : UnlockedIcon);
 
         private readonly Image _icon;
 
@@ -56,12 +57,11 @@ namespace Dalrenix.Mobile.Xam.UiComponents
         public bool IsLocked
         {
             get => (bool)GetValue(IsLockedProperty);
-            // The icon only changes when the CLR setter is called; setting the value through a
-            // binding calls SetValue directly and bypasses this setter.
+            // The icon follows the value in the property's change callback, so a binding that
+            // calls SetValue directly updates it too.
             set
             {
                 SetValue(IsLockedProperty, value);
-                _icon.Source = value ? LockedIcon : UnlockedIcon;
             }
         }
     }

@@ -9,7 +9,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents
     {
         public static readonly BindableProperty NullableDateProperty = BindableProperty.Create(
             nameof(NullableDate), typeof (DateTime?), typeof (NullableDatePicker),
-            defaultBindingMode: BindingMode.TwoWay);
+            defaultBindingMode: BindingMode.TwoWay, propertyChanged: (bindable, oldValue, newValue) => ((NullableDatePicker)bindable).UpdateDate());
 
         /// <summary>
         /// A quoted literal format, so a null date is shown as a blank space.
@@ -103,8 +103,8 @@ namespace Dalrenix.Mobile.Xam.UiComponents
             set
             {
                 SetValue(NullableDateProperty, value);
-                // Keeps the display in step when NullableDate is set through the property; binding
-                // updates bypass this setter.
+                // Also runs for an unchanged value, so the constructor's null blanks the display;
+                // binding updates bypass this setter and reach UpdateDate through the change callback.
                 UpdateDate();
             }
         }

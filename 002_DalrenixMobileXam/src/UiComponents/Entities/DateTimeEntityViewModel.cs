@@ -80,7 +80,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
 
         protected override bool Validate(out string errorMessage)
         {
-            return _validator.ValidateDateTime(DateUtil.FormatForUi(CurrentDateTime), out errorMessage);
+            return _validator.ValidateDateTime(DateTimeUtil.FormatForUi(CurrentDateTime), out errorMessage);
         }
 
         protected override bool CheckIsDirty()
