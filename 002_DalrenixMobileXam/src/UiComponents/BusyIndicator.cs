@@ -41,7 +41,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents
 
         public bool IsBusy 
         {
-            get { return _indicatorView.IsVisible; }
+            get { return _isBusy == 1; }
             set 
             {
                 var newValue = value ? 1 : 0;

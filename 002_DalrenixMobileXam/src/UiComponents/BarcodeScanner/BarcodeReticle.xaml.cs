@@ -10,7 +10,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.BarcodeScanner
         /// Defaults to red, drawn at 0.6 opacity.
         /// </summary>
         public static readonly BindableProperty ReticleColorProperty =
-            BindableProperty.Create("ReticleColor", typeof(Color), typeof(QrCodeReticle), Color.Red, BindingMode.OneWay);
+            BindableProperty.Create("ReticleColor", typeof(Color), typeof(BarcodeReticle), Color.Red, BindingMode.OneWay);
 
         public BarcodeReticle()
         {

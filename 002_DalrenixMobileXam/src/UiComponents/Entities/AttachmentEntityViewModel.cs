@@ -404,7 +404,8 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
 			}
 			if (attachment != null)
 			{
-				_attachmentService.OpenAttachment(CurrentAttachment, out string error);
+				if (!_attachmentService.OpenAttachment(CurrentAttachment, out string error))
+					await Application.Current.MainPage.DisplayAlert("Open Failed", error, "OK");
 			}
 		}
 
@@ -423,12 +424,12 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
 
 			string fileName = Path.GetFileName(picture.Path);
 			string mimeType = _attachmentService.GetMimeType(picture);
-			Stream pictureStream = picture.GetStream();
+			using Stream pictureStream = picture.GetStream();
 			long? pictureSize = pictureStream?.Length;
 			// The whole picture is read into memory; its length becomes both the buffer size and
 			// FileSize.
 			byte[] content = new byte[pictureStream.Length];
-			pictureStream.Read(content, 0, content.Length);
+			pictureStream.CopyTo(new MemoryStream(content));
 			CurrentAttachment.Name = fileName;
 			CurrentAttachment.FileType = mimeType;
 			CurrentAttachment.FileSize = pictureSize;
