@@ -36,6 +36,10 @@ namespace Dalrenix.Mobile.Xam.Pages
 
 		private void PopulateInfo()
 		{
+			// Each appearing shows the rows afresh, so those of an earlier appearing go first.
+			LabelColumn.Children.Clear();
+			ValueColumn.Children.Clear();
+
 			AddInfoLine("App Version", App.CurrentApp.Version);
 
 			AddSpacer();
