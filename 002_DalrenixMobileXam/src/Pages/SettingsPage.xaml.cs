@@ -170,6 +170,7 @@ namespace Dalrenix.Mobile.Xam.Pages
             AddSettingView(_maxFormsModel.GetView());
 
             _maxTasksModel = SettingInputModelFactory.CreatePositiveIntegerSettingInputModel(MaxTasksDisplayName, SettingsService.MaxNumberOfTasks, 30);
+            AddSettingView(_maxTasksModel.GetView());
             _maxNotesModel = SettingInputModelFactory.CreatePositiveIntegerSettingInputModel(MaxNotesDisplayName, SettingsService.MaxNumberOfNotes, 30);
             AddSettingView(_maxNotesModel.GetView());
 
