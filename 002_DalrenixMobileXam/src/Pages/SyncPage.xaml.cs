@@ -77,7 +77,14 @@ namespace Dalrenix.Mobile.Xam.Pages
         protected override async void OnAppearing()
         {
             base.OnAppearing();
-            await Sync(SettingsService.ResetSyncRequired);
+            try
+            {
+                await Sync(SettingsService.ResetSyncRequired);
+            }
+            catch (Exception ex)
+            {
+                UpdateProgress(ex.Message + " Please contact support if you need assistance.");
+            }
         }
 
         private async Task Sync(bool resetSync = false)
@@ -123,10 +130,16 @@ namespace Dalrenix.Mobile.Xam.Pages
             {
                 SyncStopped("Sync cancelled.");
             }
+            catch (Exception ex) when (_syncRunning.CurrentCount > 0)
+            {
+                // Any other failure before SyncStopped takes this run's count away too, so a later
+                // Sync does not wait for good.
+                SyncStopped(ex.Message + " Please contact support if you need assistance.");
+            }
             finally
             {
-                // This runs on every outcome. Exceptions other than SyncException and cancellation
-                // still propagate after the buttons are reset.
+                // This runs on every outcome. An exception after SyncStopped (from the complete
+                // delegate) still propagates after the buttons are reset.
                 DismissButton.Text = "OK";
                 BusyIndicator.IsBusy = false;
             }
@@ -204,8 +217,7 @@ namespace Dalrenix.Mobile.Xam.Pages
         {
             // The new source is stored before the old one is cancelled, so a sync started
             // afterwards never picks up a cancelled token.
-            var oldCancelSource = _syncCancelSource;
-            _syncCancelSource = new CancellationTokenSource();
+            var oldCancelSource = Interlocked.Exchange(ref _syncCancelSource, new CancellationTokenSource());
             oldCancelSource?.Cancel();
             oldCancelSource?.Dispose();
         }
