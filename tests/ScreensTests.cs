@@ -70,6 +70,12 @@ namespace Dalrenix.Tests
 			var info = _h.WaitForPage<DeviceInfoPage>();
 			Assert.Contains(info.FindByName<StackLayout>("LabelColumn").Children.OfType<Label>(), l => l.Text == "App Version: ");
 			Assert.Equal(new[] { "540", "960" }, info.FindByName<StackLayout>("ValueColumn").Children.OfType<Label>().TakeLast(2).Select(l => l.Text));
+			// It appears again when a page over it closes, with its rows once.
+			int rows = info.FindByName<StackLayout>("LabelColumn").Children.Count;
+			info.Navigation.PushModalAsync(new ContentPage());
+			info.Navigation.PopModalAsync();
+			_h.RunPending();
+			Assert.Equal(rows, info.FindByName<StackLayout>("LabelColumn").Children.Count);
 			_h.Tap(_h.Find<Button>("DismissButton"));
 			Assert.Same(login, _h.App.MainPage);
 
@@ -98,6 +104,7 @@ namespace Dalrenix.Tests
 			Assert.Equal("Max Number of Measurements must be greater than zero.", _h.Dialog().Message);
 			_h.Answer("OK");
 			maxMeasurements.Text = "12";
+			AppSteps.Tree(AppSteps.Row(_h.CurrentPage, "Max Number of Tasks")).OfType<Entry>().Single().Text = "7";
 			_h.Tap(_h.Find<Button>("SaveButton"));
 			_h.RunUntil(() => _h.ModalStack.Count == 0, what: "settings closed");
 
@@ -108,6 +115,7 @@ namespace Dalrenix.Tests
 			TapMainItem("Settings");
 			_h.WaitForPage<SettingsPage>();
 			Assert.Equal("12", _h.FindAll<Entry>().First().Text);
+			Assert.Equal("7", AppSteps.Tree(AppSteps.Row(_h.CurrentPage, "Max Number of Tasks")).OfType<Entry>().Single().Text);
 		}
 
 		[Fact]
@@ -153,6 +161,13 @@ namespace Dalrenix.Tests
 			Assert.Equal("Sync completed successfully.", sync.FindByName<Label>("InfoLabel").Text);
 			Assert.False(SettingsService.ResetSyncRequired);
 			_h.Tap(sync.FindByName<Button>("DismissButton"));
+
+			// A failure after the sync (here in its caller's completion) shows on the page instead of ending the app.
+			var failing = new SyncPage(completeDelegate: () => throw new InvalidOperationException("No main page."));
+			_h.App.MainPage.Navigation.PushModalAsync(failing);
+			WaitForSyncEnd(failing);
+			Assert.Equal("No main page. Please contact support if you need assistance.", failing.FindByName<Label>("InfoLabel").Text);
+			_h.Tap(failing.FindByName<Button>("DismissButton"));
 
 			// Dismissed while it runs (at its first step): the page closes and the sync stops.
 			cancelAtFirstStep = true;
