@@ -1,9 +1,13 @@
-// Tests of the Android head (003) on the device stand-in: image scaling and the device's culture.
+// Tests of the Android head (003) on the device stand-in: image scaling, the device's culture and a
+// numeric entry's keys.
+using Android.Text.Method;
+using Android.Widget;
 using Dalrenix.Mobile.Xam.Localization;
 using Dalrenix.Mobile.Xam.Services;
 using Dalrenix.Tests.Harness;
 using SkiaSharp;
 using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace Dalrenix.Tests
@@ -51,6 +55,17 @@ namespace Dalrenix.Tests
 			{
 				Java.Util.Locale.Default = deviceLocale;
 			}
+		}
+
+		[Fact]
+		public void ANumericEntryTakesAPointOrACommaAsTheDecimalSeparator()
+		{
+			using var h = AppHarness.StartDevice();
+			var renderer = (ViewRenderer<Entry, EditText>)System.Activator.CreateInstance(
+				typeof(Dalrenix.Mobile.Xam.Droid.MainActivity).Assembly.GetType("Dalrenix.Mobile.Xam.Droid.Renderers.EntryCustomRenderer"), Android.App.Application.Context);
+			renderer.SetElement(new Entry { Keyboard = Keyboard.Numeric });
+			Assert.Equal("0123456789.,-", Assert.IsType<DigitsKeyListener>(renderer.Control.KeyListener).Accepted);
+			Assert.Equal(Android.Text.InputTypes.ClassNumber | Android.Text.InputTypes.NumberFlagSigned | Android.Text.InputTypes.NumberFlagDecimal, renderer.Control.InputType);
 		}
 	}
 }

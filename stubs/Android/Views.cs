@@ -1,5 +1,6 @@
 // Stand-in for Android.Views, Android.Widget and Android.Text (Mono.Android): the view members the
-// app's renderers set. Nothing is drawn; the views only hold what is set on them.
+// app's renderers set. Nothing is drawn; the views only hold what is set on them (an input type
+// brings its key listener, as on Android).
 using System;
 using System.Collections.Generic;
 
@@ -55,6 +56,14 @@ namespace Android.Text.Method
 		DigitsKeyListener(string accepted) => Accepted = accepted;
 		public string Accepted { get; }
 		public static DigitsKeyListener GetInstance(string accepted) => new DigitsKeyListener(accepted);
+
+		/// <summary>The keys of a number for the locale, as TextView's InputType setter takes them:
+		/// the digits, the signs when signed and the locale's decimal separator when decimal.</summary>
+		public static DigitsKeyListener GetInstance(Java.Util.Locale locale, bool sign, bool @decimal)
+		{
+			var symbols = new System.Globalization.CultureInfo(locale.ToString().Replace('_', '-')).NumberFormat;
+			return new DigitsKeyListener("0123456789" + (sign ? symbols.NegativeSign + symbols.PositiveSign : "") + (@decimal ? symbols.NumberDecimalSeparator : ""));
+		}
 	}
 }
 
@@ -86,13 +95,28 @@ namespace Android.Widget
 		public string Text { get; set; }
 		public Android.Views.GravityFlags Gravity { get; set; }
 		public Android.Text.Method.IKeyListener KeyListener { get; set; }
-		public Android.Text.InputTypes InputType { get; set; }
+		Android.Text.InputTypes _inputType;
+		/// <summary>As on Android, setting the type also sets the key listener for it: a number type
+		/// gets the locale's digits in place of any listener set before.</summary>
+		public Android.Text.InputTypes InputType
+		{
+			get => _inputType;
+			set
+			{
+				_inputType = value;
+				if ((value & (Android.Text.InputTypes)0xF) == Android.Text.InputTypes.ClassNumber)
+					KeyListener = Android.Text.Method.DigitsKeyListener.GetInstance(Java.Util.Locale.Default,
+						value.HasFlag(Android.Text.InputTypes.NumberFlagSigned), value.HasFlag(Android.Text.InputTypes.NumberFlagDecimal));
+			}
+		}
 		public Android.Views.InputMethods.ImeAction ImeOptions { get; set; }
 		public string ImeActionLabel { get; private set; }
 		public Android.Graphics.Drawables.Drawable[] CompoundDrawables { get; private set; }
 		public event EventHandler<EditorActionEventArgs> EditorAction;
 
 		public void SetText(string text, BufferType type) => Text = text;
+		/// <summary>Sets the type alone; the key listener stays.</summary>
+		public void SetRawInputType(Android.Text.InputTypes type) => _inputType = type;
 		public void SetImeActionLabel(string label, Android.Views.InputMethods.ImeAction actionId) => ImeActionLabel = label;
 		public void SetCompoundDrawablesWithIntrinsicBounds(Android.Graphics.Drawables.Drawable left, Android.Graphics.Drawables.Drawable top, Android.Graphics.Drawables.Drawable right, Android.Graphics.Drawables.Drawable bottom) =>
 			CompoundDrawables = new[] { left, top, right, bottom };

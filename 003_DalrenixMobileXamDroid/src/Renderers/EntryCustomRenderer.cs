@@ -35,8 +35,8 @@ namespace Dalrenix.Mobile.Xam.Droid.Renderers
                 // '-' allows negative numbers.
                 control.KeyListener = DigitsKeyListener.GetInstance("0123456789.,-");
                 // Signed and decimal flags make the soft keyboard offer the minus sign and decimal
-                // separator.
-                control.InputType = Android.Text.InputTypes.NumberFlagSigned | Android.Text.InputTypes.NumberFlagDecimal | Android.Text.InputTypes.ClassNumber;
+                // separator. Set raw, as the InputType setter would replace the key listener above.
+                control.SetRawInputType(Android.Text.InputTypes.NumberFlagSigned | Android.Text.InputTypes.NumberFlagDecimal | Android.Text.InputTypes.ClassNumber);
             }
 
             UpdateIsEnabled();
