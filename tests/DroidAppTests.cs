@@ -62,6 +62,14 @@ namespace Dalrenix.Tests
 			var dialog = h.Dialog();
 			Assert.Equal(("Inspection due", "Pump 7 is due"), (dialog.Title, dialog.Message));
 			h.Answer("OK");
+
+			// A data-only message, with no notification part, is shown too and its tap brings its data.
+			DeviceHost.ReceivePush(new Firebase.Messaging.RemoteMessage("m-2",
+				new Dictionary<string, string> { ["Title"] = "Tasks changed", ["Body"] = "Sync to see them", ["ShouldAlert"] = "true" }));
+			DeviceHost.Tap(Assert.Single(DeviceHost.Notifications).Value);
+			dialog = h.Dialog();
+			Assert.Equal(("Tasks changed", "Sync to see them"), (dialog.Title, dialog.Message));
+			h.Answer("OK");
 		}
 	}
 }

@@ -28,8 +28,16 @@ namespace Firebase.Messaging
 			Data = data;
 		}
 
+		/// <summary>A data-only message: it has no notification part.</summary>
+		public RemoteMessage(string messageId, IDictionary<string, string> data)
+		{
+			MessageId = messageId;
+			Data = data;
+		}
+
 		public string MessageId { get; }
 		public IDictionary<string, string> Data { get; }
+		/// <summary>Null for a data-only message, as in FCM.</summary>
 		public Notification GetNotification() => _notification;
 
 		public class Notification : Java.Lang.Object

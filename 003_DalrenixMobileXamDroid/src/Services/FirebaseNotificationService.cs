@@ -21,8 +21,9 @@ namespace Dalrenix.Mobile.Xam.Droid.Services
     {
         public override void OnMessageReceived(RemoteMessage message)
         {
-            var title = message.GetNotification().Title;
-            var body = message.GetNotification().Body;
+            // A data-only message has no notification part.
+            var title = message.GetNotification()?.Title;
+            var body = message.GetNotification()?.Body;
 
             // The message id hash is both the notification id and the PendingIntent request code,
             // so distinct messages get separate notifications and intents.
