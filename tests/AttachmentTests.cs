@@ -178,6 +178,21 @@ namespace Dalrenix.Tests
 			}
 			Assert.True(pdfs.OpenPdf(form, out string error));
 			Assert.Contains($"{form.FormId}.pdf typ=application/pdf", _device.Log);
+
+			// 003's write replaces a kept file whole, and a cancelled write throws to DownloadPdf and
+			// leaves no file, so the next download fetches the PDF again.
+			string path = pdfs.GetPdfFilePath(form);
+			byte[] kept = File.ReadAllBytes(path);
+			var write = pdfs.GetType().GetMethod("WritePdfAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+			void Write(byte[] content, CancellationToken token) =>
+				write.Invoke(pdfs, System.Reflection.BindingFlags.DoNotWrapExceptions, null, new object[] { new ByteArrayContent(content), form, token }, null);
+			Write(Encoding.ASCII.GetBytes("%PDF-1.4"), CancellationToken.None);
+			Assert.Equal("%PDF-1.4", File.ReadAllText(path));
+			Assert.Throws<TaskCanceledException>(() => Write(kept, new CancellationToken(true)));
+			Assert.False(File.Exists(path));
+			Run(pdfs.DownloadPdf(form, CancellationToken.None));
+			using (var pdf = PdfDocument.Open(path))
+				Assert.Contains(formType.Name, pdf.GetPage(1).Text);
 		}
 	}
 }

@@ -62,17 +62,29 @@ namespace Dalrenix.Mobile.Xam.Droid.Services
             return dir;
         }
 
-        protected override async void WritePdfAsync(HttpContent pdf, Form form, CancellationToken cancelToken)
+        /// <summary>
+        /// Writes the whole PDF before it returns (the base's signature cannot be awaited), so a
+        /// failure or cancel is thrown to DownloadPdf and leaves no part-written file behind.
+        /// </summary>
+        protected override void WritePdfAsync(HttpContent pdf, Form form, CancellationToken cancelToken)
         {
             string pdfPath = this.GetPdfFilePath(form);
 
             // writes the pdf content to the file system
-            using (FileStream fileStream = new FileStream(pdfPath, FileMode.OpenOrCreate))
+            using (FileStream fileStream = new FileStream(pdfPath, FileMode.Create))
             {
-                using (var pdfStream = await pdf.ReadAsStreamAsync())
+                using (var pdfStream = pdf.ReadAsStreamAsync().Result)
                 {
                     // The copy uses a 4096-byte buffer and checks the token as it runs.
-                    await pdfStream.CopyToAsync(fileStream, 4096, cancelToken);
+                    try
+                    {
+                        pdfStream.CopyToAsync(fileStream, 4096, cancelToken).GetAwaiter().GetResult();
+                    }
+                    catch
+                    {
+                        File.Delete(pdfPath);
+                        throw;
+                    }
                 }
             }
         }
