@@ -20,6 +20,8 @@ namespace Dalrenix.Mobile.Xam.Droid.Renderers
     /// </summary>
     internal class SubmittableEntryRenderer : EntryCustomRenderer
     {
+        private EventHandler<Android.Widget.TextView.EditorActionEventArgs> _editorAction;
+
         public SubmittableEntryRenderer(Context context) : base(context)
         { }
 
@@ -37,8 +39,10 @@ namespace Dalrenix.Mobile.Xam.Droid.Renderers
             Control.ImeOptions = entry.ReturnKeyType.GetValueFromDescription();
             Control.SetImeActionLabel(entry.ReturnKeyType.ToString(), Control.ImeOptions);
             // Any editor action, not only the configured one, calls EntryActionFired on the
-            // element.
-            Control.EditorAction += (object sender, Android.Widget.TextView.EditorActionEventArgs args) => entry.EntryActionFired();
+            // element; the handler of an earlier element goes.
+            Control.EditorAction -= _editorAction;
+            _editorAction = (object sender, Android.Widget.TextView.EditorActionEventArgs args) => entry.EntryActionFired();
+            Control.EditorAction += _editorAction;
         }
 
         protected override void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e)
