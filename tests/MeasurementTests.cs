@@ -5,6 +5,7 @@ using System.Linq;
 using Dalrenix.Contract.Xam.Mobile;
 using Dalrenix.Mobile.Xam.Pages;
 using Dalrenix.Mobile.Xam.Services;
+using Dalrenix.Mobile.Xam.Utilities;
 using Dalrenix.Tests.Harness;
 using Xamarin.Forms;
 using Xunit;
@@ -141,6 +142,8 @@ namespace Dalrenix.Tests
 			Assert.Equal("81", Tree(history).OfType<Entry>().Single().Text);
 			// The tab received "MeasurementsSaved" and shows the edited value as the previous one.
 			_app.RunUntil(() => Tree(Row(page, "Level")).OfType<Label>().Any(l => l.Text == "Previous: 81"), what: "the tab's refresh");
+			// An asset with no group and nothing above it has an empty path.
+			Assert.Equal("", AssetPathUtil.GetPath(new MobileAsset { AssetId = TankId, Name = "Tank T-1" }));
 		}
 	}
 }

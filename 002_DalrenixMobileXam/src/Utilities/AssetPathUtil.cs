@@ -18,7 +18,7 @@ namespace Dalrenix.Mobile.Xam.Utilities
 
             // The group path ends with ">" after trimming, so the space keeps it apart from the
             // asset ancestors that follow.
-            var path = GetPath(asset.AssetGroup);
+            var path = GetPath(asset.AssetGroup) ?? "";
             if (!string.IsNullOrEmpty(path))
                 path += " ";
 
