@@ -1,5 +1,7 @@
-// Tests of 004's NCalc date functions, wired into an NCalc Expression as ExpressionEvaluator does.
+// Tests of 004's NCalc date functions, wired into an NCalc Expression as ExpressionEvaluator does,
+// and of the app's database text of a date and time.
 using System;
+using Dalrenix.Mobile.Xam.Utilities;
 using Dalrenix.Utilities.Xam;
 using NCalc;
 using Xunit;
@@ -43,6 +45,25 @@ namespace Dalrenix.Tests
         {
             Assert.Equal(36d, Evaluate("DateDiff('Hour', [start], [end])"));
             Assert.Equal(-1.5d, Evaluate("DateDiff('Day', [end], [start])"));
+        }
+
+        [Fact]
+        public void DbTextOfAUtcTimeIsThatInstantToTheSecond()
+        {
+            // The app's DateTimeUtil, on a device whose zone is not UTC.
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "America/Chicago");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.Equal("2024-01-02T12:00:00.0000000Z", DateTimeUtil.FormatForDb(new DateTime(2024, 1, 2, 12, 0, 0, 500, DateTimeKind.Utc)));
+                Assert.Equal("2024-01-02T18:00:00.0000000Z", DateTimeUtil.FormatForDb(new DateTime(2024, 1, 2, 12, 0, 0)));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]

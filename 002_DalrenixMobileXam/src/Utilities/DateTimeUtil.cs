@@ -52,9 +52,9 @@ namespace Dalrenix.Mobile.Xam.Utilities
             if (date == null)
                 return null;
 
-            // The date is rendered and parsed again with the current culture before the ISO
-            // conversion, so its Kind becomes Unspecified.
-            return Dalrenix.Contract.Xam.Utilities.DateTimeToUniversalISOString(DateTime.Parse(date.Value.ToString()));
+            // Stored to the whole second; a UTC time stays as it is, and a local or unspecified one
+            // is taken as local.
+            return Dalrenix.Contract.Xam.Utilities.DateTimeToUniversalISOString(date.TruncateToSeconds());
         }
 
         #endregion Formatting
