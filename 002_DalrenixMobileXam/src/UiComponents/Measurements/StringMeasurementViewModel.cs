@@ -30,8 +30,8 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Measurements
         protected override void DrawSeparateLabelValueRows()
         {
             base.DrawSeparateLabelValueRows();
-            // Adds a fifth column after the base layout, so the base columns must be in place
-            // first; the prompt and detail span four columns, leaving the last one for the button.
+            // Adds a fourth column after the base layout's three, so the base columns must be in
+            // place first; the prompt and detail span all four, and the button takes the last one.
             _view.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
 
             Grid.SetColumnSpan(_promptCell, 4);
