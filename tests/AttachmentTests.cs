@@ -185,7 +185,7 @@ namespace Dalrenix.Tests
 			byte[] kept = File.ReadAllBytes(path);
 			var write = pdfs.GetType().GetMethod("WritePdfAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
 			void Write(byte[] content, CancellationToken token) =>
-				write.Invoke(pdfs, System.Reflection.BindingFlags.DoNotWrapExceptions, null, new object[] { new ByteArrayContent(content), form, token }, null);
+				Run((Task)write.Invoke(pdfs, new object[] { new ByteArrayContent(content), form, token }));
 			Write(Encoding.ASCII.GetBytes("%PDF-1.4"), CancellationToken.None);
 			Assert.Equal("%PDF-1.4", File.ReadAllText(path));
 			Assert.Throws<TaskCanceledException>(() => Write(kept, new CancellationToken(true)));

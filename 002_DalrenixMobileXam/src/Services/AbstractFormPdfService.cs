@@ -20,7 +20,7 @@ namespace Dalrenix.Mobile.Xam.Services
 
         protected abstract string GetFormPdfsDir();
 
-        protected abstract void WritePdfAsync(HttpContent pdf, Form form, CancellationToken cancelToken);
+        protected abstract Task WritePdfAsync(HttpContent pdf, Form form, CancellationToken cancelToken);
 
         public string GetPdfFilePath(Form form)
         {
@@ -38,10 +38,7 @@ namespace Dalrenix.Mobile.Xam.Services
             if (_file.Exists(pdfPath)) return;
 
             byte[] pdf = await AbstractAttachmentService.GetFromServer($"Forms/{form.FormId.Value}/Pdf", cancelToken);
-            WritePdfAsync(new ByteArrayContent(pdf), form, cancelToken);
-            // WritePdfAsync cannot be awaited, so the file is watched until it holds the whole PDF.
-            while (!_file.Exists(pdfPath) || _file.GetFileSizeBytes(pdfPath) < pdf.Length)
-                await Task.Delay(20, cancelToken);
+            await WritePdfAsync(new ByteArrayContent(pdf), form, cancelToken);
         }
 
         public void ClearFormsCache()

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net.Http;
 using System.Threading;
+using Task = System.Threading.Tasks.Task;
 
 using Android.Content;
 
@@ -63,22 +64,21 @@ namespace Dalrenix.Mobile.Xam.Droid.Services
         }
 
         /// <summary>
-        /// Writes the whole PDF before it returns (the base's signature cannot be awaited), so a
-        /// failure or cancel is thrown to DownloadPdf and leaves no part-written file behind.
+        /// A failure or cancel reaches DownloadPdf and leaves no part-written file behind.
         /// </summary>
-        protected override void WritePdfAsync(HttpContent pdf, Form form, CancellationToken cancelToken)
+        protected override async Task WritePdfAsync(HttpContent pdf, Form form, CancellationToken cancelToken)
         {
             string pdfPath = this.GetPdfFilePath(form);
 
             // writes the pdf content to the file system
             using (FileStream fileStream = new FileStream(pdfPath, FileMode.Create))
             {
-                using (var pdfStream = pdf.ReadAsStreamAsync().Result)
+                using (var pdfStream = await pdf.ReadAsStreamAsync())
                 {
                     // The copy uses a 4096-byte buffer and checks the token as it runs.
                     try
                     {
-                        pdfStream.CopyToAsync(fileStream, 4096, cancelToken).GetAwaiter().GetResult();
+                        await pdfStream.CopyToAsync(fileStream, 4096, cancelToken);
                     }
                     catch
                     {
