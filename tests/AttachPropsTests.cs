@@ -216,7 +216,7 @@ namespace Dalrenix.Tests
 		}
 
 		[Fact]
-		public void BoundDatePickerAndLockSwitchShowTheValueTheSourceChangesTo()
+		public void BoundDateAndTimePickersAndLockSwitchShowTheValueTheSourceChangesTo()
 		{
 			// Each is bound after its binding context is set; the source then changes.
 			_app = AppHarness.StartDevice();
@@ -225,6 +225,11 @@ namespace Dalrenix.Tests
 			picker.SetBinding(Dalrenix.Mobile.Xam.UiComponents.NullableDatePicker.NullableDateProperty, "Date");
 			source.Date = new DateTime(2026, 5, 1);
 			Assert.Equal((new DateTime(2026, 5, 1), "d"), (picker.Date, picker.Format));
+			var timeSource = new TimePicker();
+			var timePicker = new Dalrenix.Mobile.Xam.UiComponents.NullableTimePicker { Format = "t", BindingContext = timeSource };
+			timePicker.SetBinding(Dalrenix.Mobile.Xam.UiComponents.NullableTimePicker.NullableTimeProperty, "Time");
+			timeSource.Time = new TimeSpan(9, 30, 0);
+			Assert.Equal((new TimeSpan(9, 30, 0), "t"), (timePicker.Time, timePicker.Format));
 
 			var toggle = new Switch();
 			var lockSwitch = new Dalrenix.Mobile.Xam.UiComponents.LockSwitch { BindingContext = toggle };

@@ -9,7 +9,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents
     {
         public static readonly BindableProperty NullableTimeProperty = BindableProperty.Create(
             nameof(NullableTime), typeof (TimeSpan?), typeof (NullableTimePicker),
-            defaultBindingMode: BindingMode.TwoWay);
+            defaultBindingMode: BindingMode.TwoWay, propertyChanged: (bindable, oldValue, newValue) => ((NullableTimePicker)bindable).UpdateTime());
 
         /// <summary>
         /// A quoted literal format, so a null time is shown as a blank space.
