@@ -29,6 +29,7 @@ namespace Dalrenix.Mobile.Xam.Pages
         private readonly IAssetPage _assetPage;
 
         private CancellationTokenSource _loadAssetsCancelSource;
+        private readonly object _loadAssetsLock = new object();
         private CountdownEvent _loadAssetsEvent;
 
         private ObservableCollection<AbstractListItem> AssetSelectorListViewModel = new ObservableCollection<AbstractListItem>();
@@ -357,9 +358,13 @@ namespace Dalrenix.Mobile.Xam.Pages
             {
                 // Runs inside Task.Run. A fresh source is stored before the old one is cancelled,
                 // so a load still running stops at its next check while this load reads the new
-                // token.
-                CancelLoadAssets();
-                var cancellationToken = _loadAssetsCancelSource.Token;
+                // token. The lock keeps two loads from swapping the source at once.
+                CancellationToken cancellationToken;
+                lock (_loadAssetsLock)
+                {
+                    CancelLoadAssets();
+                    cancellationToken = _loadAssetsCancelSource.Token;
+                }
 
                 var newItems = new ObservableCollection<AbstractListItem>();
 
