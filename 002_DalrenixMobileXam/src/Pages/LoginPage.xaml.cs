@@ -22,6 +22,8 @@ namespace Dalrenix.Mobile.Xam.Pages
 
 		private readonly bool ShouldAutoSync;
 
+		private bool ScannerOpened;
+
 		public LoginPage(bool shouldAutoSync)
 		{
 			ShouldAutoSync = shouldAutoSync;
@@ -63,8 +65,9 @@ namespace Dalrenix.Mobile.Xam.Pages
 
 			// With no stored service address, the scanner opens at once on first display.
 			// Otherwise sign-in would stop at the "please scan" message.
-			if (SettingsService.ServiceUrl == null)
+			if (SettingsService.ServiceUrl == null && !ScannerOpened)
 			{
+				ScannerOpened = true;
 				await ScanServiceUrl();
 			}
 		}
