@@ -78,14 +78,16 @@ namespace Dalrenix.Mobile.Xam.Pages
                 CameraResolutionSelector = (availableResolutions) =>
                 {
                     var maximumSize = 0d;
+                    foreach (var r in availableResolutions)
+                    {
+                        maximumSize = Math.Max(maximumSize, r.Width * r.Height);
+                    }
                     var closeToMax = new List<CameraResolution>();
                     foreach (var r in availableResolutions)
                     {
                         var size = r.Width * r.Height;
-                        maximumSize = Math.Max(maximumSize, size);
-                        // Ratio is taken against the running maximum, so a resolution kept early
-                        // can later be far below half the final maximum. The first entry always
-                        // passes (1.0).
+                        // Ratio is taken against the largest resolution, so only those of at least
+                        // half its size are kept, whatever order the camera lists them in.
                         if (size / maximumSize >= 0.5) closeToMax.Add(r);
                     }
 
