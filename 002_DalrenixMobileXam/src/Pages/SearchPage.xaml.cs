@@ -262,6 +262,9 @@ namespace Dalrenix.Mobile.Xam.Pages
         private async Task SearchByLocation()
         {
             BusyIndicator.IsBusy = true;
+            // The token is created before the permission prompt, so a search started while the
+            // prompt is open cancels this one.
+            var cancelTokenSrc = CreateCancellationTokenSource();
             var locationPermission = await RuntimePermissionsChecker.VerifyLocationPermissions();
             if (!locationPermission)
             {
@@ -269,12 +272,8 @@ namespace Dalrenix.Mobile.Xam.Pages
                 return;
             }
 
-            // The token is created inside the background task, after the permission prompt, so a
-            // search started while the prompt is open cancels this one.
             await Task.Run(async () =>
             {
-                var cancelTokenSrc = CreateCancellationTokenSource();
-
                 try
                 {
                     Location location = await Geolocation.GetLocationAsync(new GeolocationRequest(GeolocationAccuracy.Best));
