@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net.Http;
 using System.Threading;
+using Task = System.Threading.Tasks.Task;
 
 using Android.Content;
 
@@ -62,17 +63,28 @@ namespace Dalrenix.Mobile.Xam.Droid.Services
             return dir;
         }
 
-        protected override async void WritePdfAsync(HttpContent pdf, Form form, CancellationToken cancelToken)
+        /// <summary>
+        /// A failure or cancel reaches DownloadPdf and leaves no part-written file behind.
+        /// </summary>
+        protected override async Task WritePdfAsync(HttpContent pdf, Form form, CancellationToken cancelToken)
         {
             string pdfPath = this.GetPdfFilePath(form);
 
             // writes the pdf content to the file system
-            using (FileStream fileStream = new FileStream(pdfPath, FileMode.OpenOrCreate))
+            using (FileStream fileStream = new FileStream(pdfPath, FileMode.Create))
             {
                 using (var pdfStream = await pdf.ReadAsStreamAsync())
                 {
                     // The copy uses a 4096-byte buffer and checks the token as it runs.
-                    await pdfStream.CopyToAsync(fileStream, 4096, cancelToken);
+                    try
+                    {
+                        await pdfStream.CopyToAsync(fileStream, 4096, cancelToken);
+                    }
+                    catch
+                    {
+                        File.Delete(pdfPath);
+                        throw;
+                    }
                 }
             }
         }
