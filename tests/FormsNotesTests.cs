@@ -74,7 +74,12 @@ namespace Dalrenix.Tests
 
 		static IEnumerable<T> Shown<T>(Page tab) where T : VisualElement => Tree(tab).OfType<T>().Where(IsShown);
 
-		void Tap(Page tab, string text) => _app.Tap(Shown<Button>(tab).Single(b => b.Text == text && b.IsEnabled));
+		void Tap(Page tab, string text)
+		{
+			// A tab that is still loading has its buttons disabled.
+			_app.RunUntil(() => Shown<Button>(tab).Any(b => b.Text == text && b.IsEnabled), what: $"the {text} button");
+			_app.Tap(Shown<Button>(tab).Single(b => b.Text == text && b.IsEnabled));
+		}
 
 		void TapFirstItem(Page tab)
 		{
