@@ -335,11 +335,11 @@ namespace Dalrenix.Tests
         static IEnumerable<string> StatementsOfThePieces()
         {
             var dir = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(dir, "002_DalrenixMobileXam")))
+            while (!Directory.Exists(Path.Combine(dir, "Dalrenix.Mobile.Xam")))
                 dir = Path.GetDirectoryName(dir);
             var literal = new Regex(@"@""((?:[^""]|"""")*)""|""((?:[^""\\]|\\.)*)""");
             var glue = new Regex(@"^\s*\+\s*([\w.]+\s*\+\s*)?$");
-            foreach (var file in Directory.GetFiles(Path.Combine(dir, "002_DalrenixMobileXam/src/Services"), "DatabaseService*.cs"))
+            foreach (var file in Directory.GetFiles(Path.Combine(dir, "Dalrenix.Mobile.Xam/src/Services"), "DatabaseService*.cs"))
             {
                 var text = File.ReadAllText(file);
                 var statements = new List<string>();
