@@ -1,4 +1,4 @@
-// Tests of issue 7 through the running app: the sign-in entries' action keys, the QR scan of the
+// Tests through the running app: the sign-in entries' action keys, the QR scan of the
 // service address, MainPage's Scan and Tasks items and a DateTime measurement's time picker.
 using System;
 using System.Linq;
