@@ -45,10 +45,9 @@ namespace Dalrenix.Mobile.Xam.Droid.Renderers
 
         private void UpdateText()
         {
-            Android.Widget.EditText tvContent = Control as Android.Widget.EditText;
             // Time is a TimeSpan, so it is added to today's midnight to get a DateTime that the
             // format string can render. For example, 14:30 with "hh:mm tt" gives "02:30 PM".
-            tvContent.Text = (DateTime.Today + Element.Time).ToString(Element.Format);
+            Control.Text = (DateTime.Today + Element.Time).ToString(Element.Format);
         }
 
         private void UpdateIsEnabled()
