@@ -34,7 +34,7 @@ namespace Dalrenix.Mobile.Xam.Droid.Services
                 .SetAutoCancel(true); // Dismiss notification from notification area when clicked
 
             // BigTextStyle lets a long body expand past one line.
-            if ((int)Build.VERSION.SdkInt >= 16) // JELLY_BEAN
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.JellyBean)
             {
                 builder.SetStyle(new NotificationCompat.BigTextStyle().BigText(body));
             }
