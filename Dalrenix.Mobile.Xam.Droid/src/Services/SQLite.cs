@@ -19,10 +19,8 @@ namespace Dalrenix.Mobile.Xam.Droid.Services
 
         public SQLiteConnection GetConnection()
         {
-            var path = GetDatabaseFilePath();
-
             // The second argument stores DateTime values as ticks.
-            return new SQLiteConnection(path, true);
+            return new SQLiteConnection(GetDatabaseFilePath(), true);
         }
 
         public void DeleteDatabase()
@@ -36,9 +34,7 @@ namespace Dalrenix.Mobile.Xam.Droid.Services
         {
             string userId = Xam.Services.UserService.Instance.UserId.ToString();
             var fileName = $"DalrenixDatabase-{userId}.db3";
-            var path = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), fileName);
-
-            return path;
+            return Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), fileName);
         }
     }
 }
