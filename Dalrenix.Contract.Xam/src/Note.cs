@@ -30,11 +30,10 @@ namespace Dalrenix.Contract.Xam
 
 			// In order: closing h or p tags become newlines, &nbsp; becomes a space, and all other
 			// tags are removed.
-			string retValue = System.Text.RegularExpressions.Regex.Replace(
+			return System.Text.RegularExpressions.Regex.Replace(
 									System.Text.RegularExpressions.Regex.Replace(
 										System.Text.RegularExpressions.Regex.Replace(
 											NoteHTML, "</[HhPp][1-6]?>", "\n"), "&[Nn][Bb][Ss][Pp];", " "), "<[^>]*>", string.Empty);
-			return retValue;
 		}
 	}
 }
