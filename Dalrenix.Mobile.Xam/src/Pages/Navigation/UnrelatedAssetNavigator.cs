@@ -109,10 +109,10 @@ namespace Dalrenix.Mobile.Xam.Pages.Navigation
                 }
                 else if (firstMismatchIndx < (targetAssetCount + targetGroupCount))
                 {
-                    var propsedAssetId = targetAssets[firstMismatchIndx - targetGroupCount].AssetId;
+                    var proposedAssetId = targetAssets[firstMismatchIndx - targetGroupCount].AssetId;
 
                     if (proposedParent.IsGroup ||
-                        propsedAssetId != proposedParent.AssetId)
+                        proposedAssetId != proposedParent.AssetId)
                         break;
                 }
                 else
