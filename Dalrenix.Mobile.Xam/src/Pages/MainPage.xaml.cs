@@ -324,7 +324,7 @@ namespace Dalrenix.Mobile.Xam.Pages {
 				}
 
 				// clear existing navigation stack and rebuild from root group/asset.
-				await _childAssetNavigator.CloseAllAssetSelecctorPages();
+				await _childAssetNavigator.CloseAllAssetSelectorPages();
 				if (parentAsset != null) {
 					await _childAssetNavigator.NavigateTo(parentAsset, openAsset: false);
 				}

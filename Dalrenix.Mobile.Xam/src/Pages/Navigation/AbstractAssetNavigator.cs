@@ -34,7 +34,7 @@ namespace Dalrenix.Mobile.Xam.Pages.Navigation
         /// Closes selectors one at a time until the menu returns null, so it ends only when none is
         /// left open.
         /// </summary>
-        public async Task CloseAllAssetSelecctorPages()
+        public async Task CloseAllAssetSelectorPages()
         {
             while (await CloseCurrentAssetSelectorPage() != null);
         }

@@ -14,6 +14,6 @@ namespace Dalrenix.Mobile.Xam.Pages.Navigation
 
         Task<AssetSelectorPage> CloseCurrentAssetSelectorPage();
 
-        Task CloseAllAssetSelecctorPages();
+        Task CloseAllAssetSelectorPages();
     }
 }

@@ -66,7 +66,7 @@ namespace Dalrenix.Mobile.Xam.Pages.Navigation
             // is closed.
             if (!targetGroupId.HasValue && !targetAssetId.HasValue)
             {
-                await CloseAllAssetSelecctorPages();
+                await CloseAllAssetSelectorPages();
                 return;
             }
 
