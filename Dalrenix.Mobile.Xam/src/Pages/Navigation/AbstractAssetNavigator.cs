@@ -17,9 +17,9 @@ namespace Dalrenix.Mobile.Xam.Pages.Navigation
         public abstract Task NavigateTo(MobileAsset asset, bool openAsset = true);
         public abstract Task NavigateTo(MobileAssetGroup group);
 
-        internal AbstractAssetNavigator(IAssetMenu menuToggle)
+        internal AbstractAssetNavigator(IAssetMenu assetMenu)
         {
-            _assetMenu = menuToggle;
+            _assetMenu = assetMenu;
         }
 
         /// <summary>
