@@ -93,7 +93,7 @@ namespace Dalrenix.Mobile.Xam.Pages
         {
             // Only acts when the parent values are a MobileTask; anything else leaves the click
             // with no effect.
-            var selectedTask = ParentValues as MobileTask;
+            var selectedTask = SelectedTask as MobileTask;
 
             if(selectedTask == null)
                 return;
@@ -157,7 +157,7 @@ namespace Dalrenix.Mobile.Xam.Pages
         /// <summary>
         /// The task selected in the list.
         /// </summary>
-        object ParentValues => (TasksListView.SelectedItem as TasksListItem)?.Task;
+        object SelectedTask => (TasksListView.SelectedItem as TasksListItem)?.Task;
 
         protected override void OnAppearing()
         {
