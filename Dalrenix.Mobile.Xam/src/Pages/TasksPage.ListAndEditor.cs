@@ -91,9 +91,8 @@ namespace Dalrenix.Mobile.Xam.Pages
 
         async void OnDeleteButtonClick()
         {
-            // Only acts when the parent values are a MobileTask; anything else leaves the click
-            // with no effect.
-            var selectedTask = SelectedTask as MobileTask;
+            // Only acts when a task is selected; without one the click has no effect.
+            var selectedTask = SelectedTask;
 
             if(selectedTask == null)
                 return;
@@ -157,7 +156,7 @@ namespace Dalrenix.Mobile.Xam.Pages
         /// <summary>
         /// The task selected in the list.
         /// </summary>
-        object SelectedTask => (TasksListView.SelectedItem as TasksListItem)?.Task;
+        MobileTask SelectedTask => (TasksListView.SelectedItem as TasksListItem)?.Task;
 
         protected override void OnAppearing()
         {

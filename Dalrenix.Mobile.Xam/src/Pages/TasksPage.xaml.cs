@@ -52,8 +52,8 @@ namespace Dalrenix.Mobile.Xam.Pages
 			FiltersButton.Clicked += (sender, e) => OpenFilters();
 			AssignedToMeButton.Clicked += (sender, e) => FilterAssignedToMe();
 			NewButton.Clicked += (sender, e) => OpenNewTask();
-			ViewButton.Clicked += (sender, e) => OpenTask(SelectedTask as MobileTask, false);
-			EditButton.Clicked += (sender, e) => OpenTask(SelectedTask as MobileTask, true);
+			ViewButton.Clicked += (sender, e) => OpenTask(SelectedTask, false);
+			EditButton.Clicked += (sender, e) => OpenTask(SelectedTask, true);
 			DeleteButton.Clicked += (sender, e) => OnDeleteButtonClick();
 			CloseButton.Clicked += (sender, e) => CloseTask();
 			CancelButton.Clicked += (sender, e) => CloseTask();
