@@ -78,9 +78,9 @@ namespace Dalrenix.Mobile.Xam.Pages
         {
             TasksPage _tasksPage;
             
-            internal DownloadCancelTokenSourceProvider(TasksPage TasksPage)
+            internal DownloadCancelTokenSourceProvider(TasksPage tasksPage)
             {
-                _tasksPage = TasksPage;
+                _tasksPage = tasksPage;
             }
 
             public CancellationTokenSource Get()
