@@ -11,7 +11,7 @@ namespace Dalrenix.Mobile.Xam.Pages
         /// Builds each task row as a two-column grid: the title spans both columns on the first
         /// row, and the assignment date and status share the second row.
         /// </summary>
-        new DataTemplate LoadDataTemplate() => new DataTemplate(() =>
+        DataTemplate LoadDataTemplate() => new DataTemplate(() =>
         {
             var titleLabel = new Label
             {
