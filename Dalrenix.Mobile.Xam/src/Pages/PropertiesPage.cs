@@ -19,10 +19,7 @@ namespace Dalrenix.Mobile.Xam.Pages
 {
 	public class PropertiesPage : AbstractAssetSubpage
 	{
-		/// <summary>
-		/// The spelling ExpressionEvaluator listens for.
-		/// </summary>
-		public const string PropertiesSaved = "PropertieSaved";
+		public const string PropertiesSaved = "PropertiesSaved";
 
 		private readonly ICurrentAssetTabChecker _assetTabChecker;
 		private readonly List<AbstractEntityViewModel<MobilePropertyType>> _propertyModels = new List<AbstractEntityViewModel<MobilePropertyType>>();

@@ -40,7 +40,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Forms
 			// The first value is computed before subscribing, so CalculatedValue is already set
 			// when the view model reads it straight after construction.
 			ComputeValue();
-			MessagingCenter.Subscribe<PropertiesPage>(this, "PropertieSaved", HandlePropertiesChanged);
+			MessagingCenter.Subscribe<PropertiesPage>(this, "PropertiesSaved", HandlePropertiesChanged);
 			MessagingCenter.Subscribe<AbstractEntityViewModel<MobileFormFieldValue>>(this, "EntityValueChanged", HandleEntityValueChanged);
 			MessagingCenter.Subscribe<FormsPage, DateTime>(this, "FormEffectiveDateChanged", HandleEffectiveDateChanged);
 		}
@@ -64,7 +64,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Forms
 		/// </summary>
 		public void Dispose()
 		{
-			MessagingCenter.Unsubscribe<PropertiesPage>(this, "PropertieSaved");
+			MessagingCenter.Unsubscribe<PropertiesPage>(this, "PropertiesSaved");
 			MessagingCenter.Unsubscribe<AbstractEntityViewModel<MobileFormFieldValue>>(this, "EntityValueChanged");
 			MessagingCenter.Unsubscribe<FormsPage, DateTime>(this, "FormEffectiveDateChanged");
 		}
