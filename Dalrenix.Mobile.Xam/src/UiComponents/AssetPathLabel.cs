@@ -44,7 +44,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents
             _label.Text = AssetPathUtil.GetPath(group) ?? " ";
         }
 
-        public void SetPath(Asset asset, bool includeTrailingCarrot = false)
+        public void SetPath(Asset asset, bool includeTrailingCaret = false)
         {
             if (asset == null)
             {
@@ -54,7 +54,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents
 
             _label.Text = AssetPathUtil.GetPath(asset);
             // With the trailing marker, the description is not appended.
-            if (includeTrailingCarrot)
+            if (includeTrailingCaret)
             {
                 _label.Text += " >";
                 return;
