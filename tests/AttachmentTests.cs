@@ -1,4 +1,4 @@
-// Tests of the attachment and form-PDF services: 002's bases with 003's AttachmentService and
+// Tests of the attachment and form-PDF services: the shared app's bases with the Android head's AttachmentService and
 // FormPdfService on the stand-in device, joined to the database and the stand-in server.
 using System;
 using System.Collections.Generic;
@@ -179,7 +179,7 @@ namespace Dalrenix.Tests
 			Assert.True(pdfs.OpenPdf(form, out string error));
 			Assert.Contains($"{form.FormId}.pdf typ=application/pdf", _device.Log);
 
-			// 003's write replaces a kept file whole, and a cancelled write throws to DownloadPdf and
+			// The Android head's write replaces a kept file whole, and a cancelled write throws to DownloadPdf and
 			// leaves no file, so the next download fetches the PDF again.
 			string path = pdfs.GetPdfFilePath(form);
 			byte[] kept = File.ReadAllBytes(path);

@@ -47,7 +47,7 @@ namespace Dalrenix.Tests
 
 		public void Dispose() => _server.Dispose();
 
-		/// <summary>The keyboard of an entry: its renderer, made from the one 003 registers for the
+		/// <summary>The keyboard of an entry: its renderer, made from the one the Android head registers for the
 		/// entry's type as the platform makes it when the entry is shown.</summary>
 		static EditText Keyboard(AppHarness h, Entry entry)
 		{

@@ -1,4 +1,4 @@
-// Tests of 004's NCalc date functions, wired into an NCalc Expression as ExpressionEvaluator does,
+// Tests of the NCalc date functions, wired into an NCalc Expression as ExpressionEvaluator does,
 // and of the app's database text of a date and time.
 using System;
 using Dalrenix.Mobile.Xam.Utilities;

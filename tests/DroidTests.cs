@@ -1,4 +1,4 @@
-// Tests of the Android head (003) on the device stand-in: image scaling, the device's culture and a
+// Tests of the Android head on the device stand-in: image scaling, the device's culture and a
 // numeric entry's keys.
 using Android.Text.Method;
 using Android.Widget;

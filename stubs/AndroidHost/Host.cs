@@ -1,5 +1,5 @@
 // Stands in for the Android OS's part of starting the app: boots the device on the run's data
-// folder, launches 003's launcher activity (with a tapped notification's extras when given), runs
+// folder, launches the Android head's launcher activity (with a tapped notification's extras when given), runs
 // the main thread's queue and prints the log.
 using System;
 using System.IO;

@@ -40,7 +40,7 @@ namespace Dalrenix.Tests.Harness
 		}
 
 		/// <summary>Boots the device and Xamarin.Forms as MainActivity does before it makes the App,
-		/// for tests of 003's platform services while the app cannot start yet.</summary>
+		/// for tests of the Android head's platform services without the app.</summary>
 		public static AppHarness StartDevice()
 		{
 			var h = new AppHarness(Path.Combine(Path.GetTempPath(), "dalrenix-" + Guid.NewGuid().ToString("N")));
