@@ -17,9 +17,9 @@ namespace Dalrenix.Mobile.Xam.Pages.Navigation
         public abstract Task NavigateTo(MobileAsset asset, bool openAsset = true);
         public abstract Task NavigateTo(MobileAssetGroup group);
 
-        internal AbstractAssetNavigator(IAssetMenu menuToggle)
+        internal AbstractAssetNavigator(IAssetMenu assetMenu)
         {
-            _assetMenu = menuToggle;
+            _assetMenu = assetMenu;
         }
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace Dalrenix.Mobile.Xam.Pages.Navigation
         /// Closes selectors one at a time until the menu returns null, so it ends only when none is
         /// left open.
         /// </summary>
-        public async Task CloseAllAssetSelecctorPages()
+        public async Task CloseAllAssetSelectorPages()
         {
             while (await CloseCurrentAssetSelectorPage() != null);
         }
