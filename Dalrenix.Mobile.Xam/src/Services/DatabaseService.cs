@@ -236,9 +236,9 @@ namespace Dalrenix.Mobile.Xam.Services
                     // half-written.
                     BeginTransaction(connection);
                     
-                    // updateCount is a bool here: it is true when an existing group row was
-                    // overwritten, and false when the INSERT below creates the row.
-                    var updateCount = sqlConnection.Execute("UPDATE AssetGroup SET ParentGroupId = ?, Name = ?, Description = ?, DisplayOrder = ?, HasMeasurementValueNeeded = ?, HasFormValueNeeded = ?,\r\n" +
+                    // updated is true when an existing group row was overwritten, and false
+                    // when the INSERT below creates the row.
+                    var updated = sqlConnection.Execute("UPDATE AssetGroup SET ParentGroupId = ?, Name = ?, Description = ?, DisplayOrder = ?, HasMeasurementValueNeeded = ?, HasFormValueNeeded = ?,\r\n" +
                         "                  CompanyId = ?, CreateDate = ?, CreateUser = ?, CreateMachine = ?, LastModifiedDate = ?, LastModifiedUser = ?, LastModifiedMachine = ? WHERE AssetGroupId = ?;",
                         assetGroup.ParentGroup?.AssetGroupId, assetGroup.Name, assetGroup.Description, assetGroup.DisplayOrder, assetGroup.HasMeasurementValueNeeded, assetGroup.HasFormValueNeeded, assetGroup.CompanyId,
                         assetGroup.CreateDate.ToUniversalIsoString(), assetGroup.CreateUser, assetGroup.CreateMachine, assetGroup.LastModifiedDate.ToUniversalIsoString(), assetGroup.LastModifiedUser, assetGroup.LastModifiedMachine, assetGroup.AssetGroupId) > 0;
@@ -252,11 +252,11 @@ namespace Dalrenix.Mobile.Xam.Services
                     // may have been cleared and need recomputing. For a new row, the parent is
                     // refreshed only when the flag is true, since a new group with false cannot
                     // turn a parent's flag on.
-                    if (updateCount || assetGroup.HasMeasurementValueNeeded)
+                    if (updated || assetGroup.HasMeasurementValueNeeded)
                     {
                         RefreshAssetGroupHasMeasurementValueNeeded(assetGroup.ParentGroup?.AssetGroupId, assetGroup.HasMeasurementValueNeeded, connection);
                     }
-                    if (updateCount || assetGroup.HasFormValueNeeded)
+                    if (updated || assetGroup.HasFormValueNeeded)
                     {
                         RefreshAssetGroupHasFormValueNeeded(assetGroup.ParentGroup?.AssetGroupId, assetGroup.HasFormValueNeeded, connection);
                     }
@@ -320,37 +320,37 @@ namespace Dalrenix.Mobile.Xam.Services
                         asset.AssetType.Name, asset.Name, asset.Description, asset.DisplayOrder, asset.WellKnownText, asset.Barcode?.Code, barcodeFormat, asset.HasMeasurementValueNeeded, asset.HasFormValueNeeded, asset.CompanyId, 
                         asset.CreateDate.ToUniversalIsoString(), asset.CreateUser, asset.CreateMachine, asset.LastModifiedDate.ToUniversalIsoString(), asset.LastModifiedUser, asset.LastModifiedMachine);
                     
-                    // added is true only when the UPDATE changed an existing row. As for groups,
+                    // updated is true only when the UPDATE changed an existing row. As for groups,
                     // a changed row refreshes its parent's flags, which may have to be cleared,
                     // and a new row only pushes up the flags that are true.
-                    bool added = updateCount > 0;
+                    bool updated = updateCount > 0;
                     var parent = asset.ParentAsset;
                     var parentId = parent?.AssetId;
                     var groupId = asset.AssetGroup?.AssetGroupId;
-                    if (added || asset.HasMeasurementValueNeeded || asset.HasFormValueNeeded)
+                    if (updated || asset.HasMeasurementValueNeeded || asset.HasFormValueNeeded)
                     {
                         // A parent asset takes precedence over the group: only top-level assets
                         // push their flags straight up to the asset group.
                         if (parentId != null)
                         {
-                            if (added || asset.HasMeasurementValueNeeded)
+                            if (updated || asset.HasMeasurementValueNeeded)
                             {
                                 // The grandparent id and the parent's group are passed along so
                                 // the refresh can keep walking up the hierarchy from the parent.
                                 RefreshAssetHasMeasurementValueNeeded(parentId.Value, parent.ParentAsset?.AssetId, parent.AssetGroup?.AssetGroupId, asset.HasMeasurementValueNeeded, connection);
                             }
-                            if (added || asset.HasFormValueNeeded)
+                            if (updated || asset.HasFormValueNeeded)
                             {
                                 RefreshAssetHasFormValueNeeded(parentId.Value, parent.ParentAsset?.AssetId, parent.AssetGroup?.AssetGroupId, asset.HasFormValueNeeded, connection);
                             }
                         }
                         else if (groupId != null)
                         {
-                            if (added || asset.HasMeasurementValueNeeded)
+                            if (updated || asset.HasMeasurementValueNeeded)
                             {
                                 RefreshAssetGroupHasMeasurementValueNeeded(groupId, asset.HasMeasurementValueNeeded, connection);
                             }
-                            if (added || asset.HasFormValueNeeded)
+                            if (updated || asset.HasFormValueNeeded)
                             {
                                 RefreshAssetGroupHasFormValueNeeded(groupId, asset.HasFormValueNeeded, connection);
                             }
@@ -473,10 +473,10 @@ namespace Dalrenix.Mobile.Xam.Services
                         assetMeasurementType.LastModifiedDate.ToUniversalIsoString(), assetMeasurementType.LastModifiedUser, assetMeasurementType.LastModifiedMachine);
                     
                     var asset = assetMeasurementType.Asset;
-                    bool added = updateCount > 0;
+                    bool updated = updateCount > 0;
                     // Unlike InsertAsset, this refresh also runs for a row that was newly
                     // inserted, as long as it needs a value.
-                    if (assetMeasurementType.HasValueNeeded || added)
+                    if (assetMeasurementType.HasValueNeeded || updated)
                     {
                         var assetId = asset.AssetId;
                         // asset.AssetId is nullable, and .Value throws if it is null. That
