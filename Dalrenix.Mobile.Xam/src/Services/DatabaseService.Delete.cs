@@ -398,9 +398,9 @@ namespace Dalrenix.Mobile.Xam.Services
                     //
                     // Now, (and only now) can we actually delete.
                     //
-                    var sqlDeleteAsset = @"DELETE FROM MeasurementType WHERE MeasurementTypeId = ?";
+                    var sqlDeleteMeasurementType = @"DELETE FROM MeasurementType WHERE MeasurementTypeId = ?";
 
-                    connection.Execute(sqlDeleteAsset, measurementTypeId);
+                    connection.Execute(sqlDeleteMeasurementType, measurementTypeId);
 
                     foreach (var assetIdToRefreshHasValueNeeded in assetIdsToRefreshHasValueNeeded)
                     {
@@ -863,9 +863,9 @@ namespace Dalrenix.Mobile.Xam.Services
                     //
                     // Now, (and only now) can we actually delete.
                     //
-                    var sqlDeleteAsset = @"DELETE FROM FormType WHERE FormTypeId = ?";
+                    var sqlDeleteFormType = @"DELETE FROM FormType WHERE FormTypeId = ?";
 
-                    connection.Execute(sqlDeleteAsset, formTypeId);
+                    connection.Execute(sqlDeleteFormType, formTypeId);
 
                     foreach (var assetIdToRefreshHasValueNeeded in assetIdsToRefreshHasValueNeeded)
                     {
