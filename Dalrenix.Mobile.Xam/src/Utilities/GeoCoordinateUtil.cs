@@ -77,25 +77,25 @@ namespace Dalrenix.Mobile.Xam.Utilities
             if (tokens.Length != 2)
                 return null;
 
-            decimal? latitude, longitude;
+            decimal? longitude, latitude;
             if (isFromUi) {
-                // The first token is the longitude in the text, despite the variable name; the
-                // swap below corrects this. Unparseable numbers throw rather than returning null.
-                latitude = DecimalUtil.ParseFromUi(tokens[0]);
-                longitude = DecimalUtil.ParseFromUi(tokens[1]);
+                // The first token is the longitude in the text. Unparseable numbers throw rather
+                // than returning null.
+                longitude = DecimalUtil.ParseFromUi(tokens[0]);
+                latitude = DecimalUtil.ParseFromUi(tokens[1]);
             }
             else {
-                latitude = DecimalUtil.ParseFromDb(tokens[0]);
-                longitude = DecimalUtil.ParseFromDb(tokens[1]);
+                longitude = DecimalUtil.ParseFromDb(tokens[0]);
+                latitude = DecimalUtil.ParseFromDb(tokens[1]);
             }
 
-            if (!latitude.HasValue || !longitude.HasValue)
+            if (!longitude.HasValue || !latitude.HasValue)
                 return null;
 
             // Reverse the order of latitude and longitude, because we use 'Longitude Latitude' rather than 'Latitude Longitude'
             return new GeoCoordinate(
-                longitude.Value,
-                latitude.Value);
+                latitude.Value,
+                longitude.Value);
         }
     }
 }
