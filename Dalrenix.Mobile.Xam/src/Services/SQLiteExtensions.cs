@@ -23,7 +23,7 @@ namespace Dalrenix.Mobile.Xam.Services
             try
             {
                 BindAll(stmt, args);
-                var columCount = SQLite3.ColumnCount(stmt);
+                var columnCount = SQLite3.ColumnCount(stmt);
                 var resultList = new List<Dictionary<string, object>>();
                 while (SQLite3.Step(stmt) == SQLite3.Result.Row)
                 {
@@ -33,7 +33,7 @@ namespace Dalrenix.Mobile.Xam.Services
                     resultList.Add(resultRow);                    
                     // Duplicate column names, such as the same name from two joined tables,
                     // overwrite each other, so the last one wins.
-                    for (var i = 0; i < columCount; i++)
+                    for (var i = 0; i < columnCount; i++)
                     {                        
                         var name = SQLite3.ColumnName(stmt, i);
                         switch (SQLite3.ColumnType(stmt, i))
