@@ -75,7 +75,7 @@ namespace Dalrenix.Mobile.Xam.Services
          {
             try
             {
-               var result = "SELECT\r\n"
+               var query = "SELECT\r\n"
                + "                              a.AttachmentId, a.Name, a.AttachmentCategoryId, ac.Name AS AttachmentCategoryName,\r\n"
                + "                           a.FileType, a.UploadDate, a.Description, a.FileSize, a.AssetId, ast.Name AS AssetName, \r\n"
                + "                              a.CompanyId, a.SourceSystemId, a.CreateDate, a.CreateUser, a.LastModifiedDate, a.LastModifiedUser, a.IsNew\r\n"
@@ -85,7 +85,7 @@ namespace Dalrenix.Mobile.Xam.Services
                + "                           WHERE a.CompanyId = ? AND a.AttachmentId = ?";
                // Arguments are bound by position, so the company id must come before the
                // attachment id to match the placeholder order.
-               var results = connection.CustomQuery(result, UserService.Instance.CompanyId, attachmentId);
+               var results = connection.CustomQuery(query, UserService.Instance.CompanyId, attachmentId);
                var returnList = (from row in results
                                  select MapToAttachmentResult(row)).ToList();
                return returnList.FirstOrDefault();
@@ -202,10 +202,10 @@ namespace Dalrenix.Mobile.Xam.Services
          // inside a lock. Attachments are loaded one after another, each awaited before the next.
          if (includeContent && returnList != null)
          {
-            var _attachmentService = DependencyService.Get<AbstractAttachmentService>();
+            var attachmentService = DependencyService.Get<AbstractAttachmentService>();
             foreach (var attachment in returnList)
             {
-               await _attachmentService.LoadAttachmentContent(attachment, CancellationToken.None);
+               await attachmentService.LoadAttachmentContent(attachment, CancellationToken.None);
             }
          }
 
