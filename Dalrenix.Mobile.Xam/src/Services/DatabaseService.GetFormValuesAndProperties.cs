@@ -91,7 +91,7 @@ namespace Dalrenix.Mobile.Xam.Services
                     var finalQueryStr = string.Format(queryFmt, formIdQueryStr);
                     // Length columns are read through decimal and then cast, so they work whether
                     // SQLite returns them as integer or real. A stored 5.9 becomes 5.
-                    var result = sqlConnection.CustomQuery(finalQueryStr, prms.ToArray())
+                    return sqlConnection.CustomQuery(finalQueryStr, prms.ToArray())
                         .Select(row => new MobileFormFieldValue
                         {
                             FormFieldValueId = row["FormFieldValueId"] == null ? (Guid?)null : Guid.Parse((string)row["FormFieldValueId"]),
@@ -127,7 +127,6 @@ namespace Dalrenix.Mobile.Xam.Services
                                 HasValidValues = Convert.ToBoolean(row["HasValidValues"])
                             }
                         }).ToList();
-                    return result;
                 }
             }
             catch (Exception ex)
@@ -286,13 +285,11 @@ namespace Dalrenix.Mobile.Xam.Services
                     // ORDER BY must stay last, after every optional condition.
                     query += " ORDER BY pt.Name, a.Name";
 
-                    var result = sqlConnection.CustomQuery(query, prms.ToArray())
+                    return sqlConnection.CustomQuery(query, prms.ToArray())
                         .Select(row =>
                         {
                             return MapToPropertyResult(row);
                         }).ToList();
-
-                    return result;
                 }
                 catch (Exception ex)
                 {
@@ -382,7 +379,7 @@ namespace Dalrenix.Mobile.Xam.Services
                            FROM TaskCategory tac
                            WHERE tac.CompanyId = ?";
 
-                    var result = sqlConnection.CustomQuery(query, prms.ToArray())
+                    return sqlConnection.CustomQuery(query, prms.ToArray())
                         .Select(row => new MobileTaskCategory
                         {
                             TaskCategoryId = Guid.Parse((string)row["TaskCategoryId"]),
@@ -393,8 +390,6 @@ namespace Dalrenix.Mobile.Xam.Services
                             LastModifiedDate = DateTime.Parse((string)row["LastModifiedDate"]),
                             LastModifiedUser = (string)row["LastModifiedUser"],
                         }).ToList();
-
-                    return result;
                 }
                 catch (Exception ex)
                 {

@@ -129,7 +129,7 @@ namespace Dalrenix.Mobile.Xam.Services
                             // when the column is null. Date columns are parsed from their stored
                             // text, so a null in a non-nullable date column throws and the whole
                             // call returns null.
-                            var m = new MobileTask
+                            return new MobileTask
                             {
                                 TaskId = Guid.Parse(row["TaskId"] as string),
                                 Asset = row["AssetId"] == null ? null : new Asset
@@ -171,7 +171,6 @@ namespace Dalrenix.Mobile.Xam.Services
                                 SendNotification = Convert.ToBoolean(row["SendNotification"]),
                                 IsNew = Convert.ToBoolean(row["IsNew"])
                             };
-                            return m;
                         }).ToList();
 
                     //get the attachments for the returned tasks
@@ -353,7 +352,7 @@ namespace Dalrenix.Mobile.Xam.Services
                     return sqlLiteConnection.CustomQuery(sql, UserService.Instance.CompanyId, TaskAttachmentId)
                             .Select(row =>
                             {
-                                var ad = new MobileTaskAttachment
+                                return new MobileTaskAttachment
                                 {
                                     TaskAttachmentId = Guid.Parse(row["TaskAttachmentId"] as string),
                                     Name = row["Name"] as string,
@@ -362,7 +361,6 @@ namespace Dalrenix.Mobile.Xam.Services
                                     SourceSystemId = row["SourceSystemId"] as string,
                                     IsNew = Convert.ToBoolean(row["IsNew"])
                                 };
-                                return ad;
                             }).ToList().FirstOrDefault();
                 }
                 catch (Exception)

@@ -502,7 +502,7 @@ namespace Dalrenix.Mobile.Xam.Services
 
                List<Dictionary<string, object>> dictionary = conn.CustomQuery(query, args.ToArray());
 
-               var results = dictionary.Select(row =>
+               return dictionary.Select(row =>
                {
                   // Only the id, name and location are filled; every other member keeps its
                   // default.
@@ -512,8 +512,6 @@ namespace Dalrenix.Mobile.Xam.Services
                   asset.WellKnownText = (string)row["WellKnownText"];
                   return asset;
                }).ToList();
-
-               return results;
             }
             catch (Exception)
             {
@@ -543,7 +541,7 @@ namespace Dalrenix.Mobile.Xam.Services
 
                List<Dictionary<string, object>> dictionary = conn.CustomQuery(query, args.ToArray());
 
-               var results = dictionary.Select(row =>
+               return dictionary.Select(row =>
                {
                   MobileAsset asset = new MobileAsset();
                   asset.AssetId = Guid.Parse((string)row["AssetId"]);
@@ -553,8 +551,6 @@ namespace Dalrenix.Mobile.Xam.Services
                   asset.Barcode = row["Barcode"] != null ? new Barcode { Code = (string)row["Barcode"], Format = (BarcodeFormat)row["BarcodeFormat"] } : null;
                   return asset;
                }).ToList();
-
-               return results;
             }
             catch (Exception)
             {

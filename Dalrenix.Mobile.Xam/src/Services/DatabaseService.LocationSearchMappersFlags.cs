@@ -56,10 +56,9 @@ namespace Dalrenix.Mobile.Xam.Services
                               AND instr(a.WellKnownText, 'POINT') <> 0 AND instr(a.WellKnownText, 'MULTIPOINT') = 0 AND instr(a.WellKnownText, 'GEOMETRYCOLLECTION') = 0
                            ORDER BY a.Name";
 
-               var query2 = connection.SqlConnection.CustomQuery(query, args.ToArray());
-               var assets = query2.Select(row =>
+               var assets = connection.SqlConnection.CustomQuery(query, args.ToArray()).Select(row =>
                   {
-                     var asset = new MobileAsset
+                     return new MobileAsset
                      {
                         AssetId = Guid.Parse((string)row["AssetId"]),
                         Name = (string)row["Name"],
@@ -89,7 +88,6 @@ namespace Dalrenix.Mobile.Xam.Services
                         LastModifiedDate = DateTime.Parse((string)row["LastModifiedDate"]),
                         LastModifiedUser = (string)row["LastModifiedUser"]
                      };
-                     return asset;
                   }).ToList();
                // Cancellation is checked only once, after every row has been mapped and before
                // sorting. The exception it throws is caught below and turns into a null result.
@@ -97,9 +95,7 @@ namespace Dalrenix.Mobile.Xam.Services
                // Sorting happens in memory because the distance is computed in C#. The SQL order
                // by name only settles ties between equal distances. The number of results is
                // capped by the setting.
-               var result = assets.OrderBy(x => x.Distance).Take(SettingsService.MaxNumberOfLocationSearchResults).ToList();
-
-               return result;
+               return assets.OrderBy(x => x.Distance).Take(SettingsService.MaxNumberOfLocationSearchResults).ToList();
             }
             catch(Exception)
             {
@@ -127,7 +123,7 @@ namespace Dalrenix.Mobile.Xam.Services
       /// </summary>
       private MobileAssetGroup MapToAssetGroupResult(Dictionary<string, object> row)
       {
-         var result = new MobileAssetGroup
+         return new MobileAssetGroup
          {
             AssetGroupId = Guid.Parse((string)row["AssetGroupId"]),
             Name = (string)row["Name"],
@@ -147,8 +143,6 @@ namespace Dalrenix.Mobile.Xam.Services
             LastModifiedDate = DateTime.Parse((string)row["LastModifiedDate"]),
             LastModifiedUser = (string)row["LastModifiedUser"]
          };
-
-         return result;
       }
 
       /// <summary>
@@ -159,7 +153,7 @@ namespace Dalrenix.Mobile.Xam.Services
       {
          try
          {
-            var result = new MobileAsset
+            return new MobileAsset
             {
                AssetId = Guid.Parse((string)row["AssetId"]),
                Name = (string)row["Name"],
@@ -195,8 +189,6 @@ namespace Dalrenix.Mobile.Xam.Services
                LastModifiedUser = (string)row["LastModifiedUser"],
                HasChildren = Convert.ToBoolean(row["HasChildren"])
             };
-
-            return result;
          }
          catch(Exception e)
          {
@@ -206,7 +198,7 @@ namespace Dalrenix.Mobile.Xam.Services
 
       private MobileProperty MapToPropertyResult(Dictionary<string, object> row)
       {
-         var result = new MobileProperty
+         return new MobileProperty
          {
             PropertyId = Guid.Parse((string)row["PropertyId"]),
             ValueText = Convert.ToString(row["ValueText"]),
@@ -240,12 +232,11 @@ namespace Dalrenix.Mobile.Xam.Services
             IsNew = Convert.ToBoolean(row["IsNew"]),
             IsDeleted = string.IsNullOrEmpty(Convert.ToString(row["ValueText"])),
          };
-         return result;
       }
 
       private MobileAttachment MapToAttachmentResult(Dictionary<string, object> row)
       {
-         var result = new MobileAttachment
+         return new MobileAttachment
          {
             AttachmentId = Guid.Parse((string)row["AttachmentId"]),
             Name = Convert.ToString(row["Name"]),
@@ -271,7 +262,6 @@ namespace Dalrenix.Mobile.Xam.Services
             LastModifiedUser = (string)row["LastModifiedUser"],
             IsNew = Convert.ToBoolean(row["IsNew"])
          };
-         return result;
       }
 
       #endregion Mapper Methods
