@@ -1,5 +1,5 @@
 // Entry whose keyboard action key moves focus to the next element or runs DoneCommand;
-// 003's SubmittableEntryRenderer sets the key from ReturnKeyType and calls EntryActionFired.
+// the Android head's SubmittableEntryRenderer sets the key from ReturnKeyType and calls EntryActionFired.
 using System.Windows.Input;
 using Xamarin.Forms;
 
