@@ -260,7 +260,7 @@ namespace Dalrenix.Mobile.Xam.Pages
         {
             // The && chain short-circuits. Validation stops at the first invalid model, so the
             // user sees at most one alert per save, in this order.
-            var response = await Validate(_saveMeasurementLocationsModel)
+            return await Validate(_saveMeasurementLocationsModel)
                            && await Validate(_saveFormLocationsModel)
                            && await Validate(_maxMeasurementsModel)
                            && await Validate(_maxFormsModel)
@@ -273,8 +273,6 @@ namespace Dalrenix.Mobile.Xam.Pages
                            && await Validate(_maxAttachmentCacheSizeModel)
                            && await Validate(_cameraResolutionModel)
                            && await Validate(_cameraCompressionModel);
-
-            return response;
         }
 
         private async Task<bool> Validate(IEntityViewModel model)

@@ -23,8 +23,7 @@ namespace Dalrenix.Mobile.Xam.Pages.Navigation
             if (string.IsNullOrEmpty(tabsStr))
                 return true;
 
-            var answer = await App.CurrentApp.MainPage.DisplayAlert("Unsaved Changes", "You have unsaved changes on the " + tabsStr + " that will be lost if you " + actionDescription + ".", "OK", "Cancel");
-            return answer;
+            return await App.CurrentApp.MainPage.DisplayAlert("Unsaved Changes", "You have unsaved changes on the " + tabsStr + " that will be lost if you " + actionDescription + ".", "OK", "Cancel");
         }
 
         private string GetDirtyTabs()

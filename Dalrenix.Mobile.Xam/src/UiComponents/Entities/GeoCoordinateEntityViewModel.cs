@@ -93,9 +93,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
     {
       // True when either box has text, so a half-filled point still counts as entered and is
       // validated.
-      bool result = !string.IsNullOrEmpty(_latitudeEntry.Text) || !string.IsNullOrEmpty(_longitudeEntry.Text);
-
-      return result;
+      return !string.IsNullOrEmpty(_latitudeEntry.Text) || !string.IsNullOrEmpty(_longitudeEntry.Text);
     }
 
     protected override bool Validate (out string errorMessage)
@@ -104,9 +102,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
       // gets null rather than "POINT ( )", so an empty field is checked as an absent value.
       string wkt = HasRawValue() ? $"POINT ({_longitudeEntry.Text ?? ""} {_latitudeEntry.Text ?? ""})" : null;
 
-      bool result = _validator.ValidateWellKnownText(wkt, out errorMessage);
-
-      return result;
+      return _validator.ValidateWellKnownText(wkt, out errorMessage);
     }
 
     protected override void HandleValueChanged ()
@@ -211,9 +207,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
 
         // A value exists only when both parts are present; one empty box makes the stored value
         // null. Example: latitude 51.5, longitude -0.1 gives "POINT (-0.1 51.5)".
-        string result = !string.IsNullOrEmpty(latitude) && !string.IsNullOrEmpty(longitude) ? $"POINT ({longitude} {latitude})" : null;
-
-        return result;
+        return !string.IsNullOrEmpty(latitude) && !string.IsNullOrEmpty(longitude) ? $"POINT ({longitude} {latitude})" : null;
       }
 
       set

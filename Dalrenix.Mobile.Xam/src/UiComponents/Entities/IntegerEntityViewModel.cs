@@ -56,9 +56,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
 
     protected override bool Validate (out string errorMessage)
     {
-      bool result = _validator.ValidateInteger(_entry.Text, out errorMessage);
-
-      return result;
+      return _validator.ValidateInteger(_entry.Text, out errorMessage);
     }
 
     protected override void HandleValueChanged ()
@@ -123,9 +121,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
       get
       {
         // Convert to int and back to remove any leading zeroes
-        string result = ParseInt(_entry.Text)?.ToString() ?? _entry.Text;
-
-        return result;
+        return ParseInt(_entry.Text)?.ToString() ?? _entry.Text;
       }
 
       set

@@ -46,9 +46,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
 
     protected override bool Validate (out string errorMessage)
     {
-      bool result = _validator.ValidateString(CurrentValue, out errorMessage);
-
-      return result;
+      return _validator.ValidateString(CurrentValue, out errorMessage);
     }
 
     protected override void HandleValueChanged ()
@@ -74,9 +72,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
 
         // Empty text is reported as null, so a cleared editor validates and saves the same way as
         // a value that was never set.
-        string result = !string.IsNullOrEmpty(text) ? text : null;
-
-        return result;
+        return !string.IsNullOrEmpty(text) ? text : null;
       }
 
       set

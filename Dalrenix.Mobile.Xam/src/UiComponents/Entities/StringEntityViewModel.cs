@@ -44,9 +44,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
 
     protected override bool Validate (out string errorMessage)
     {
-      bool result = _validator.ValidateString(CurrentValue, out errorMessage);
-
-      return result;
+      return _validator.ValidateString(CurrentValue, out errorMessage);
     }
 
     protected override void HandleValueChanged ()
@@ -72,9 +70,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
 
         // Converts empty text to null, so validation and the stored value cannot tell a cleared
         // box from an unset one.
-        string result = !string.IsNullOrEmpty(text) ? text : null;
-
-        return result;
+        return !string.IsNullOrEmpty(text) ? text : null;
       }
 
       set

@@ -52,9 +52,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
 
     protected override bool Validate (out string errorMessage)
     {
-      bool result = _validator.ValidateValidValue(CurrentValue, out errorMessage);
-
-      return result;
+      return _validator.ValidateValidValue(CurrentValue, out errorMessage);
     }
 
     protected override void HandleValueChanged ()
@@ -77,9 +75,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Entities
     {
       get
       {
-        string result = this._picker.SelectedIndex >= 0 ? _picker.Items[_picker.SelectedIndex] : null;
-
-        return result;
+        return this._picker.SelectedIndex >= 0 ? _picker.Items[_picker.SelectedIndex] : null;
       }
 
       set
