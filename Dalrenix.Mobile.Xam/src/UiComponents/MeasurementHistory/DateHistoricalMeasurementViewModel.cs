@@ -157,10 +157,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.MeasurementHistory
         {
             // Without a raw value the label shows "N/A" even though the pickers always hold a
             // date.
-            var tmp = HasRawValue()
-                ? DateTimeUtil.FormatForUi(EffectiveDate)
-                : "N/A";
-            SetDetailText(tmp);
+            SetDetailText(HasRawValue() ? DateTimeUtil.FormatForUi(EffectiveDate) : "N/A");
         }
 
         public DateTime? EffectiveDate

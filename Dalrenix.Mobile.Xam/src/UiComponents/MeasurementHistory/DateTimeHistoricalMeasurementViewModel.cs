@@ -150,10 +150,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.MeasurementHistory
         private void RefreshEffectiveDateLabel()
         {
             // "N/A" is shown whenever there is no raw value, whatever the pickers hold.
-            var tmp = HasRawValue()
-                ? DateTimeUtil.FormatForUi(EffectiveDate)
-                : "N/A";
-            SetDetailText(tmp);
+            SetDetailText(HasRawValue() ? DateTimeUtil.FormatForUi(EffectiveDate) : "N/A");
         }
 
         public DateTime? EffectiveDate

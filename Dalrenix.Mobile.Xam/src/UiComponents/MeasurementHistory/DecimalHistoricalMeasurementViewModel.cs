@@ -148,10 +148,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.MeasurementHistory
         private void RefreshEffectiveDateLabel()
         {
             // Shows "N/A" when there is no raw value, even though the pickers always hold a date.
-            var tmp = HasRawValue()
-                    ? DateTimeUtil.FormatForUi(EffectiveDate)
-                    : "N/A";
-            SetDetailText(tmp);
+            SetDetailText(HasRawValue() ? DateTimeUtil.FormatForUi(EffectiveDate) : "N/A");
         }
 
         public DateTime? EffectiveDate

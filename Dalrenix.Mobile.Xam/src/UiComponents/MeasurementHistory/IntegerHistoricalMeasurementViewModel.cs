@@ -149,8 +149,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.MeasurementHistory
         {
             // The label shows "N/A" while there is no raw value, even though the pickers always
             // hold a date.
-            var label = HasRawValue() ? DateTimeUtil.FormatForUi(EffectiveDate) : "N/A";
-            this.SetDetailText(label);
+            this.SetDetailText(HasRawValue() ? DateTimeUtil.FormatForUi(EffectiveDate) : "N/A");
         }
 
         public System.DateTime? EffectiveDate
