@@ -12,8 +12,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Settings
             // The display text is spelled out so the picker shows Yes or No instead of the bool's
             // True or False.
             var entityAdapter = new SettingAdapter<bool>(name, value, (value == true ? "Yes" : "No"));
-            var model = new BooleanSettingViewModel(entityAdapter);
-            return (model);
+            return (new BooleanSettingViewModel(entityAdapter));
         }
 
         public static IntegerSettingViewModel CreatePositiveIntegerSettingInputModel(string name, int value, int? maxValue = null)
@@ -21,16 +20,14 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Settings
             var entityAdapater = new SettingAdapter<int>(name, value);
             // maxValue of null leaves the upper bound to the validator's own default.
             var validator = new PositiveIntegerSettingValidator(name, maxValue);
-            var model = new IntegerSettingViewModel(entityAdapater, validator);
-            return (model);
+            return (new IntegerSettingViewModel(entityAdapater, validator));
         }
 
         public static IntegerSettingViewModel CreatePercentageSettingInputModel(string name, int value)
         {
             var entityAdapater = new SettingAdapter<int>(name, value);
             var validator = new PercentageSettingValidator(name);
-            var model = new IntegerSettingViewModel(entityAdapater, validator);
-            return (model);
+            return (new IntegerSettingViewModel(entityAdapater, validator));
         }
 
         public static ValidValuesSettingViewModel CreateValidValuesSettingInputModel(string name, string value, List<string> validValues)
