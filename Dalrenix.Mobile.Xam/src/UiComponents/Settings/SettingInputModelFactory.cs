@@ -17,17 +17,17 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Settings
 
         public static IntegerSettingViewModel CreatePositiveIntegerSettingInputModel(string name, int value, int? maxValue = null)
         {
-            var entityAdapater = new SettingAdapter<int>(name, value);
+            var entityAdapter = new SettingAdapter<int>(name, value);
             // maxValue of null leaves the upper bound to the validator's own default.
             var validator = new PositiveIntegerSettingValidator(name, maxValue);
-            return (new IntegerSettingViewModel(entityAdapater, validator));
+            return (new IntegerSettingViewModel(entityAdapter, validator));
         }
 
         public static IntegerSettingViewModel CreatePercentageSettingInputModel(string name, int value)
         {
-            var entityAdapater = new SettingAdapter<int>(name, value);
+            var entityAdapter = new SettingAdapter<int>(name, value);
             var validator = new PercentageSettingValidator(name);
-            return (new IntegerSettingViewModel(entityAdapater, validator));
+            return (new IntegerSettingViewModel(entityAdapter, validator));
         }
 
         public static ValidValuesSettingViewModel CreateValidValuesSettingInputModel(string name, string value, List<string> validValues)
