@@ -94,19 +94,19 @@ namespace Dalrenix.Mobile.Xam.UiComponents.MeasurementHistory
         {
             if (!base.CheckIsDirty())
             {
-                var current = _entityAdapter.Entity.EffectiveDate;
-                var test = this.EffectiveDate;
+                var originalDate = _entityAdapter.Entity.EffectiveDate;
+                var enteredDate = this.EffectiveDate;
                 // Once the pickers exist the getter never returns null. So a stored null date
                 // always makes the row dirty here.
-                if (current != null ^ test != null)
+                if (originalDate != null ^ enteredDate != null)
                 {
                     return true; //One of them is null, and the other isn't
                 }
-                if (current == null)
+                if (originalDate == null)
                 {
                     return false; //They're both null
                 }
-                if (current != test)
+                if (originalDate != enteredDate)
                 {
                     return true; //They're different values
                 }
