@@ -70,22 +70,22 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Forms
 			else if (parameterName.StartsWith("PrevField:", StringComparison.OrdinalIgnoreCase))
 			{
 				// The prefix "PrevField:" is ten characters long.
-				MobileFormFieldValue previousFormFieldModel = GetPreviousFormFieldModel(parameterName.Substring(10));
-				if (previousFormFieldModel?.ValueText == null)
+				MobileFormFieldValue previousFormFieldValue = GetPreviousFormFieldValue(parameterName.Substring(10));
+				if (previousFormFieldValue?.ValueText == null)
 				{
 					return;
 				}
-				if (Utilities.DoubleUtil.TryParseFromDb(previousFormFieldModel.ValueText, out double result3))
+				if (Utilities.DoubleUtil.TryParseFromDb(previousFormFieldValue.ValueText, out double result3))
 				{
 					args.Result = result3;
 				}
-				else if (DateTime.TryParse(previousFormFieldModel.ValueText, out DateTime result4))
+				else if (DateTime.TryParse(previousFormFieldValue.ValueText, out DateTime result4))
 				{
 					args.Result = result4;
 				}
 				else
 				{
-					args.Result = previousFormFieldModel.ValueText;
+					args.Result = previousFormFieldValue.ValueText;
 				}
 			}
 			else
@@ -131,7 +131,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Forms
 			return null;
 		}
 
-		private MobileFormFieldValue GetPreviousFormFieldModel(string formTypeFieldName)
+		private MobileFormFieldValue GetPreviousFormFieldValue(string formTypeFieldName)
 		{
 			if (formTypeFieldName == null)
 			{
