@@ -43,8 +43,8 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Forms
         protected override void SetValueEntry(View valueEntry)
         {            
             // A field with an expression gets no value entry, so its calculated value cannot be
-            // edited by hand. The cast throws if the entity is not a FormFieldValue.
-            if (String.IsNullOrEmpty(((FormFieldValue)_entityAdapter.Entity).FormTypeField.Expression))
+            // edited by hand.
+            if (String.IsNullOrEmpty(_entityAdapter.Entity.FormTypeField.Expression))
             {
                 base.SetValueEntry(valueEntry);
             }            
