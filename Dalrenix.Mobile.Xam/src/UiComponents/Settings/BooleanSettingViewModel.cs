@@ -16,7 +16,7 @@ namespace Dalrenix.Mobile.Xam.UiComponents.Settings
             get
             {
                 // Index 0 is Yes and anything else, including no selection (-1), reads as false.
-                return (_picker.SelectedIndex == 0 ? true : false);
+                return (_picker.SelectedIndex == YesItemIndex ? true : false);
             }
         }
     }
