@@ -77,7 +77,7 @@ namespace Dalrenix.Mobile.Xam.Utilities
             if (tokens.Length != 2)
                 return null;
 
-            decimal? longitude, latitude;
+            decimal? latitude, longitude;
             if (isFromUi) {
                 // The first token is the longitude in the text. Unparseable numbers throw rather
                 // than returning null.
@@ -89,7 +89,7 @@ namespace Dalrenix.Mobile.Xam.Utilities
                 latitude = DecimalUtil.ParseFromDb(tokens[1]);
             }
 
-            if (!longitude.HasValue || !latitude.HasValue)
+            if (!latitude.HasValue || !longitude.HasValue)
                 return null;
 
             // Reverse the order of latitude and longitude, because we use 'Longitude Latitude' rather than 'Latitude Longitude'
